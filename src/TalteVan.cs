@@ -1,0 +1,776 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+
+namespace TalteVan
+{
+    public partial class TalteVan
+    {
+        //	functions
+        public void menu_keyReleased(int k)
+        {
+            if (p_em_currentMenuType == 2 && p_em_stackPos >= 0)
+            {
+                emi_gameMenu_keyReleased(k, p_em_menuStack[p_em_stackPos]);
+            }
+            if (!p_em_scrolled && cyrerio_isKey(k, 57))
+            {
+                debug_text((TalteVan.CyrerioString)"POINTER RELEASED");
+                if (p_tb_inputHandleFlags == 0 && (p_em_currentMenuType == 0 || p_em_currentMenuType == 5) && p_em_currentMenuType != 2)
+                {
+                    if (emi_isPointerOnUpArrow())
+                    {
+                        debug_text((TalteVan.CyrerioString)"TRIGGER 5z");
+                        mrp_keyPressed(58);
+                        mrp_keyReleased(58);
+                        return;
+                    }
+                    if (emi_isPointerOnDownArrow())
+                    {
+                        debug_text((TalteVan.CyrerioString)"TRIGGER 6z");
+                        mrp_keyPressed(59);
+                        mrp_keyReleased(59);
+                        return;
+                    }
+                }
+                if (p_touchdata[p_mt_last].upy > 499 - gfx_getFontHeight(3) && (!p_em_pointerSelect() || p_em_confirming))
+                {
+                    if (p_touchdata[p_mt_last].upx < 150 - gfx_getFontHeight(3))
+                    {
+                        debug_text((TalteVan.CyrerioString)"TRIGGER 1d");
+                        mrp_keyPressed(62);
+                    }
+                    else if (p_touchdata[p_mt_last].upx > 150 + gfx_getFontHeight(3))
+                    {
+                        debug_text((TalteVan.CyrerioString)"TRIGGER 2d");
+                        mrp_keyPressed(63);
+                    }
+                    if (p_tb_inputHandleFlags == 0 && p_em_currentMenuType != 2)
+                    {
+                        if (p_em_isPointerOnArrow(1))
+                        {
+                            debug_text((TalteVan.CyrerioString)"TRIGGER 3e");
+                            mrp_keyPressed(61);
+                        }
+                        if (p_em_isPointerOnArrow(0))
+                        {
+                            debug_text((TalteVan.CyrerioString)"TRIGGER 4e");
+                            mrp_keyPressed(60);
+                        }
+                    }
+                }
+                else if (p_em_isPointerOnArrow(1))
+                {
+                    debug_text((TalteVan.CyrerioString)"TRIGGER 3f");
+                    mrp_keyPressed(61);
+                }
+                else if (p_em_isPointerOnArrow(0))
+                {
+                    debug_text((TalteVan.CyrerioString)"TRIGGER 4f");
+                    mrp_keyPressed(60);
+                }
+                else if (!p_em_confirming)
+                {
+                    if ((p_em_currentMenuType == 0 || p_em_currentMenuType == 5) && p_em_pointerSelect())
+                    {
+                        mrp_keyPressed(p_indexTable2[8] - 10);
+                        return;
+                    }
+                }
+                if (p_em_currentMenuType == 4)
+                {
+                    mrp_keyPressed(p_indexTable2[8] - 10);
+                }
+            }
+            p_em_scrolled = false;
+        }
+
+        public void em_resetStack()
+        {
+            p_em_stackPos = -1;
+        }
+
+        public int em_getMenuType(int menuId)
+        {
+            int num = this.p_indexTable2[1229 + menuId];
+            return (int)(short)(this.p_indexTable2[1154 + num] & -32769);
+        }
+
+        public bool em_isCustomizationActive()
+        {
+            int num = this.p_indexTable2[1229 + ((!this.p_game_menuInited || this.p_em_stackPos < 0) ? 0 : p_em_menuStack[p_em_stackPos])];
+            return (this.p_indexTable2[1154 + num] & 32768) != 0;
+        }
+
+        public TalteVan.CyrerioString em_getCurrentMenuText()
+        {
+            return p_em_currentMenuTextboxString;
+        }
+
+        public int em_getMenuLength(int menuId)
+        {
+            int num = this.p_indexTable2[1229 + menuId];
+            int num2 = this.p_indexTable2[1154 + num];
+            if (num2 != 5 && num2 != 0)
+            {
+                return 0;
+            }
+            int num3 = 0;
+            for (int i = 3; i < this.p_indexTable2[1154 + (num + 2)] + 3; i++)
+            {
+                int num4 = this.p_indexTable2[1154 + (num + i)];
+                if (num4 != -1 && this.p_indexTable2[1250 + (num4 * 4 + 2)] != 2)
+                {
+                    num3++;
+                }
+            }
+            return num3;
+        }
+
+        public int em_getMenuTopic(int menuId)
+        {
+            int num = this.p_indexTable2[1229 + menuId];
+            return this.p_indexTable2[1154 + (num + 1)];
+        }
+
+        public int em_getMenuElementFromMenu(int menuId, int n)
+        {
+            int num = this.p_indexTable2[1229 + menuId];
+            int num2 = this.p_indexTable2[1154 + num];
+            int num3 = 0;
+            for (int i = 3; i < this.p_indexTable2[1154 + (num + 2)] + 3; i++)
+            {
+                int num4 = this.p_indexTable2[1154 + (num + i)];
+                if (num4 != -1 && this.p_indexTable2[1250 + (num4 * 4 + 2)] != 2)
+                {
+                    if (num3 == n)
+                    {
+                        return num4;
+                    }
+                    num3++;
+                }
+            }
+            return -1;
+        }
+
+        public void p_em_initCurrentMenu()
+        {
+            int menuId = p_em_menuStack[p_em_stackPos];
+            int num = this.p_indexTable2[1229 + menuId];
+            this.p_em_currentMenuType = (int)(short)(this.p_indexTable2[1154 + num] & -32769);
+            this.p_em_currentMenuTopic = this.p_indexTable2[1154 + (num + 1)];
+            this.p_em_currentMenuLength = 0;
+            this.p_em_currentMenuScroll = 0;
+            debug_text((TalteVan.CyrerioString)"init 0");
+            p_tb_handleInput(0, false);
+            int h = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
+            if (this.p_em_currentMenuType == 5) {
+                h = emi_getExtendedMenuHeight();
+            }
+            if (h != 0) {
+                this.p_em_maxLines = (emi_getTextboxBottomLimit() - emi_getTextboxTopLimit()) / h;
+            }
+            this.p_em_scroll = (this.p_em_origScroll = 0);
+            this.p_em_scrolled = false;
+            if (this.p_em_currentMenuPointer >= this.p_em_maxLines) {
+                int h2 = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
+                if (this.p_em_currentMenuType == 5) {
+                    h2 = emi_getExtendedMenuHeight();
+                }
+                this.p_em_scroll = (this.p_em_currentMenuPointer - this.p_em_maxLines + 1) * h2 << 10;
+            }
+            while (this.p_em_currentMenuScroll > this.p_em_currentMenuPointer) {
+                this.p_em_currentMenuScroll--;
+            }
+            while (this.p_em_currentMenuScroll + this.p_em_maxLines <= this.p_em_currentMenuPointer) {
+                this.p_em_currentMenuScroll++;
+            }
+            if (!customization_isUnlocked()) {
+                int num2 = (!this.p_game_menuInited || this.p_em_stackPos < 0) ? 0 : p_em_menuStack[p_em_stackPos];
+                if (num2 == 0) {
+                    this.p_indexTable2[1252] = 2;
+                }
+            }
+            if (customization_isUnlocked()) {
+                this.p_indexTable2[1332] = 2;
+            }
+            else {
+                this.p_indexTable2[1332] = 0;
+            }
+            if (this.customization_isMakeSplash(menuId)) {
+                return;
+            }
+            if (this.p_em_currentMenuType == 5) {
+                this.p_em_maxLines = (emi_getTextboxBottomLimit() - emi_getTextboxTopLimit()) / emi_getExtendedMenuHeight();
+            }
+            else {
+                this.p_em_maxLines = (emi_getTextboxBottomLimit() - emi_getTextboxTopLimit()) / ((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3));
+            }
+            debug_text((TalteVan.CyrerioString)("initcurrentmenu: menuid=" + menuId + ", index=" + num));
+            if (this.p_em_currentMenuType == 0 || this.p_em_currentMenuType == 5)
+            {
+                int num3 = -1;
+                for (int i = 3; i < this.p_indexTable2[1154 + (num + 2)] + 3; i++)
+                {
+                    int num4 = this.p_indexTable2[1154 + (num + i)];
+                    if (num4 != -1 && this.p_indexTable2[1250 + (num4 * 4 + 2)] != 2)
+                    {
+                        this.p_em_currentMenuElements[this.p_em_currentMenuLength] = num4;
+                        if (num3 == -1 && this.p_indexTable2[1250 + (num4 * 4 + 2)] == 0)
+                        {
+                            num3 = this.p_em_currentMenuLength;
+                        }
+                        this.p_em_currentMenuLength++;
+                    }
+                }
+                if (this.p_indexTable2[1250 + (this.p_em_currentMenuElements[this.p_em_currentMenuPointer] * 4 + 2)] != 0 && num3 > -1)
+                {
+                    this.p_em_currentMenuPointer = num3;
+                }
+            }
+            else if (this.p_em_currentMenuType == 1)
+            {
+                TalteVan.CyrerioString cyrerioString = (TalteVan.CyrerioString)"";
+                int num5 = this.p_indexTable2[1154 + (num + 2)];
+                int num6 = this.p_indexTable2[1154 + (num + 3)];
+                int num7 = num5;
+
+                if (num7 != 0 && num7 == 1)
+                {
+                    cyrerioString = this.p_allTexts[num6];
+
+                    if (menuId == 3)
+                    {
+                        cyrerioString = cyrerioString + (TalteVan.CyrerioString)"\n\n" + (TalteVan.CyrerioString)this.p_allTexts[111];
+                    }
+                }
+                p_tb_makeBordered((p_mainGroupsLoaded ? 3 : 0), cyrerioString, 42, emi_getTextboxTopLimit(), 216, emi_getTextboxBottomLimit() - emi_getTextboxTopLimit(), 0, 0, 12, false);
+                p_tb_handleInput(-1, false);
+                this.p_em_textboxCurrentLine = 0;
+                this.p_em_currentMenuLength++;
+            }
+            else if (this.p_em_currentMenuType == 2)
+            {
+                emi_gameMenu_init(menuId);
+            }
+            p_em_updateCursorY();
+        }
+
+        public void em_storeActiveElement(int id)
+        {
+            if (this.p_em_stackPos >= 0)
+            {
+                this.p_em_pointerStack[this.p_em_stackPos] = id;
+            }
+        }
+        
+        public void em_pushMenu(int menuid)
+        {
+            debug_text((TalteVan.CyrerioString)("push menu: " + menuid));
+            if (this.p_em_stackPos >= 0)
+            {
+                this.p_em_pointerStack[this.p_em_stackPos] = this.p_em_currentMenuPointer;
+            }
+            this.p_em_stackPos++;
+            this.p_em_menuStack[this.p_em_stackPos] = menuid;
+            this.p_em_currentMenuPointer = 0;
+            p_em_initCurrentMenu();
+            for (int i = 0; i < 160; i++)
+            {
+                this.p_options_multioption[i] = this.p_options[i];
+            }
+        }
+
+        public void em_selectItem(int elId)
+        {
+            em_doAction(elId, 1);
+        }
+        public void em_back()
+        {
+            if (this.p_em_stackPos > 0)
+            {
+                em_popMenu();
+                return;
+            }
+            if (!p_inGame)
+            {
+                em_doAction(5, 1);
+                return;
+            }
+            p_em_gotoGame = true;
+        }
+
+        public void em_popMenu()
+        {
+            debug_text((TalteVan.CyrerioString)"********************* em_popMenu()");
+            this.p_em_stackPos--;
+            this.p_em_currentMenuPointer = this.p_em_pointerStack[this.p_em_stackPos];
+            p_em_initCurrentMenu();
+        }
+        public int em_getElementPosition(int menuid, int elementid)
+        {
+            int num = this.p_indexTable2[1229 + menuid];
+            for (int i = 0; i < p_indexTable2[1154 + (num + 2)]; i++)
+            {
+                if (p_indexTable2[1154 + (num + 3 + i)] == elementid)
+                {
+                    return i;
+                }
+            }
+            debug_text((TalteVan.CyrerioString)("error menuelement " + elementid + " not found from menu " + menuid));
+            return -1;
+        }
+
+        public int em_getElementAmount(int menuid)
+        {
+            int num = this.p_indexTable2[1229 + menuid];
+            return this.p_indexTable2[1154 + (num + 2)];
+        }
+        public int em_getElementIdAtPos(int menuid, int pos)
+        {
+            int num = this.p_indexTable2[1229 + menuid];
+            return p_indexTable2[1154 + (num + pos + 3)];
+        }
+
+        public void em_insertElementToPosition(int menuid, int elementid, int pos)
+        {
+            debug_text((TalteVan.CyrerioString)("*******em_insertElementAtPosition:" + menuid + "," + elementid + "," + pos));
+            int num = this.p_indexTable2[1229 + menuid];
+            for (int i = this.p_indexTable2[1154 + (num + 2)] - 1; i > pos; i--)
+            {
+                this.p_indexTable2[1154 + (num + i + 3)] = this.p_indexTable2[1154 + (num + i + 2)];
+            }
+            this.p_indexTable2[1154 + (num + pos + 3)] = (short)elementid;
+        }
+
+        public void em_insertElement(int menuid, int elementid, int beforeElement)
+        {
+            debug_text((TalteVan.CyrerioString)("*******em_insertElement:" + menuid + "," + elementid + "," + beforeElement));
+            this.em_insertElementToPosition(menuid, elementid, this.em_getElementPosition(menuid, beforeElement));
+        }
+        public void em_addElement(int menuid, int elementid, int afterElement)
+        {
+            debug_text((TalteVan.CyrerioString)("*******em_addElement:" + menuid + "," + elementid + "," + afterElement));
+            int num = this.em_getElementPosition(menuid, afterElement);
+            int num2 = this.p_indexTable2[1229 + menuid];
+            debug_text((TalteVan.CyrerioString)("*******new beforeElement pos:" + (num2 + 4 + num)));
+            this.em_insertElement(menuid, elementid, (int)this.p_indexTable2[1154 + (num2 + 4 + num)]);
+        }
+        public void em_replaceElement(int menuId, int newId, int oldId)
+        {
+            int elementPosition = this.em_getElementPosition(menuId, oldId);
+            int num = this.p_indexTable2[1229 + menuId];
+            p_indexTable2[1154 + (num + 3 + elementPosition)] = (short)newId;
+        }
+        public void em_removeElement(int menuid, int elementid)
+        {
+            int num = this.em_getElementPosition(menuid, elementid);
+            int num2 = this.p_indexTable2[1229 + menuid];
+            int num3 = this.p_indexTable2[1154 + (num2 + 2)];
+            for (int i = num; i < num3 - 1; i++)
+            {
+                this.p_indexTable2[1154 + (num2 + i + 3)] = this.p_indexTable2[1154 + (num2 + i + 4)];
+            }
+            this.p_indexTable2[1154 + (num2 + num3 + 3 - 1)] = -1;
+        }
+        public int em_getCurrentMenuElementHeight()
+        {
+            if (this.p_em_currentMenuType != 0 && this.p_em_currentMenuType != 5)
+            {
+                return 0;
+            }
+            int num = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
+            if (this.p_em_currentMenuType == 5) {
+                num = emi_getExtendedMenuHeight();
+            }
+            return num;
+        }
+
+        public int em_getCurrentMenuHeight()
+        {
+            if (this.p_em_currentMenuType != 0 && this.p_em_currentMenuType != 5)
+            {
+                return 0;
+            }
+            int num = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
+            if (this.p_em_currentMenuType == 5) {
+                num = emi_getExtendedMenuHeight();
+            }
+            int num2 = this.p_em_currentMenuLength * num;
+            if (num2 > emi_getTextboxBottomLimit() - emi_getTextboxTopLimit())
+            {
+                num2 = emi_getTextboxBottomLimit() - emi_getTextboxTopLimit();
+            }
+            return num2;
+        }
+        public int em_getCurrentMenuWidth()
+        {
+            if (this.p_em_currentMenuType != 0 && this.p_em_currentMenuType != 5)
+            {
+                return 0;
+            }
+            int pem_currentMenuPointer = this.p_em_currentMenuPointer;
+            int num = 0;
+            for (int i = 0; i < this.p_em_currentMenuLength; i++)
+            {
+                this.p_em_currentMenuPointer = i;
+                int num2 = this.em_getSelectWidth(3);
+                if (num2 > num)
+                {
+                    num = num2;
+                }
+            }
+            this.p_em_currentMenuPointer = pem_currentMenuPointer;
+            return num;
+        }
+        public int em_getSelectWidth(int font)
+        {
+            int result = 0;
+            int num = this.p_em_currentMenuElements[p_em_currentMenuPointer] * 4;
+            int num2 = this.p_indexTable2[1250 + (num + 1)];
+            TalteVan.StringBuffer stringBuffer = new TalteVan.StringBuffer();
+            stringBuffer.append(p_allTexts[(int)p_indexTable2[1250 + (num + 3)]]);
+            if (p_indexTable2[1250 + num] == 4)
+            {
+                stringBuffer.append(" : ");
+                stringBuffer.append((p_options[num2] != 0 ? p_allTexts[11] : p_allTexts[12]));
+                result = gfx_stringWidth(font, stringBuffer.toString());
+            }
+            else if (p_indexTable2[1250 + num] == 6)
+            {
+                stringBuffer.append(" : ");
+                stringBuffer.append(p_em_getMultiOptionText(p_em_currentMenuElements[p_em_currentMenuPointer], (int)p_options_multioption[num2]));
+                result = gfx_stringWidth(font, stringBuffer.toString());
+            }
+            else
+            {
+                result = gfx_stringWidth(font, stringBuffer.toString());
+            }
+            stringBuffer = null;
+            return result;
+        }
+
+        public TalteVan.CyrerioString p_em_getMultiOptionText(int elementid, int value)
+        {
+            return (TalteVan.CyrerioString)"";
+
+        }
+        public void p_em_setMultiOption(int elementid, int optionIndex, int value)
+        {
+        }
+        public bool p_em_isPointerOnArrow(int n)
+        {
+            bool pointingLeft = false;
+            bool pointingRight = false;
+            bool pointingUp = false;
+            bool pointingDown = false;
+            if (this.p_em_currentMenuTopic != -1)
+            {
+                int num = this.p_em_currentMenuElements[this.p_em_currentMenuPointer];
+                int num2 = this.p_indexTable2[1250 + num * 4];
+                int num3 = this.p_indexTable2[1250 + (num * 4 + 1)];
+                if (this.p_touchdata[this.p_mt_last].upy <= 499 - gfx_getFontHeight(3))
+                {
+                    if (num2 == 5 || num2 == 6)
+                    {
+                        int num4 = gfx_stringWidth(3, this.p_allTexts[(int)this.p_indexTable2[1250 + (num * 4 + 3)]] + ((num2 == 6) ? ((TalteVan.CyrerioString)" : " + this.p_em_getMultiOptionText(num, (int)this.p_options_multioption[num3])) : (TalteVan.CyrerioString)"")) + ((num2 == 6) ? 1 : 1) + 2 + 4 >> 1;
+                        int upx = this.p_touchdata[this.p_mt_last].upx;
+                        pointingLeft = ((upx < 150 - num4 || upx < gfx_getFontHeight(3) + 1 >> 1) && !(upx < 150 - num4 - (gfx_getFontHeight(3) + 1 >> 1)));
+                        pointingRight = ((upx > 150 + num4 || upx > 300 - (gfx_getFontHeight(3) + 1 >> 1)) && !(upx > 150 + num4 + (gfx_getFontHeight(3) + 1 >> 1)));
+                    }
+                }
+            }
+            if (this.p_touchdata[this.p_mt_last].upy > 499 - gfx_getFontHeight(3) && this.p_touchdata[this.p_mt_last].upx > 150 - (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1) && this.p_touchdata[this.p_mt_last].upx < 150 + (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1))
+            {
+                if (this.p_touchdata[this.p_mt_last].upy < 500 + (499 - gfx_getFontHeight(3)) >> 1)
+                {
+                    pointingUp = true;
+                }
+                if (this.p_touchdata[this.p_mt_last].upy > 500 + (499 - gfx_getFontHeight(3)) >> 1)
+                {
+                    pointingDown = true;
+                }
+            }
+            if (n == 0 && pointingLeft)
+            {
+                return true;
+            }
+            if (n == 1 && pointingRight)
+            {
+                return true;
+            }
+            if (n == 2 && pointingUp)
+            {
+                return true;
+            }
+            if (n == 3 && pointingDown)
+            {
+                return true;
+            }
+            return false;
+        }
+        public void customization_preinit()
+        {
+            this.customization_menuid = -1;
+            this.customization_initialStartElementTextIndex = -1;
+            customization_preinitUnlock();
+        }
+        public bool customization_isKeyPressed(int k, int menuid)
+        {
+            return false;
+        }
+        public bool customization_doAction(int elementid, int action)
+        {
+            if (action == 1)
+            {
+                int num = elementid;
+                if (num == 20)
+                {
+                    customization_launchPurchase((this.p_game_menuInited && this.p_em_stackPos >= 0) ? p_em_menuStack[p_em_stackPos] : 0);
+                    return false;
+                }
+                return true;
+            }
+            return true;
+        }
+        public void customization_keyPressedPurchaseSplash(int k, int menuId)
+        {
+            debug_text((TalteVan.CyrerioString)("customization_keyPressedPurchaseSplash k:" + k));
+            if (cyrerio_isKey(k, 69))
+            {
+                if (this.p_tbCurrentLine < this.p_tb_lineCount - 1)
+                {
+                    p_tb_changeLine(2);
+                    return;
+                }
+            }
+            else if (cyrerio_isKey(k, 68))
+            {
+                if (this.p_tbCurrentLine > 0 || this.p_tb_scroll > 0)
+                {
+                    p_tb_changeLine(4);
+                    return;
+                }
+            }
+            else
+            {
+                if (cyrerio_isKey(k, 262155))
+                {
+                    return;
+                }
+                if (cyrerio_isKey(k, 196616))
+                {
+                    customization_launchPurchase(menuId);
+                }
+            }
+        }
+        public void customization_launchPurchase(int menuId)
+        {
+            Guide.ShowMarketplace(PlayerIndex.One);
+            while (Guide.IsVisible)
+            {
+                System.Threading.Thread.Sleep(500);
+            }
+            p_isUnlocked = !Guide.IsTrialMode;
+            this.p_em_initCurrentMenu();
+
+            if (this.p_isUnlocked) {
+                customization_gameUnlocked();
+            }
+        }
+        public void customization_init()
+        {
+        }
+        public bool customization_isMakeSplash(int menuid)
+        {
+            this.customization_menuid = menuid;
+            return false;
+        }
+        public bool customization_isDrawSplash(int menuid)
+        {
+            return false;
+        }
+        public TalteVan.CyrerioString customization_stripQuotes(TalteVan.CyrerioString url)
+        {
+            for (int i = 0; i < url.length(); i++)
+            {
+                if (url.charAt(i) == '"')
+                {
+                    url = url.substring(0, i) + url.substring(i + 1, url.length() - i - 1);
+                }
+            }
+            return url;
+        }
+        public bool customization_isCustomizationMenu(int currentMenuId)
+        {
+            return false;
+        }
+        public void p_customizationStuff()
+        {
+            debug_text((TalteVan.CyrerioString)"******************* p_customizationStuff()");
+            customization_unlockInit();
+            if (!customization_isUnlocked())
+            {
+                this.p_indexTable2[1257] = 23;
+            }
+            else
+            {
+                debug_text((TalteVan.CyrerioString)"******************* resetting start element label");
+                this.p_indexTable2[1257] = this.customization_initialStartElementTextIndex;
+            }
+            customization_init();
+            if (!customization_isUnlocked())
+            {
+                return;
+            }
+            debug_text((TalteVan.CyrerioString)"******************* activating disabled start element");
+            this.p_indexTable2[1256] = 0;
+        }
+        public void p_customizationUnlockMenus()
+        {
+            this.p_indexTable2[1257] = this.customization_initialStartElementTextIndex;
+        }
+
+        public void p_em_updateCursorY()
+        {
+            if (this.p_em_currentMenuType == 0 || this.p_em_currentMenuType == 5)
+            {
+                int num = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
+                if (this.p_em_currentMenuType == 5)
+                {
+                    num = emi_getExtendedMenuHeight();
+                }
+                this.p_em_cursorY = emi_getTextboxTopLimit() + (this.p_em_currentMenuPointer - this.p_em_currentMenuScroll) * num;
+                int num2 = this.p_em_currentMenuLength * num;
+                if (num2 < emi_getTextboxBottomLimit() - emi_getTextboxTopLimit())
+                {
+                    this.p_em_cursorY += (emi_getTextboxBottomLimit() - emi_getTextboxTopLimit() - num2 >> 1);
+                }
+            }
+            else
+            {
+                this.p_em_cursorY = -1;
+            }
+            if (this.p_em_confirming)
+            {
+                this.p_em_cursorY = -1;
+            }
+        }
+
+        public void em_paintScrollArrows(bool up, bool down)
+        {
+            if (p_lb_fillScreen)
+            {
+                return;
+            }
+            emi_paintScrollArrows(up, down);
+        }
+        public void em_paintSideScrollArrows(bool left, bool right, int gap, int y)
+        {
+            if (p_lb_fillScreen)
+            {
+                return;
+            }
+            int num = y + (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1);
+            int num2 = (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1);
+            int num3 = gap >> 1;
+            int num4 = 150 - num3;
+            int num5 = 150 + num3;
+            int num6 = ((num2 & 1) != 0) ? num2 : (num2 + 1);
+            bool flag = false;
+            if (num4 - num6 < 0)
+            {
+                num4 = num6;
+                flag = true;
+            }
+            if (num5 + num6 >= 300)
+            {
+                num5 = 300 - num6;
+                flag = true;
+            }
+            if (!flag || this.cursorBlink)
+            {
+                gfx_setColor(this.p_em_isPointerOnArrow(0) ? 14725967 : 16762940);
+                if (left)
+                {
+                    gfx_fillTriangle(num4 - 1, num - num2, num4 - num6, num, num4 - 1, num + num2);
+                }
+                gfx_setColor(this.p_em_isPointerOnArrow(1) ? 14725967 : 16762940);
+                if (right)
+                {
+                    gfx_fillTriangle(num5 + 1, num - num2, num5 + num6, num, num5 + 1, num + num2);
+                }
+            }
+        }
+        public int p_em_getSoftkeyTextIconPressed(int textIndex)
+        {
+            return emi_getSoftkeyTextIconPressed(textIndex);
+        }
+        public int p_em_getSoftkeyTextIcon(int textIndex)
+        {
+            if (!this.p_mainGroupsLoaded)
+            {
+                return -1;
+            }
+            int result = emi_getSoftkeyTextIcon(textIndex);
+            if (result != -1)
+            {
+                return result;
+            }
+            return -1;
+        }
+
+        public void em_paintSoftkeys(int back_text_index, int select_text_index)
+        {
+            if (p_lb_fillScreen)
+            {
+                return;
+            }
+            if (p_em_paintSoftkeyIcon1(select_text_index))
+            {
+                select_text_index = -1;
+            }
+            if (p_em_paintSoftkeyIcon2(back_text_index))
+            {
+                back_text_index = -1;
+            }
+            gfx_setBackgroundColor(0);
+            bool flag = false;
+            bool flag2 = false;
+            if (this.p_touchdata[this.p_mt_last].upy > 499 - gfx_getFontHeight(3) && this.p_touchdata[this.p_mt_last].upy < 500)
+            {
+                if (this.p_touchdata[this.p_mt_last].upx < 150 - gfx_getFontHeight(3))
+                {
+                    flag = true;
+                }
+                else if (this.p_touchdata[this.p_mt_last].upx > 150 + gfx_getFontHeight(3))
+                {
+                    flag2 = true;
+                }
+            }
+            gfx_setColor(16762940);
+            if (flag)
+            {
+                gfx_setColor(14725967);
+            }
+            if (select_text_index != -1)
+            {
+                gfx_drawString((!this.p_mainGroupsLoaded) ? 0 : 3, this.p_allTexts[select_text_index], 4, 499, 36);
+            }
+            gfx_setColor(16762940);
+            if (flag2)
+            {
+                gfx_setColor(14725967);
+            }
+            if (back_text_index != -1)
+            {
+                gfx_drawString((!this.p_mainGroupsLoaded) ? 0 : 3, this.p_allTexts[back_text_index], 296, 499, 40);
+            }
+        }
+        public void em_drawTopic()
+        {
+            gfx_setBackgroundColor(0);
+            gfx_setColor(15709851);
+            gfx_drawString((!this.p_mainGroupsLoaded) ? 0 : 5, this.p_allTexts[this.p_em_currentMenuTopic], 150, 16, 17);
+        }
+    }
+}
