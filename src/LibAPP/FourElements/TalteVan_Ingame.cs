@@ -165,7 +165,7 @@ namespace TalteVan
 					this.isPowerSpade = false;
 					this.powerupHudAnimEnabled = false;
 					this.setDefaultCursor();
-					base.cyrerio_resetKeys();
+					this.cyrerio_resetKeys();
 					return;
 				}
 				if (this.powerSpadeNum >= 20)
@@ -174,7 +174,7 @@ namespace TalteVan
 					powerupSelector = 0;
 					this.isPowerSpade = true;
 					this.updatePowerUpNum(0);
-					base.cyrerio_resetKeys();
+					this.cyrerio_resetKeys();
 					this.resetToken();
 					return;
 				}
@@ -194,7 +194,7 @@ namespace TalteVan
 					this.isPowerBomb = false;
 					this.powerupHudAnimEnabled = false;
 					this.setTokenPowerBomb(prevX, prevY, -65537);
-					base.cyrerio_resetKeys();
+					this.cyrerio_resetKeys();
 					return;
 				}
 				if (this.powerBombNum >= 20)
@@ -207,7 +207,7 @@ namespace TalteVan
 					this.isPowerBomb = true;
 					this.updatePowerUpNum(0);
 					this.updatePowerBomb();
-					base.cyrerio_resetKeys();
+					this.cyrerio_resetKeys();
 					tokenEndX = selectorTX;
 					tokenEndY = selectorTY;
 					tokenStartX = tokenEndX;
@@ -230,7 +230,7 @@ namespace TalteVan
 					this.isPowerSwap = false;
 					this.powerupHudAnimEnabled = false;
 					this.resetToken();
-					base.cyrerio_resetKeys();
+					this.cyrerio_resetKeys();
 					return;
 				}
 				if (this.powerSwapNum >= 20)
@@ -241,7 +241,7 @@ namespace TalteVan
 					this.isPowerSwap = true;
 					powerupSelector = 0;
 					this.updatePowerUpNum(0);
-					base.cyrerio_resetKeys();
+					this.cyrerio_resetKeys();
 					this.resetToken();
 					return;
 				}
@@ -266,7 +266,7 @@ namespace TalteVan
 						this.reschuffle();
 						this.notifyHudPowerup |= 16;
 						this.p_playSound(16, 128, 1);
-						base.cyrerio_resetKeys();
+						this.cyrerio_resetKeys();
 					}
 					return;
 				}
@@ -350,7 +350,7 @@ namespace TalteVan
 					explodeShinetime = gametime;
 					isExplodeShine = true;
 					this.p_playSound(10, 128, 1);
-					base.cyrerio_vibrate(100);
+					this.cyrerio_vibrate(100);
 					break;
 				case 2:
 					statsScoreNum += (this.isPowerBomb ? 0 : 500);
@@ -358,7 +358,7 @@ namespace TalteVan
 					explodeShinetime = gametime;
 					isExplodeShine = true;
 					this.p_playSound(11, 128, 1);
-					base.cyrerio_vibrate(300);
+					this.cyrerio_vibrate(300);
 					break;
 				case 3:
 					statsScoreNum += 1000;
@@ -366,7 +366,7 @@ namespace TalteVan
 					explodeShinetime = gametime;
 					isExplodeShine = true;
 					this.p_playSound(12, 128, 1);
-					base.cyrerio_vibrate(600);
+					this.cyrerio_vibrate(600);
 					break;
 				default:
 					this.p_playSound(13, 128, 1);
@@ -426,7 +426,7 @@ namespace TalteVan
 				f_cameraAccX = 0;
 				moveSelector = 0;
 				this.paticles_resetDelays();
-				base.cyrerio_resetKeys();
+				this.cyrerio_resetKeys();
 				if (chainLen > 6)
 				{
 					this.m3_initWobble(this.p_allTexts[(chainLen > 18) ? 149 : (138 + chainLen - 7)], false);
@@ -748,7 +748,7 @@ namespace TalteVan
 		{
 			if (this.levelMap[off] > 18 && this.levelMap[off] < 34)
 			{
-				base.debug_text((CyrerioString)"START NEW ROOM - ");
+				this.debug_text((CyrerioString)"START NEW ROOM - ");
 				this.updateMapToken();
 				this.m3_setRoomXY(this.levelMap[off]);
 				int tileNeighbourOff = this.getTileNeighbourOff(off, 3);
@@ -802,7 +802,7 @@ namespace TalteVan
 				f_cameraAccY = 0;
 				f_cameraAccX = 0;
 				moveSelector = 0;
-				base.cyrerio_resetKeys();
+				this.cyrerio_resetKeys();
 				this.tileLayer_setMapMoveCameraTXY(this.getMapTX(selectorTX), this.getMapTY(selectorTY), true);
 			}
 			else
@@ -811,7 +811,7 @@ namespace TalteVan
 				{
 					if (!isMoveToNextRoom)
 					{
-						base.debug_text((CyrerioString)("START MOVE TO NEXT ROOM -  globalOffset = " + off + " x,y = " + off % levelWidthT + ", " + off / levelWidthT));
+						this.debug_text((CyrerioString)("START MOVE TO NEXT ROOM -  globalOffset = " + off + " x,y = " + off % levelWidthT + ", " + off / levelWidthT));
 						globalOffset = off;
 						isMoveToNextRoom = true;
 						f_moveX = 0;
@@ -823,7 +823,7 @@ namespace TalteVan
 				{
 					if (this.isTileNeighbour(off, 16) && !isAnimEnd)
 					{
-						base.debug_text((CyrerioString)"End Level!");
+						this.debug_text((CyrerioString)"End Level!");
 						for (int i = 0; i < gridWidthT; i++)
 						{
 							for (int j = 0; j < gridHeightT; j++)
