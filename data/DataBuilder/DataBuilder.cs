@@ -28,6 +28,8 @@ namespace TalteVan.Data
             WriteImages();
             WriteSounds();
             WriteLevels();
+            WriteMenus();
+            WriteFonts();
             WriteIndex();
             return 0;
         }

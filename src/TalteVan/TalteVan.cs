@@ -553,12 +553,12 @@ namespace TalteVan {
 				case 19: {
 						strHeader = p_allTexts[118] + (CyrerioString)" " + (CyrerioString)"" + (CyrerioString)(menu_selectedTrophy + 1) + (CyrerioString)"/" + (CyrerioString)14;
 
-						if ((cyrerio_getIntOption(12) & 1) == 0) {
+						if ((cyrerio_getIntOption(12) & (1 << menu_selectedTrophy)) == 0) {
 							textToSet = strHeader;
-							mn_trophies_description__TH2_SELECTED_addPalette = 41;
+							mn_trophies_description__TH2_SELECTED_addPalette = 41 + menu_selectedTrophy;
 						} else {
 							textToSet = strHeader;
-							mn_trophies_description__TH2_SELECTED_addPalette = 55;
+							mn_trophies_description__TH2_SELECTED_addPalette = 55 + menu_selectedTrophy;
 						}
 
 						break;

@@ -836,7 +836,7 @@ namespace TalteVan
 						animEndFrame = animEndFrameStart;
 						isAnimEnd = true;
 						isAnimFinished = false;
-						f_cursorX = this.getRoomTY(endLevelTX) * tileWidth << 8;
+						f_cursorX = this.getRoomTX(endLevelTX) * tileWidth << 8;
 						f_cursorY = this.getRoomTY(endLevelTY) * tileHeight << 8;
 						this.tileLayer_setMapMoveCameraTXY(endLevelTX, endLevelTY, false);
 					}

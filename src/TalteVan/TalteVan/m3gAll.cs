@@ -973,7 +973,6 @@ namespace TalteVan
                     setAnimTextBox(false, false);
                     break;
                 case STATE_CONGRATULATIONS:
-                    game_setState(0);
                     p_em_gotoGame = true;
                     break;
             }

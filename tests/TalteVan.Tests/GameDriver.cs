@@ -1,0 +1,70 @@
+using System;
+using System.IO.IsolatedStorage;
+using Xunit;
+
+namespace TalteVan.Tests
+{
+    // The tests share one display and one store: they run one at a time.
+    [CollectionDefinition("game", DisableParallelization = true)]
+    public class GameCollection
+    {
+    }
+
+    /// <summary>
+    /// Drives the real Game1 frame by frame, with the game's clock moved on by
+    /// hand and input through the calls Game1 makes.
+    /// </summary>
+    public class GameDriver : IDisposable
+    {
+        public Game1 game;
+        public TalteVan tv;
+        long ms;
+
+        public GameDriver(bool freshStore = true)
+        {
+            IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
+            if (freshStore && store.FileExists("ropt"))
+                store.DeleteFile("ropt");
+            game = new Game1();
+            tv = game.tv;
+            Frames(3);
+        }
+
+        public void Frames(int count, int step = 40)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                ms += step;
+                tv.p_startTimeMS -= step * 10000L;
+                game.RunOneFrame();
+            }
+        }
+
+        public void Tap(int x, int y)
+        {
+            tv.mrp_multitouch_create(0, ms, x, y);
+            Frames(2);
+            tv.mrp_multitouch_release(0, ms);
+            Frames(3);
+        }
+
+        public void Back()
+        {
+            tv.mrp_keyPressed(Game1.BACK_KEY);
+            Frames(1);
+            tv.mrp_keyReleased(Game1.BACK_KEY);
+            Frames(3);
+        }
+
+        public int Menu
+        {
+            get { return tv.p_em_stackPos >= 0 ? tv.p_em_menuStack[tv.p_em_stackPos] : -1; }
+        }
+
+        public void Dispose()
+        {
+            tv.mrp_exitRunko();
+            game.Dispose();
+        }
+    }
+}
