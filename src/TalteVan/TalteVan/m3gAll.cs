@@ -835,7 +835,7 @@ namespace TalteVan
                 case STATE_CONGRATULATIONS_BOSS_SCORE:
                     if (cyrerio_isKey(keycode, GameCanvas.FIRE))
                     {
-                        if (cyrerio_isPointerOnSoftkey1() || (closeWindow(keycode, p_touchdata[p_mt_last].dnx, p_touchdata[p_mt_last].dny) && !menu_pointerOnArrowUp && !menu_pointerOnArrowDown))
+                        if (cyrerio_isPointerOnSoftkey1() || (closeWindow(keycode, p_touchdata[p_mt_last].dnx, p_touchdata[p_mt_last].dny) && !menu_pointerOnArrowUp && !menu_pointerOnArrowDown && !cyrerio_isPointerOnSoftkey2()))
                         {
                             if (p_tbCurrentLine < p_tb_lineCount - 1)
                             {
@@ -856,7 +856,7 @@ namespace TalteVan
                 case STATE_FULLTROPHYSCREEN:
                    if (cyrerio_isKey(keycode, GameCanvas.FIRE))
                     {
-                        if (cyrerio_isPointerOnSoftkey1() || (closeWindow(keycode, p_touchdata[p_mt_last].dnx, p_touchdata[p_mt_last].dny) && !menu_pointerOnArrowUp && !menu_pointerOnArrowDown))
+                        if (cyrerio_isPointerOnSoftkey1() || (closeWindow(keycode, p_touchdata[p_mt_last].dnx, p_touchdata[p_mt_last].dny) && !menu_pointerOnArrowUp && !menu_pointerOnArrowDown && !cyrerio_isPointerOnSoftkey2()))
                         {
                             if (p_tbCurrentLine < p_tb_lineCount - 1)
                             {

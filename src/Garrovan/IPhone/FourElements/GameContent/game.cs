@@ -236,7 +236,7 @@ namespace TalteVan
 
     public void playMainTrack()
     {
-      if (playing == true)
+      if (playing == true || p_options[OPT_ENABLE_MUSIC] == 0)
       {
         return;
       }
