@@ -48,6 +48,32 @@ namespace TalteVan.Tests
             Frames(3);
         }
 
+        // A tap on the list item of menu element `element`, where the menu code places it.
+        public void TapItem(int element)
+        {
+            int pos = Array.IndexOf(tv.p_em_currentMenuElements, element, 0, tv.p_em_currentMenuLength);
+            Assert.True(pos >= 0, "element " + element + " is not listed");
+            int top = tv.emi_getTextboxTopLimit();
+            int space = tv.emi_getTextboxBottomLimit() - top;
+            int h = tv.emi_getExtendedMenuHeight();
+            int y = top + pos * h + h / 2 - (tv.p_em_scroll >> 10);
+            if (tv.p_em_currentMenuLength * h < space)
+                y += (space >> 1) - (tv.p_em_currentMenuLength * h >> 1);
+            Tap(150, y);
+        }
+
+        public void Swipe(int x0, int y0, int x1, int y1)
+        {
+            tv.mrp_multitouch_create(0, ms, x0, y0);
+            Frames(2);
+            tv.mrp_multitouch_move(0, ms, (x0 + x1) / 2, (y0 + y1) / 2);
+            Frames(2);
+            tv.mrp_multitouch_move(0, ms, x1, y1);
+            Frames(2);
+            tv.mrp_multitouch_release(0, ms);
+            Frames(3);
+        }
+
         public void Back()
         {
             tv.mrp_keyPressed(Game1.BACK_KEY);
