@@ -4,6 +4,16 @@ using Xunit;
 
 namespace TalteVan.Tests
 {
+    // Each test run keeps its saved games in a store of its own, not the player's.
+    static class TestStore
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Init()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Directory.CreateTempSubdirectory("taltevan-tests").FullName);
+        }
+    }
+
     // The tests share one display and one store: they run one at a time.
     [CollectionDefinition("game", DisableParallelization = true)]
     public class GameCollection

@@ -1,0 +1,254 @@
+using System.IO.IsolatedStorage;
+using Microsoft.Xna.Framework.GamerServices;
+using Xunit;
+
+namespace TalteVan.Tests
+{
+    // The three game modes played to their ends from the level picker, with
+    // taps and drags through the game's own input handling.
+    [Collection("game")]
+    public class LevelTests
+    {
+        // A save whose progress reaches `slot` of book 0 (0 = fresh).
+        static GameDriver Start(int slot, int type)
+        {
+            IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
+            if (store.FileExists("ropt"))
+                store.DeleteFile("ropt");
+            if (slot > 0)
+            {
+                TalteVan save = new TalteVan();
+                save.p_loadOptions();
+                save.p_options[6] = (sbyte)slot;
+                save.p_options[9] = (sbyte)type;
+                save.cyrerio_saveOptions();
+            }
+            return new GameDriver(false);
+        }
+
+        static sbyte[] Saved()
+        {
+            TalteVan saved = new TalteVan();
+            saved.p_loadOptions();
+            return saved.p_options;
+        }
+
+        // Intro, Play, story, book 0, then the level picker on `slot`, and start it.
+        static void PlaySlot(GameDriver d, int slot)
+        {
+            d.Tap(150, 250);
+            d.Frames(40);
+            d.Tap(140, 60);
+            d.Frames(20);
+            for (int i = 0; i < 20 && d.Menu != 9; i++)
+            {
+                d.Tap(150, 250);
+                d.Frames(20);
+            }
+            Assert.Equal(9, d.Menu);
+            for (int i = 0; i < 11 && d.tv.menu_selectedLevel != slot; i++)
+            {
+                if (d.tv.menu_selectedLevel < slot)
+                    Drag(d, 220, 250, 120, 250);
+                else
+                    Drag(d, 120, 250, 220, 250);
+                d.Frames(20);
+            }
+            Assert.Equal(slot, d.tv.menu_selectedLevel);
+            d.Tap(150, 250);
+            d.Frames(25);
+        }
+
+        static void Drag(GameDriver d, params int[] xy)
+        {
+            d.tv.mrp_multitouch_create(0, 0, xy[0], xy[1]);
+            d.Frames(3);
+            for (int i = 2; i < xy.Length; i += 2)
+            {
+                d.tv.mrp_multitouch_move(0, 0, (xy[i - 2] + xy[i]) / 2, (xy[i - 1] + xy[i + 1]) / 2);
+                d.Frames(3);
+                d.tv.mrp_multitouch_move(0, 0, xy[i], xy[i + 1]);
+                d.Frames(3);
+            }
+            d.tv.mrp_multitouch_release(0, 0);
+            d.Frames(3);
+        }
+
+        // Taps away tutorial messages.
+        static void Dismiss(GameDriver d)
+        {
+            for (int i = 0; i < 10 && d.tv.gameState == TalteVan.STATE_MESSAGE; i++)
+            {
+                d.Tap(150, 250);
+                d.Frames(25);
+            }
+        }
+
+        static void TapElement(GameDriver d, int k)
+        {
+            TalteVan.Element e = d.tv.objElement[k];
+            for (int i = 0; i < 3 && !e.isFound; i++)
+            {
+                Dismiss(d);
+                d.Tap(e.x + e.width / 2 + d.tv.screenX, e.y + e.height / 2 + d.tv.screenY);
+                d.Frames(30);
+            }
+        }
+
+        [Fact]
+        public void HiddenObjectIsWonByTappingTheObjectsThenTheExit()
+        {
+            using (GameDriver d = Start(0, 0))
+            {
+                PlaySlot(d, 0);
+                Dismiss(d);
+                Assert.Equal(TalteVan.STATE_HOF, d.tv.gameState);
+                for (int k = 0; k < 5; k++)
+                    TapElement(d, k);
+                Assert.Equal(0, d.tv.elementLeft);
+                Dismiss(d);
+                TalteVan.Element exit = d.tv.objElement[5 + 2];
+                d.Tap(exit.x + exit.width / 2 + d.tv.screenX, exit.y + exit.height / 2 + d.tv.screenY);
+                d.Frames(60);
+                Assert.Equal(TalteVan.STATE_HOF_WIN, d.tv.gameState);
+                Assert.Equal(1, Saved()[6]);
+                d.Tap(150, 250);
+                d.Frames(30);
+                Assert.Equal(9, d.Menu);
+                Assert.Equal(1, d.tv.menu_lastUnlockedLevel);
+            }
+        }
+
+        [Fact]
+        public void FindTheDifferenceIsWonAndShowsTheWholePicture()
+        {
+            Guide.IsTrialMode = false;
+            try
+            {
+                using (GameDriver d = Start(5, 2))
+                {
+                    PlaySlot(d, 5);
+                    Dismiss(d);
+                    Assert.Equal(TalteVan.STATE_FLIPGAME, d.tv.gameState);
+                    for (int k = 0; k < d.tv.objectCount; k++)
+                    {
+                        TapElement(d, k);
+                    }
+                    d.Frames(60);
+                    Assert.Equal(TalteVan.STATE_FLIPGAME_WIN, d.tv.gameState);
+                    Assert.Equal(6, Saved()[6]);
+                    d.Tap(150, 250);
+                    d.Frames(30);
+                    Assert.Equal(TalteVan.STATE_M3_LOST, d.tv.gameState);
+                    d.Tap(150, 250);
+                    d.Frames(30);
+                    Assert.Equal(9, d.Menu);
+                    Assert.Equal(6, d.tv.menu_lastUnlockedLevel);
+                }
+            }
+            finally
+            {
+                Guide.IsTrialMode = true;
+            }
+        }
+
+        // Plays a chain of three same-coloured tokens (4-neighbours) inside the
+        // room, preferring one over ground still to dig (codes 3, 4).
+        static void PlayChain(GameDriver d)
+        {
+            TalteVan tv = d.tv;
+            int best = -1; int[] chain = null;
+            int[] dx = { 1, -1, 0, 0 }, dy = { 0, 0, 1, -1 };
+            for (int y = tv.roomTY + 1; y < tv.roomTY + tv.gridHeightT - 1; y++)
+                for (int x = tv.roomTX + 1; x < tv.roomTX + tv.gridWidthT - 1; x++)
+                    for (int a = 0; a < 4; a++)
+                        for (int b = 0; b < 4; b++)
+                        {
+                            int x2 = x + dx[a], y2 = y + dy[a], x3 = x2 + dx[b], y3 = y2 + dy[b];
+                            if ((x3 == x && y3 == y) || !tv.isRoom(x2, y2) || !tv.isRoom(x3, y3))
+                                continue;
+                            int c = Colour(tv, x, y);
+                            if (c == 0 || Colour(tv, x2, y2) != c || Colour(tv, x3, y3) != c)
+                                continue;
+                            int dig = Dig(tv, x, y) + Dig(tv, x2, y2) + Dig(tv, x3, y3);
+                            if (dig > best) { best = dig; chain = new[] { x, y, x2, y2, x3, y3 }; }
+                        }
+            Assert.NotNull(chain);
+            int[] xy = new int[6];
+            for (int i = 0; i < 6; i += 2)
+            {
+                xy[i] = tv.wndX + tv.dynaX + chain[i] * tv.tileWidth - tv.levelX + tv.tileWidth / 2;
+                xy[i + 1] = tv.wndY + tv.dynaY + chain[i + 1] * tv.tileHeight - tv.levelY + tv.tileHeight / 2;
+            }
+            Drag(d, xy);
+            d.Frames(20);
+        }
+
+        static int Colour(TalteVan tv, int x, int y)
+        {
+            int t = tv.tokenRoom[tv.m3_getRoomOffset(x - tv.roomTX, y - tv.roomTY)];
+            return (t & 1) != 0 && (t & 128) == 0 ? 0 : t & 120;
+        }
+
+        static int Dig(TalteVan tv, int x, int y)
+        {
+            int m = tv.levelMap[y * 100 + x];
+            return m == 3 || m == 4 ? 1 : 0;
+        }
+
+        [Fact]
+        public void MatchThreeIsWonWhenTheWaterReachesTheExit()
+        {
+            using (GameDriver d = Start(1, 1))
+            {
+                PlaySlot(d, 1);
+                for (int i = 0; i < 100 && d.tv.gameState != TalteVan.STATE_M3; i++)
+                {
+                    Dismiss(d);
+                    d.Frames(10);
+                }
+                Assert.Equal(TalteVan.STATE_M3, d.tv.gameState);
+                for (int i = 0; i < 12 && d.tv.gameState != TalteVan.STATE_M3_WIN; i++)
+                {
+                    Dismiss(d);
+                    PlayChain(d);
+                    d.Frames(30);
+                }
+                d.Frames(60);
+                Assert.Equal(TalteVan.STATE_M3_WIN, d.tv.gameState);
+                Assert.True(d.tv.isAnimEnd);
+                Assert.Equal(2, Saved()[6]);
+                TalteVan saved = new TalteVan();
+                saved.p_loadOptions();
+                Assert.True(saved.cyrerio_getIntOption(32) > 0);
+                d.Tap(150, 250);
+                d.Frames(30);
+                Assert.Equal(6, d.Menu);
+            }
+        }
+
+        [Fact]
+        public void MatchThreeIsLostByWaitingOutTheTimeAndYesReplays()
+        {
+            using (GameDriver d = Start(1, 1))
+            {
+                PlaySlot(d, 1);
+                for (int i = 0; i < 40 && d.tv.gameState != TalteVan.STATE_M3_WIN; i++)
+                {
+                    Dismiss(d);
+                    d.Frames(25, 100);
+                }
+                Assert.Equal(TalteVan.STATE_M3_WIN, d.tv.gameState);
+                Assert.False(d.tv.isAnimEnd);
+                d.Tap(150, 250);
+                d.Frames(30);
+                Assert.Equal(11, d.Menu);
+                Assert.True(d.tv.timerMap <= 0);
+                d.Tap(150, 250); // yes
+                d.Frames(30);
+                Assert.Equal(TalteVan.STATE_M3, d.tv.gameState);
+                Assert.True(d.tv.timerMap > 10000);
+            }
+        }
+    }
+}
