@@ -40,6 +40,66 @@ namespace TalteVan.Tests
             Frames(3);
         }
 
+        // A start from a save whose progress reaches `slot` (of type `type`) of `book`.
+        public static GameDriver WithProgress(int book, int slot, int type)
+        {
+            using (GameDriver d = new GameDriver())
+            {
+                d.tv.p_options[5] = (sbyte)book;
+                d.tv.p_options[6] = (sbyte)slot;
+                d.tv.p_options[9] = (sbyte)type;
+                d.tv.cyrerio_saveOptions();
+            }
+            return new GameDriver(false);
+        }
+
+        public static sbyte[] SavedOptions()
+        {
+            TalteVan saved = new TalteVan();
+            saved.p_loadOptions();
+            return saved.p_options;
+        }
+
+        // A tap leaves the intro.
+        public GameDriver ToMainMenu()
+        {
+            Tap(150, 250);
+            Frames(40);
+            Assert.Equal(0, Menu);
+            return this;
+        }
+
+        // From the main menu: Play, the story if it shows, the book on top,
+        // then `slot` in the level picker, and a tap on it.
+        public void OpenLevel(int slot)
+        {
+            TapItem(1);
+            for (int i = 0; i < 10 && Menu == 20; i++)
+                Tap(280, 490);
+            Frames(60);
+            if (tv.textBoxVisible)
+                Tap(150, 250);
+            Tap(150, 250);
+            Assert.Equal(9, Menu);
+            for (int i = 0; i < 10 && tv.menu_selectedLevel < slot; i++)
+                Drag(220, 250, 80, 250);
+            for (int i = 0; i < 10 && tv.menu_selectedLevel > slot; i++)
+                Drag(80, 250, 220, 250);
+            Assert.Equal(slot, tv.menu_selectedLevel);
+            Tap(150, 250);
+            Frames(25);
+        }
+
+        // Taps away the game's messages (tutorials).
+        public void Dismiss()
+        {
+            for (int i = 0; i < 10 && tv.gameState == TalteVan.STATE_MESSAGE; i++)
+            {
+                Tap(150, 250);
+                Frames(25);
+            }
+        }
+
         public void Frames(int count, int step = 40)
         {
             for (int i = 0; i < count; i++)
@@ -72,14 +132,18 @@ namespace TalteVan.Tests
             Tap(150, y);
         }
 
-        public void Swipe(int x0, int y0, int x1, int y1)
+        // A press at the first point, moved through the others, then released.
+        public void Drag(params int[] xy)
         {
-            tv.mrp_multitouch_create(0, ms, x0, y0);
-            Frames(2);
-            tv.mrp_multitouch_move(0, ms, (x0 + x1) / 2, (y0 + y1) / 2);
-            Frames(2);
-            tv.mrp_multitouch_move(0, ms, x1, y1);
-            Frames(2);
+            tv.mrp_multitouch_create(0, ms, xy[0], xy[1]);
+            Frames(3);
+            for (int i = 2; i < xy.Length; i += 2)
+            {
+                tv.mrp_multitouch_move(0, ms, (xy[i - 2] + xy[i]) / 2, (xy[i - 1] + xy[i + 1]) / 2);
+                Frames(3);
+                tv.mrp_multitouch_move(0, ms, xy[i], xy[i + 1]);
+                Frames(3);
+            }
             tv.mrp_multitouch_release(0, ms);
             Frames(3);
         }

@@ -1,4 +1,3 @@
-using System.IO.IsolatedStorage;
 using Microsoft.Xna.Framework.GamerServices;
 using Xunit;
 
@@ -9,87 +8,12 @@ namespace TalteVan.Tests
     [Collection("game")]
     public class LevelTests
     {
-        // A save whose progress reaches `slot` of book 0 (0 = fresh).
-        static GameDriver Start(int slot, int type)
-        {
-            IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
-            if (store.FileExists("ropt"))
-                store.DeleteFile("ropt");
-            if (slot > 0)
-            {
-                TalteVan save = new TalteVan();
-                save.p_loadOptions();
-                save.p_options[6] = (sbyte)slot;
-                save.p_options[9] = (sbyte)type;
-                save.cyrerio_saveOptions();
-            }
-            return new GameDriver(false);
-        }
-
-        static sbyte[] Saved()
-        {
-            TalteVan saved = new TalteVan();
-            saved.p_loadOptions();
-            return saved.p_options;
-        }
-
-        // Intro, Play, story, book 0, then the level picker on `slot`, and start it.
-        static void PlaySlot(GameDriver d, int slot)
-        {
-            d.Tap(150, 250);
-            d.Frames(40);
-            d.Tap(140, 60);
-            d.Frames(20);
-            for (int i = 0; i < 20 && d.Menu != 9; i++)
-            {
-                d.Tap(150, 250);
-                d.Frames(20);
-            }
-            Assert.Equal(9, d.Menu);
-            for (int i = 0; i < 11 && d.tv.menu_selectedLevel != slot; i++)
-            {
-                if (d.tv.menu_selectedLevel < slot)
-                    Drag(d, 220, 250, 120, 250);
-                else
-                    Drag(d, 120, 250, 220, 250);
-                d.Frames(20);
-            }
-            Assert.Equal(slot, d.tv.menu_selectedLevel);
-            d.Tap(150, 250);
-            d.Frames(25);
-        }
-
-        static void Drag(GameDriver d, params int[] xy)
-        {
-            d.tv.mrp_multitouch_create(0, 0, xy[0], xy[1]);
-            d.Frames(3);
-            for (int i = 2; i < xy.Length; i += 2)
-            {
-                d.tv.mrp_multitouch_move(0, 0, (xy[i - 2] + xy[i]) / 2, (xy[i - 1] + xy[i + 1]) / 2);
-                d.Frames(3);
-                d.tv.mrp_multitouch_move(0, 0, xy[i], xy[i + 1]);
-                d.Frames(3);
-            }
-            d.tv.mrp_multitouch_release(0, 0);
-            d.Frames(3);
-        }
-
-        // Taps away tutorial messages.
-        static void Dismiss(GameDriver d)
-        {
-            for (int i = 0; i < 10 && d.tv.gameState == TalteVan.STATE_MESSAGE; i++)
-            {
-                d.Tap(150, 250);
-                d.Frames(25);
-            }
-        }
-
         static void TapElement(GameDriver d, int k)
         {
             TalteVan.Element e = d.tv.objElement[k];
             for (int i = 0; i < 3 && !e.isFound; i++)
             {
-                Dismiss(d);
+                d.Dismiss();
                 d.Tap(e.x + e.width / 2 + d.tv.screenX, e.y + e.height / 2 + d.tv.screenY);
                 d.Frames(30);
             }
@@ -98,20 +22,20 @@ namespace TalteVan.Tests
         [Fact]
         public void HiddenObjectIsWonByTappingTheObjectsThenTheExit()
         {
-            using (GameDriver d = Start(0, 0))
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
-                PlaySlot(d, 0);
-                Dismiss(d);
+                d.OpenLevel(0);
+                d.Dismiss();
                 Assert.Equal(TalteVan.STATE_HOF, d.tv.gameState);
                 for (int k = 0; k < 5; k++)
                     TapElement(d, k);
                 Assert.Equal(0, d.tv.elementLeft);
-                Dismiss(d);
+                d.Dismiss();
                 TalteVan.Element exit = d.tv.objElement[5 + 2];
                 d.Tap(exit.x + exit.width / 2 + d.tv.screenX, exit.y + exit.height / 2 + d.tv.screenY);
                 d.Frames(60);
                 Assert.Equal(TalteVan.STATE_HOF_WIN, d.tv.gameState);
-                Assert.Equal(1, Saved()[6]);
+                Assert.Equal(1, GameDriver.SavedOptions()[6]);
                 d.Tap(150, 250);
                 d.Frames(30);
                 Assert.Equal(9, d.Menu);
@@ -125,10 +49,10 @@ namespace TalteVan.Tests
             Guide.IsTrialMode = false;
             try
             {
-                using (GameDriver d = Start(5, 2))
+                using (GameDriver d = GameDriver.WithProgress(0, 5, 2).ToMainMenu())
                 {
-                    PlaySlot(d, 5);
-                    Dismiss(d);
+                    d.OpenLevel(5);
+                    d.Dismiss();
                     Assert.Equal(TalteVan.STATE_FLIPGAME, d.tv.gameState);
                     for (int k = 0; k < d.tv.objectCount; k++)
                     {
@@ -136,7 +60,7 @@ namespace TalteVan.Tests
                     }
                     d.Frames(60);
                     Assert.Equal(TalteVan.STATE_FLIPGAME_WIN, d.tv.gameState);
-                    Assert.Equal(6, Saved()[6]);
+                    Assert.Equal(6, GameDriver.SavedOptions()[6]);
                     d.Tap(150, 250);
                     d.Frames(30);
                     Assert.Equal(TalteVan.STATE_M3_LOST, d.tv.gameState);
@@ -180,7 +104,7 @@ namespace TalteVan.Tests
                 xy[i] = tv.wndX + tv.dynaX + chain[i] * tv.tileWidth - tv.levelX + tv.tileWidth / 2;
                 xy[i + 1] = tv.wndY + tv.dynaY + chain[i + 1] * tv.tileHeight - tv.levelY + tv.tileHeight / 2;
             }
-            Drag(d, xy);
+            d.Drag(xy);
             d.Frames(20);
         }
 
@@ -199,28 +123,27 @@ namespace TalteVan.Tests
         [Fact]
         public void MatchThreeIsWonWhenTheWaterReachesTheExit()
         {
-            using (GameDriver d = Start(1, 1))
+            using (GameDriver d = GameDriver.WithProgress(0, 1, 1).ToMainMenu())
             {
-                PlaySlot(d, 1);
+                d.OpenLevel(1);
                 for (int i = 0; i < 100 && d.tv.gameState != TalteVan.STATE_M3; i++)
                 {
-                    Dismiss(d);
+                    d.Dismiss();
                     d.Frames(10);
                 }
                 Assert.Equal(TalteVan.STATE_M3, d.tv.gameState);
                 for (int i = 0; i < 12 && d.tv.gameState != TalteVan.STATE_M3_WIN; i++)
                 {
-                    Dismiss(d);
+                    d.Dismiss();
                     PlayChain(d);
                     d.Frames(30);
                 }
                 d.Frames(60);
                 Assert.Equal(TalteVan.STATE_M3_WIN, d.tv.gameState);
                 Assert.True(d.tv.isAnimEnd);
-                Assert.Equal(2, Saved()[6]);
-                TalteVan saved = new TalteVan();
-                saved.p_loadOptions();
-                Assert.True(saved.cyrerio_getIntOption(32) > 0);
+                sbyte[] saved = GameDriver.SavedOptions();
+                Assert.Equal(2, saved[6]);
+                Assert.True((saved[32] | saved[33] | saved[34] | saved[35]) != 0, "no best score saved");
                 d.Tap(150, 250);
                 d.Frames(30);
                 Assert.Equal(6, d.Menu);
@@ -230,12 +153,12 @@ namespace TalteVan.Tests
         [Fact]
         public void MatchThreeIsLostByWaitingOutTheTimeAndYesReplays()
         {
-            using (GameDriver d = Start(1, 1))
+            using (GameDriver d = GameDriver.WithProgress(0, 1, 1).ToMainMenu())
             {
-                PlaySlot(d, 1);
+                d.OpenLevel(1);
                 for (int i = 0; i < 40 && d.tv.gameState != TalteVan.STATE_M3_WIN; i++)
                 {
-                    Dismiss(d);
+                    d.Dismiss();
                     d.Frames(25, 100);
                 }
                 Assert.Equal(TalteVan.STATE_M3_WIN, d.tv.gameState);

@@ -12,15 +12,6 @@ namespace TalteVan.Tests
         // The bottom soft-key strip: left half is Back/No/Exit, right half is Select/Yes.
         const int SoftLeftX = 40, SoftRightX = 260, SoftY = 490;
 
-        static GameDriver AtMainMenu(bool fresh = true)
-        {
-            GameDriver d = new GameDriver(fresh);
-            d.Tap(150, 250);
-            d.Frames(40);
-            Assert.Equal(0, d.Menu);
-            return d;
-        }
-
         static string Text(TalteVan tv, int id)
         {
             return tv.p_allTexts[id].toString();
@@ -50,7 +41,7 @@ namespace TalteVan.Tests
         [Fact]
         public void MainMenuItemsOpenAndBackReturnsOneLevelFromEveryMenu()
         {
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
                 // Options, About, Trophies: opened by a tap, closed by the Back key.
                 foreach (int[] item in new[] { new[] { 2, 1 }, new[] { 4, 3 }, new[] { 22, 19 } })
@@ -87,7 +78,7 @@ namespace TalteVan.Tests
         [Fact]
         public void ExitAsksNoReturnsYesClosesWithOptionsSaved()
         {
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
                 d.Tap(SoftLeftX, SoftY);
                 Assert.True(d.tv.p_em_confirming);
@@ -116,7 +107,7 @@ namespace TalteVan.Tests
         [Fact]
         public void SoundAndVibrationToggleShowTheirStateAndComeBackAfterRestart()
         {
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
                 d.TapItem(2);
                 d.Frames(10);
@@ -145,7 +136,7 @@ namespace TalteVan.Tests
             FieldInfo state = typeof(SoundEffect).GetField("_systemState", BindingFlags.NonPublic | BindingFlags.Static);
             state.SetValue(null, System.Enum.ToObject(state.FieldType, 0));
             SoundEffect.Initialize();
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
                 Assert.True(Playing(d.tv, TalteVan.SND_BG));
                 d.TapItem(2);
@@ -184,7 +175,7 @@ namespace TalteVan.Tests
         [Fact]
         public void ResetProgressAsksNoKeepsYesClearsAlsoAfterRestart()
         {
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
                 SetProgress(d.tv);
                 sbyte[] before = (sbyte[])d.tv.p_options.Clone();
@@ -216,7 +207,7 @@ namespace TalteVan.Tests
         [Fact]
         public void HelpOpensEachPageTurnsLeftAndRightAndBackReturnsToTheList()
         {
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
                 TalteVan tv = d.tv;
                 d.TapItem(3);
@@ -248,7 +239,7 @@ namespace TalteVan.Tests
         [Fact]
         public void AboutShowsItsTextAndScrollsWhenLongerThanTheBox()
         {
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
                 TalteVan tv = d.tv;
                 d.TapItem(4);
@@ -256,7 +247,7 @@ namespace TalteVan.Tests
                 Assert.Equal(Text(tv, 109) + "\n\n" + Text(tv, 111), tv.p_tb_text.toString());
                 Assert.True(tv.p_tb_stuffHeight > tv.p_tbBorderHeight, "the about text fits its box");
                 Assert.Equal(0, tv.p_tb_scroll);
-                d.Swipe(150, 350, 150, 150);
+                d.Drag(150, 350, 150, 150);
                 d.Frames(20);
                 Assert.True(tv.p_tb_scroll > 0);
             }
@@ -265,7 +256,7 @@ namespace TalteVan.Tests
         [Fact]
         public void TrophiesShowCountAndPageThroughAllFourteenLockedAndWon()
         {
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
                 TalteVan tv = d.tv;
                 tv.cyrerio_setIntOption(12, 1 << 3);    // trophy 4 won

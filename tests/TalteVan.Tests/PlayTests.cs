@@ -6,19 +6,10 @@ namespace TalteVan.Tests
     [Collection("game")]
     public class PlayTests
     {
-        static GameDriver AtMainMenu(bool freshStore = true)
-        {
-            GameDriver d = new GameDriver(freshStore);
-            d.Tap(150, 250);
-            d.Frames(40);
-            Assert.Equal(0, d.Menu);
-            return d;
-        }
-
         [Fact]
         public void PlayShowsTheStoryFirstThenTheBooksAndTheLevelsUpToTheProgress()
         {
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
                 d.TapItem(1);
                 Assert.Equal(20, d.Menu);
@@ -29,17 +20,17 @@ namespace TalteVan.Tests
                 Assert.True(d.tv.textBoxVisible);
                 d.Tap(150, 250);
                 Assert.False(d.tv.textBoxVisible);
-                d.Swipe(220, 250, 80, 250);
+                d.Drag(220, 250, 80, 250);
                 d.Frames(30);
                 Assert.Equal(1, d.tv.menu_selectedBook);
                 d.Tap(150, 250);
                 Assert.Equal(18, d.Menu);
-                d.Swipe(80, 250, 220, 250);
+                d.Drag(80, 250, 220, 250);
                 d.Frames(30);
                 d.Tap(150, 250);
                 Assert.Equal(9, d.Menu);
                 Assert.Equal(0, d.tv.menu_lastUnlockedLevel);
-                d.Swipe(220, 250, 80, 250);
+                d.Drag(220, 250, 80, 250);
                 Assert.Equal(1, d.tv.menu_selectedLevel);
                 d.Tap(150, 250);
                 Assert.False(d.tv.p_gameDisplay);
@@ -50,36 +41,12 @@ namespace TalteVan.Tests
             }
         }
 
-        static void OpenLevel(GameDriver d, int slot)
-        {
-            d.TapItem(1);
-            for (int i = 0; i < 10 && d.Menu == 20; i++)
-                d.Tap(280, 490);
-            d.Frames(60);
-            if (d.tv.textBoxVisible)
-                d.Tap(150, 250);
-            d.Tap(150, 250);
-            Assert.Equal(9, d.Menu);
-            for (int i = 0; i < 10 && d.tv.menu_selectedLevel < slot; i++)
-                d.Swipe(220, 250, 80, 250);
-            for (int i = 0; i < 10 && d.tv.menu_selectedLevel > slot; i++)
-                d.Swipe(80, 250, 220, 250);
-            Assert.Equal(slot, d.tv.menu_selectedLevel);
-            d.Tap(150, 250);
-        }
-
         [Fact]
         public void TheTrialPlaysBookZeroUpToSlotThreeAndBuyingKeepsItUntilPaid()
         {
-            using (GameDriver d = new GameDriver())
+            using (GameDriver d = GameDriver.WithProgress(0, 4, 1).ToMainMenu())
             {
-                d.tv.p_options[6] = 4;
-                d.tv.p_options[9] = 1;
-                d.tv.cyrerio_saveOptions();
-            }
-            using (GameDriver d = AtMainMenu(false))
-            {
-                OpenLevel(d, 4);
+                d.OpenLevel(4);
                 Assert.False(d.tv.p_gameDisplay);
                 Assert.Equal("The trial version lets you play 3 levels. Buy the full game to play on.", d.tv.strMessage.toString());
                 d.Tap(150, 250);
@@ -93,10 +60,10 @@ namespace TalteVan.Tests
             Guide.IsTrialMode = false;
             try
             {
-                using (GameDriver d = AtMainMenu(false))
+                using (GameDriver d = new GameDriver(false).ToMainMenu())
                 {
                     Assert.Equal(-1, System.Array.IndexOf(d.tv.p_em_currentMenuElements, 20, 0, d.tv.p_em_currentMenuLength));
-                    OpenLevel(d, 4);
+                    d.OpenLevel(4);
                     d.Frames(5);
                     Assert.True(d.tv.p_gameDisplay);
                 }
@@ -110,11 +77,13 @@ namespace TalteVan.Tests
         [Fact]
         public void ThePauseMenuResumesRestartsOpensOptionsAndHelpAndQuits()
         {
-            using (GameDriver d = AtMainMenu())
+            using (GameDriver d = new GameDriver().ToMainMenu())
             {
-                OpenLevel(d, 0);
-                d.Frames(20);
+                d.OpenLevel(0);
                 Assert.True(d.tv.p_gameDisplay);
+                for (int i = 0; i < 100 && d.tv.gameState != TalteVan.STATE_MESSAGE; i++)
+                    d.Frames(5);
+                d.Dismiss();
                 d.Tap(20, 490);
                 Assert.False(d.tv.p_gameDisplay);
                 Assert.Equal(2, d.Menu);
@@ -139,8 +108,10 @@ namespace TalteVan.Tests
                 d.Tap(280, 490);
                 d.Frames(5);
                 Assert.True(d.tv.p_gameDisplay);
+                d.Dismiss();
                 Assert.Equal(TalteVan.STATE_HOF, d.tv.gameState);
                 d.Tap(20, 490);
+                Assert.Equal(2, d.Menu);
                 d.TapItem(11);
                 d.Tap(280, 490);
                 d.Frames(10);
