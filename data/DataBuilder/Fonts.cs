@@ -16,9 +16,7 @@ namespace TalteVan.Data
                 foreach (int[] r in Records("fonts.txt", "font"))
                     if (r[0] == f)
                         font = r;
-                Check(font != null, "fonts.txt: font " + f + " missing");
                 int k = f - 3, height = font[1], advance = font[2], space = font[3];
-                Check(height > 1 && height < 128, "fonts.txt: font " + f + " height");
                 t2[24 + k] = t2[29 + k] = t2[34 + k] = t2[39 + k] = t2[1362 + k] = (short)o;
                 t1[3096 + k] = (sbyte)height;
                 for (int c = 32; c <= 126; c++, o++)
@@ -30,7 +28,6 @@ namespace TalteVan.Data
                     t2[1367 + o] = (short)(c == ' ' ? 0 : font[6] + (c - 32) + 1);
                 }
             }
-            Check(o <= 1032, "fonts.txt: more than 1032 glyphs");
             t2[28] = t2[33] = t2[38] = t2[43] = t2[1366] = (short)o;
         }
     }

@@ -45,11 +45,5 @@ namespace TalteVan.Data
             }
             return list;
         }
-
-        static void Check(bool ok, string what)
-        {
-            if (!ok)
-                throw new InvalidDataException(what);
-        }
     }
 }

@@ -21,7 +21,6 @@ namespace TalteVan.Data
                 int id = Int(w[1]);
                 double seconds = double.Parse(w[2], CultureInfo.InvariantCulture);
                 double hz = double.Parse(w[3], CultureInfo.InvariantCulture);
-                Check(id >= 0 && id < 24 && wav[id] == null, "sounds.txt: bad or repeated sound " + id);
                 int n = (int)(seconds * rate);
                 if (seconds >= 1)	//	loops: a whole number of periods
                     n = (int)(Math.Round(seconds * hz) * rate / hz);
@@ -49,17 +48,13 @@ namespace TalteVan.Data
             }
 
             BigEndianWriter s = new BigEndianWriter();
-            int covered = 0;
             foreach (int[] g in Records("sounds.txt", "group"))
             {
                 int group = g[0], first = g[1], count = g[2];
-                Check(group >= 0 && group < 6 && first >= 0 && count >= 0 && first + count <= 24, "sounds.txt: bad group " + group);
                 t2[1118 + group] = (short)count;
                 t2[1124 + group] = (short)first;
                 for (int i = first; i < first + count; i++)
                 {
-                    Check(wav[i] != null && (covered & (1 << i)) == 0, "sounds.txt: sound " + i + " missing or in two groups");
-                    covered |= 1 << i;
                     t1[3100 + i] = 3;
                     t3[65 + i] = s.Length;
                     t3[113 + i] = wav[i].Length;

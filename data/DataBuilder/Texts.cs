@@ -16,27 +16,18 @@ namespace TalteVan.Data
             {
                 int space = line.IndexOf(' ');
                 int id = Int(line.Substring(0, space));
-                Check(id >= 0 && id < texts.Length && texts[id] == null, "texts.txt: bad or repeated id " + id);
                 texts[id] = Unescape(line.Substring(space + 1));
-            }
-            for (int id = 0; id < texts.Length; id++)
-            {
-                Check(texts[id] != null && texts[id].Length > 0, "texts.txt: text " + id + " missing");
-                Check(texts[id].IndexOfAny(new[] { '\t', '\r', '\u0017', '\u0018', '\u001A' }) < 0, "texts.txt: text " + id + " holds a character the text box cannot lay out");
             }
 
             int[] start = Numbers("index.txt", "textgroups");
-            Check(start.Length == 14 && start[13] <= 151, "index.txt: textgroups needs 14 rising starts, the last <= 151");
             BigEndianWriter w = new BigEndianWriter();
             for (int g = 0; g < 13; g++)
             {
-                Check(start[g] <= start[g + 1] && start[g] <= 150, "index.txt: textgroups must rise and start <= 150");
                 for (int lang = 0; lang < 5; lang++)
                     t3[g + 13 * lang] = w.Length;
                 for (int id = start[g]; id < start[g + 1]; id++)
                 {
                     byte[] b = Encoding.UTF8.GetBytes(texts[id]);
-                    Check(b.Length <= 4094, "texts.txt: text " + id + " is longer than 4094 bytes");
                     w.Short(b.Length);
                     w.Bytes(b);
                 }
