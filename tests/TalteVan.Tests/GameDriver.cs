@@ -1,5 +1,7 @@
 using System;
 using System.IO.IsolatedStorage;
+using System.Reflection;
+using Microsoft.Xna.Framework.Audio;
 using Xunit;
 
 namespace TalteVan.Tests
@@ -35,6 +37,10 @@ namespace TalteVan.Tests
             IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
             if (freshStore && store.FileExists("ropt"))
                 store.DeleteFile("ropt");
+            // A disposed game shuts MonoGame's audio down for the whole process: bring it back.
+            FieldInfo state = typeof(SoundEffect).GetField("_systemState", BindingFlags.NonPublic | BindingFlags.Static);
+            state.SetValue(null, Enum.ToObject(state.FieldType, 0));
+            SoundEffect.Initialize();
             game = new Game1();
             tv = game.tv;
             Frames(3);
@@ -69,9 +75,9 @@ namespace TalteVan.Tests
             return this;
         }
 
-        // From the main menu: Play, the story if it shows, the book on top,
-        // then `slot` in the level picker, and a tap on it.
-        public void OpenLevel(int slot)
+        // From the main menu: Play, the story if it shows, `book` in the book
+        // picker, then `slot` in the level picker, and a tap on it.
+        public void OpenLevel(int slot, int book = 0)
         {
             TapItem(1);
             for (int i = 0; i < 10 && Menu == 20; i++)
@@ -79,6 +85,12 @@ namespace TalteVan.Tests
             Frames(60);
             if (tv.textBoxVisible)
                 Tap(150, 250);
+            for (int i = 0; i < 6 && tv.menu_selectedBook < book; i++)
+            {
+                Drag(220, 250, 80, 250);
+                Frames(30);
+            }
+            Assert.Equal(book, tv.menu_selectedBook);
             Tap(150, 250);
             Assert.Equal(9, Menu);
             for (int i = 0; i < 10 && tv.menu_selectedLevel < slot; i++)

@@ -8,7 +8,7 @@ namespace TalteVan.Tests
     [Collection("game")]
     public class LevelTests
     {
-        static void TapElement(GameDriver d, int k)
+        internal static void TapElement(GameDriver d, int k)
         {
             TalteVan.Element e = d.tv.objElement[k];
             for (int i = 0; i < 3 && !e.isFound; i++)
@@ -78,7 +78,7 @@ namespace TalteVan.Tests
 
         // Plays a chain of three same-coloured tokens (4-neighbours) inside the
         // room, preferring one over ground still to dig (codes 3, 4).
-        static void PlayChain(GameDriver d)
+        internal static void PlayChain(GameDriver d)
         {
             TalteVan tv = d.tv;
             int best = -1; int[] chain = null;
@@ -108,13 +108,13 @@ namespace TalteVan.Tests
             d.Frames(20);
         }
 
-        static int Colour(TalteVan tv, int x, int y)
+        internal static int Colour(TalteVan tv, int x, int y)
         {
             int t = tv.tokenRoom[tv.m3_getRoomOffset(x - tv.roomTX, y - tv.roomTY)];
             return (t & 1) != 0 && (t & 128) == 0 ? 0 : t & 120;
         }
 
-        static int Dig(TalteVan tv, int x, int y)
+        internal static int Dig(TalteVan tv, int x, int y)
         {
             int m = tv.levelMap[y * 100 + x];
             return m == 3 || m == 4 ? 1 : 0;

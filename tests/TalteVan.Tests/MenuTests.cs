@@ -17,23 +17,24 @@ namespace TalteVan.Tests
             return tv.p_allTexts[id].toString();
         }
 
-        // True if any SoundEffectInstance of sound slot `slot` is playing.
-        static bool Playing(TalteVan tv, int slot)
+        // How many SoundEffectInstances of sound slot `slot` are playing.
+        internal static int Playing(TalteVan tv, int slot)
         {
             object[] sounds = (object[])typeof(TalteVan).GetField("p_soundEffects", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(tv);
+            int n = 0;
             if (sounds[slot] == null)
-                return false;
+                return n;
             IList clips = (IList)sounds[slot].GetType().GetField("clips", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sounds[slot]);
             foreach (SoundEffectInstance c in clips)
                 if (!c.IsDisposed && c.State == SoundState.Playing)
-                    return true;
-            return false;
+                    n++;
+            return n;
         }
 
-        static bool AnyPlaying(TalteVan tv)
+        internal static bool AnyPlaying(TalteVan tv)
         {
             for (int i = 0; i < 24; i++)
-                if (Playing(tv, i))
+                if (Playing(tv, i) > 0)
                     return true;
             return false;
         }
@@ -131,14 +132,9 @@ namespace TalteVan.Tests
         [Fact]
         public void WithSoundOffNothingPlaysAndTurningItOnStartsTheMusic()
         {
-            // A Game disposed by an earlier test shuts MonoGame's audio down for the whole
-            // process; a started game has it, so bring it back first.
-            FieldInfo state = typeof(SoundEffect).GetField("_systemState", BindingFlags.NonPublic | BindingFlags.Static);
-            state.SetValue(null, System.Enum.ToObject(state.FieldType, 0));
-            SoundEffect.Initialize();
             using (GameDriver d = new GameDriver().ToMainMenu())
             {
-                Assert.True(Playing(d.tv, TalteVan.SND_BG));
+                Assert.Equal(1, Playing(d.tv, TalteVan.SND_BG));
                 d.TapItem(2);
                 d.Frames(10);
                 d.TapItem(6);
@@ -154,7 +150,7 @@ namespace TalteVan.Tests
                 d.Frames(10);
                 d.TapItem(6);
                 d.Frames(5);
-                Assert.True(Playing(d.tv, TalteVan.SND_BG));
+                Assert.Equal(1, Playing(d.tv, TalteVan.SND_BG));
             }
         }
 

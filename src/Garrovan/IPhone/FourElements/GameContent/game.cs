@@ -665,6 +665,7 @@ namespace TalteVan
       {
         isIngame = true;
         p_tb_handleInput(0, true);
+        sfx_stopAll();
         switch (gameState)
         {
           case STATE_M3: p_playSound(SND_MG_M3, 0, 0); break;
