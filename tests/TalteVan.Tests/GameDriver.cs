@@ -66,6 +66,13 @@ namespace TalteVan.Tests
             return saved.p_options;
         }
 
+        public static int SavedInt(int pos)
+        {
+            TalteVan saved = new TalteVan();
+            saved.p_loadOptions();
+            return saved.cyrerio_getIntOption(pos);
+        }
+
         // A tap leaves the intro.
         public GameDriver ToMainMenu()
         {

@@ -141,9 +141,8 @@ namespace TalteVan.Tests
                 d.Frames(60);
                 Assert.Equal(TalteVan.STATE_M3_WIN, d.tv.gameState);
                 Assert.True(d.tv.isAnimEnd);
-                sbyte[] saved = GameDriver.SavedOptions();
-                Assert.Equal(2, saved[6]);
-                Assert.True((saved[32] | saved[33] | saved[34] | saved[35]) != 0, "no best score saved");
+                Assert.Equal(2, GameDriver.SavedOptions()[6]);
+                Assert.True(GameDriver.SavedInt(32) > 0, "no best score saved");
                 d.Tap(150, 250);
                 d.Frames(30);
                 Assert.Equal(6, d.Menu);

@@ -144,13 +144,6 @@ namespace TalteVan.Tests
             }
         }
 
-        static int SavedInt(int pos)
-        {
-            TalteVan saved = new TalteVan();
-            saved.p_loadOptions();
-            return saved.cyrerio_getIntOption(pos);
-        }
-
         static int ScreenX(TalteVan tv, int tx) { return tv.wndX + tv.dynaX + tx * tv.tileWidth - tv.levelX + tv.tileWidth / 2; }
         static int ScreenY(TalteVan tv, int ty) { return tv.wndY + tv.dynaY + ty * tv.tileHeight - tv.levelY + tv.tileHeight / 2; }
 
@@ -186,7 +179,7 @@ namespace TalteVan.Tests
                     Assert.Equal(1, MenuTests.Playing(tv, TalteVan.SND_MG_M3));
                     Assert.True(tv.isPowerupAvailable(8192));     // spade: first play of global level 5
                     Assert.False(tv.isPowerupAvailable(16384));   // bomb: level 6
-                    Assert.True((SavedInt(16) & 8192) != 0);
+                    Assert.True((GameDriver.SavedInt(16) & 8192) != 0);
 
                     // Uncharged: the button tells how many tokens are missing.
                     d.Tap(tv.powerupHudPosX1, tv.powerupHudPosY);
@@ -233,7 +226,7 @@ namespace TalteVan.Tests
                     int score = tv.game_score;
                     Assert.True(score > 0);
                     Assert.Equal(score, tv.getLevelHighscore(0, 6));
-                    Assert.Equal(score, SavedInt(32 + 4 * 4));   // book 0, match-3 level 5
+                    Assert.Equal(score, GameDriver.SavedInt(32 + 4 * 4));   // book 0, match-3 level 5
 
                     // Stats pages 6 and 7, the won trophy on 8, then the level picker.
                     d.Tap(150, 250);
