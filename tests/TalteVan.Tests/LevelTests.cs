@@ -98,11 +98,20 @@ namespace TalteVan.Tests
                             if (dig > best) { best = dig; chain = new[] { x, y, x2, y2, x3, y3 }; }
                         }
             Assert.NotNull(chain);
-            int[] xy = new int[6];
-            for (int i = 0; i < 6; i += 2)
+            DragChain(d, chain);
+        }
+
+        internal static int ScreenX(TalteVan tv, int tx) { return tv.wndX + tv.dynaX + tx * tv.tileWidth - tv.levelX + tv.tileWidth / 2; }
+        internal static int ScreenY(TalteVan tv, int ty) { return tv.wndY + tv.dynaY + ty * tv.tileHeight - tv.levelY + tv.tileHeight / 2; }
+
+        // A drag over the centres of the tiles (x, y pairs) of a chain.
+        internal static void DragChain(GameDriver d, int[] chain)
+        {
+            int[] xy = new int[chain.Length];
+            for (int i = 0; i < chain.Length; i += 2)
             {
-                xy[i] = tv.wndX + tv.dynaX + chain[i] * tv.tileWidth - tv.levelX + tv.tileWidth / 2;
-                xy[i + 1] = tv.wndY + tv.dynaY + chain[i + 1] * tv.tileHeight - tv.levelY + tv.tileHeight / 2;
+                xy[i] = ScreenX(d.tv, chain[i]);
+                xy[i + 1] = ScreenY(d.tv, chain[i + 1]);
             }
             d.Drag(xy);
             d.Frames(20);

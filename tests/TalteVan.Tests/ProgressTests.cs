@@ -144,21 +144,6 @@ namespace TalteVan.Tests
             }
         }
 
-        static int ScreenX(TalteVan tv, int tx) { return tv.wndX + tv.dynaX + tx * tv.tileWidth - tv.levelX + tv.tileWidth / 2; }
-        static int ScreenY(TalteVan tv, int ty) { return tv.wndY + tv.dynaY + ty * tv.tileHeight - tv.levelY + tv.tileHeight / 2; }
-
-        static void Drag(GameDriver d, int[] chain)
-        {
-            int[] xy = new int[chain.Length];
-            for (int i = 0; i < chain.Length; i += 2)
-            {
-                xy[i] = ScreenX(d.tv, chain[i]);
-                xy[i + 1] = ScreenY(d.tv, chain[i + 1]);
-            }
-            d.Drag(xy);
-            d.Frames(20);
-        }
-
         [Fact]
         public void LevelFiveUnlocksTheSpadeWhichChargedOpensTheDamThenStatsTrophiesAndBestScore()
         {
@@ -206,7 +191,7 @@ namespace TalteVan.Tests
                             Assert.Equal(0, tv.powerSpadeNum);
                             continue;
                         }
-                        Drag(d, chain);
+                        LevelTests.DragChain(d, chain);
                         Settle(d);
                         d.Dismiss();
                     }
@@ -216,7 +201,7 @@ namespace TalteVan.Tests
 
                     d.Tap(tv.powerupHudPosX1, tv.powerupHudPosY);
                     Assert.True(tv.isPowerSpade);
-                    d.Tap(ScreenX(tv, 14), ScreenY(tv, 12));
+                    d.Tap(LevelTests.ScreenX(tv, 14), LevelTests.ScreenY(tv, 12));
                     Assert.False(tv.isPowerSpade);
                     Assert.Equal(1, tv.levelMap[12 * 100 + 14]);
                     for (int i = 0; i < 100 && tv.gameState != TalteVan.STATE_M3_WIN; i++)
