@@ -302,7 +302,7 @@ public partial class TalteVan // textblock functions
 
     public bool p_em_isPointerOnSoftkeyIcon(int align)
     {
-        int width = 0;
+        int width = 150 - (gfx_getFontHeight(3) << 1);
         int height = 500 - (500 - 1 - gfx_getFontHeight(3));
 
         // decide x

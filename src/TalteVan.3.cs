@@ -190,7 +190,7 @@ namespace TalteVan
             {
                 for (int i = 0; i < tokenExpTabLen; i++)
                 {
-                    if (tokenExpTab[i].x == x && tokenExpTab[i].y == y)
+                    if ((tokenExpTab[i].x - x) >> 4 == 0 && (tokenExpTab[i].y - y) >> 4 == 0)
                     {
                         return;
                     }
@@ -250,7 +250,7 @@ namespace TalteVan
                         moveBezierDT = 0;
                         addTokenExpTab((short)(getScrPosFromTX(num) + tileWidthHalf), (short)(getScrPosFromTY(num2) + tileHeightHalf), (sbyte)(value & 124));
                     }
-                    if (tokenRoom[num3] == 2)
+                    if (tokenRoom[num3] == 2 && value != 2)
                     {
                         statsTokenNum++;
                         statsScoreNum += 50;
@@ -632,7 +632,7 @@ namespace TalteVan
                     start_X = endX;
                 }
             }
-            while (endX < --start_X)
+            while (start_X > endX && endX < --start_X)
             {
                 if (isToken(getMapTX(start_X), getMapTY(start_Y)))
                 {

@@ -595,7 +595,8 @@ namespace TalteVan
             {
                 if (url.charAt(i) == '"')
                 {
-                    url = url.substring(0, i) + url.substring(i + 1, url.length() - i - 1);
+                    url = url.substring(0, i) + url.substring(i + 1);
+                    i--;
                 }
             }
             return url;

@@ -551,7 +551,7 @@ namespace TalteVan
 				for (index = 0; index < vertexCount; index++)
 					vertexList[index].TextureCoordinate = Vector2.Zero;
 			}
-			this.xnagame.graphics.GraphicsDevice.DrawUserPrimitives<VertexPositionColorTexture>(PrimitiveType.TriangleStrip, vertexList, 0, (vertexCount >> 1));
+			this.xnagame.graphics.GraphicsDevice.DrawUserPrimitives<VertexPositionColorTexture>(PrimitiveType.TriangleStrip, vertexList, 0, vertexCount - 2);
 		}
 		
 		

@@ -88,19 +88,19 @@ namespace TalteVan {
 		}
 
 		public bool p_unsigned_lt(int a, int b) {
-			return Convert.ToUInt32(a) < Convert.ToUInt32(b);
+			return (uint)a < (uint)b;
 		}
 
 		public bool p_unsigned_lte(int a, int b) {
-			return Convert.ToUInt32(a) <= Convert.ToUInt32(b);
+			return (uint)a <= (uint)b;
 		}
 
 		public bool p_unsigned_gt(int a, int b) {
-			return Convert.ToUInt32(a) > Convert.ToUInt32(b);
+			return (uint)a > (uint)b;
 		}
 
 		public bool p_unsigned_gte(int a, int b) {
-			return Convert.ToUInt32(a) >= Convert.ToUInt32(b);
+			return (uint)a >= (uint)b;
 		}
 
 		public void p_bmfont_init() {
@@ -246,11 +246,12 @@ namespace TalteVan {
 
 			int j = text.length();
 
-			int i = j % 3;
+			int sign = text.startsWith("-") ? 1 : 0;
+			int i = sign + (j - sign) % 3;
 
 			stringBuffer.append(text.substring(0, i));
 			for (; +i < j; i += 3) {
-				if (i > 0) {
+				if (i > sign) {
 					stringBuffer.append(separator);
 				}
 

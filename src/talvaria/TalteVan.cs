@@ -467,6 +467,7 @@ namespace TalteVan
                 opount = particles[count + 5];
                 if (opount > 0)
                 {
+                    img = -1;
                     x = particles[count] >> 10;
                     y = particles[count + 1] >> 10;
                     switch (particles[count + 4])

@@ -1,4 +1,7 @@
+using System.Linq;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 
 namespace TalteVan.Tests
@@ -40,6 +43,50 @@ namespace TalteVan.Tests
                 d.Frames(30);
                 Assert.Equal(9, d.Menu);
                 Assert.Equal(1, d.tv.menu_lastUnlockedLevel);
+            }
+        }
+
+        // What the active particles paint, on a transparent screen of their own.
+        static Color[] PaintParticles(GameDriver d)
+        {
+            GraphicsDevice gd = d.game.GraphicsDevice;
+            using (RenderTarget2D rt = new RenderTarget2D(gd, 300, 500))
+            {
+                gd.SetRenderTarget(rt);
+                gd.Clear(Color.Transparent);
+                d.game.basicEffect.CurrentTechnique.Passes[0].Apply();
+                d.tv.particles_paint();
+                gd.SetRenderTarget(null);
+                Color[] px = new Color[300 * 500];
+                rt.GetData(px);
+                return px;
+            }
+        }
+
+        [Fact]
+        public void AHintLeftOnUntilItsSparklesWrapTheRingDrawsOnlyTheSparkles()
+        {
+            using (GameDriver d = new GameDriver().ToMainMenu())
+            {
+                d.OpenLevel(0);
+                for (int i = 0; i < 200 && d.tv.nextParticleNot < 900; i++)
+                {
+                    d.Dismiss();
+                    d.Frames(20);
+                }
+                TapElement(d, 0);
+                d.Frames(60);
+                d.Tap(280, 490);    // a new hint, late in the ring of 1000 particles
+                Assert.True(d.tv.isHintVisible);
+                int[] p = d.tv.notificationParticles;
+                int k = 0;
+                while (p[k * 8 + 4] != 512 || p[k * 8 + 5] <= 0)
+                    k++;
+                d.Frames(250);
+                Assert.True(d.tv.nextParticleNot < k, "the sparkles did not wrap the ring");
+                Color[] withHint = PaintParticles(d);
+                p[k * 8 + 5] = 0;
+                Assert.True(withHint.SequenceEqual(PaintParticles(d)), "the hint itself drew an image");
             }
         }
 

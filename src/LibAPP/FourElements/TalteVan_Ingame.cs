@@ -557,12 +557,12 @@ namespace TalteVan
 						this.arrowPowerObj[i].acc += timedelta * this.f_arrow_power_acceleration >> 5;
 						this.f_arrowPowerSpeed = (timedelta * this.f_arrow_power_speed >> 5) + (this.arrowPowerObj[i].acc >> 8);
 						this.f_arrowPowerSpeed = ((this.f_arrowPowerSpeed >> 8 > tileWidth) ? tileWidth << 8 : this.f_arrowPowerSpeed);
-						if (this.arrowPowerObj[i].power < 0)
-						{
-							this.arrowPowerObj[i].type = 2;
-							this.arrowPowerObj[i].power = 1398;
-							this.arrowPowerObj[i].acc = gametime;
-						}
+					}
+					if (this.arrowPowerObj[i].power < 0)
+					{
+						this.arrowPowerObj[i].type = 2;
+						this.arrowPowerObj[i].power = 1398;
+						this.arrowPowerObj[i].acc = gametime;
 					}
 					bool flag4 = false;
 					switch (this.arrowPowerObj[i].type)

@@ -348,6 +348,8 @@ namespace TalteVan
                 GetValue("ApplicationCurrentMemoryUsage");
             long maxSize = (long) Microsoft.Phone.Info.DeviceExtendedProperties.
                 GetValue("DeviceTotalMemory");
+            if (maxSize - currSize > int.MaxValue)
+                return int.MaxValue;
             return (int) (maxSize - currSize);
         }
 
@@ -400,8 +402,11 @@ namespace TalteVan
             System.Threading.Thread.Sleep(0);
             result.AsyncWaitHandle.WaitOne();
             p_inputtingText = false;
-            return new CyrerioString(Microsoft.Xna.Framework.GamerServices.Guide.EndShowKeyboardInput(
-                    result));
+            string text = Microsoft.Xna.Framework.GamerServices.Guide.EndShowKeyboardInput(
+                    result);
+            if (len > 0 && text != null && text.Length > len)
+                text = text.Substring(0, len);
+            return new CyrerioString(text);
         }
 
         public void customization_preinitUnlock() {

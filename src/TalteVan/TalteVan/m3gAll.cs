@@ -1058,7 +1058,7 @@ namespace TalteVan
 
         public void menu_paintButton(int x, int y, int width, int height, int state)
         {
-            int middleWidth = 0;
+            int middleWidth = height - BUTTON_TOP_BOTTOM * 2;
             int partX = 0;
 
             if ((em_getCurrentMenuWidth() + charWidth) * 2 < 300)

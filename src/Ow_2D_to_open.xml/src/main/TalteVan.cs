@@ -751,7 +751,7 @@ namespace TalteVan
 
             public bool equals(CyrerioString another)
             {
-                return another != null && str == another.str;
+                return !Object.Equals(another, null) && str == another.str;
             }
 
             public bool equals(string another)

@@ -218,7 +218,7 @@ namespace TalteVan
           playMainTrack();
         }
         else
-
+        {
           if (activeMinigame == GAME_HOF)
           {
           p_playSound(SND_MG_HOF, 0, 0);
@@ -230,6 +230,7 @@ namespace TalteVan
         if (activeMinigame == GAME_M3)
         {
           p_playSound(SND_MG_M3, 0, 0);
+        }
         }
       }
     }
