@@ -22,7 +22,6 @@ namespace TalteVan
 {
     public partial class TalteVan
     {
-        // \u00a7begin[declarations]
         public Game1 xnagame;
 
         public int dynamic_X_RES;
@@ -685,10 +684,6 @@ namespace TalteVan
         public int el_minX;
         public int el_maxY;
         public int el_minY;
-
-        // \u00a7end[declarations]
-
-        // \u00a7section[gfx p_global]
 
         public int gfx_getAlignX(int bits, int xsize)
         {
