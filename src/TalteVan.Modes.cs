@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Input.Touch;
-using PhoneAppHarness;
 using System.Windows.Resources;
 using System.Windows;
 using Microsoft.Phone.Tasks;

@@ -4,10 +4,6 @@ namespace Microsoft.Xna.Framework.Storage
 {
 }
 
-namespace PhoneAppHarness
-{
-}
-
 namespace System.Windows.Resources
 {
 }
