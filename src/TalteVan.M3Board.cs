@@ -958,7 +958,7 @@ namespace TalteVan
                 ++animEndFrame;
                 if (animEndFrame > animEndFrameMax)
                 {
-                    animEndFrame = p_options[7] == 0 ? animEndFrameMax : animEndFrame - 4;
+                    animEndFrame = p_options[OPT_LVL] == 0 ? animEndFrameMax : animEndFrame - 4;
                     isAnimFinished = true;
                 }
 

@@ -26,11 +26,11 @@ namespace TalteVan
           case 1:
             value = cyrerio_getIntOption(20) / 1000;
             value = (id == statsAnimCurr) ? timepassed * value / 1000 : value;
-            gfx_drawString(FONT_COMIC_SANDS_30, (CyrerioString)((value / 60) + ":" + ((value % 60) < 10 ? "0" : "") + (value % 60)), x, y, ANCHOR_LHCENTER);
+            gfx_drawString(FONT_COMIC_SANDS_30, (value / 60) + ":" + ((value % 60) < 10 ? "0" : "") + (value % 60), x, y, ANCHOR_LHCENTER);
             break;
           case 2:
             value = ((id == statsAnimCurr) ? (timepassed * game_longestChain / 1000) : game_longestChain);
-            gfx_drawString(FONT_COMIC_SANDS_30, (CyrerioString)value.ToString(), x, y, ANCHOR_LHCENTER);
+            gfx_drawString(FONT_COMIC_SANDS_30, value.ToString(), x, y, ANCHOR_LHCENTER);
             break;
           case 3:
             value = ((id == statsAnimCurr) ? (timepassed * game_timeBonus / 1000) : game_timeBonus);
@@ -38,7 +38,7 @@ namespace TalteVan
             break;
           case 4:
             value = (id == statsAnimCurr ? timepassed * game_tiles / 1000 : game_tiles);
-            gfx_drawString(FONT_COMIC_SANDS_30, (CyrerioString)value.ToString(), x, y, ANCHOR_LHCENTER);
+            gfx_drawString(FONT_COMIC_SANDS_30, value.ToString(), x, y, ANCHOR_LHCENTER);
             break;
           case 5:
             value = (id == statsAnimCurr ? timepassed * game_score / 1000 : game_score);
@@ -597,9 +597,9 @@ namespace TalteVan
           updateBrowseArrow();
           getPossibleChain();
 
-          if ((p_options[7] << 3) + p_options[8] < 10)
+          if ((p_options[OPT_LVL] << 3) + p_options[8] < 10)
           {
-            setTutorial(512 << ((p_options[7] << 3) + p_options[8] - 1));
+            setTutorial(512 << ((p_options[OPT_LVL] << 3) + p_options[8] - 1));
           }
 
           if (timedelta < 30)
@@ -620,7 +620,7 @@ namespace TalteVan
           }
 
           timerMapConst = timerMap;
-          debug_text((CyrerioString)("############################### timerMap = " + timerMap + "  //  timedelta = " + timedelta));
+          debug_text("############################### timerMap = " + timerMap + "  //  timedelta = " + timedelta);
 
           menu_startPlaytime();
           break;
@@ -1076,7 +1076,7 @@ namespace TalteVan
         game_setTrophy(TROPHY_SPEED_RUNNER);
       }
 
-      debug_text((CyrerioString)("[debug]-save " + cyrerio_getIntOption(12) + "\n"));
+      debug_text("[debug]-save " + cyrerio_getIntOption(12) + "\n");
       cyrerio_saveOptions();
     }
 
