@@ -708,7 +708,7 @@ namespace TalteVan
             if (p_gp_loaded)
                 return;
 
-            p_data_istream = (p_bi_free(p_data_istream) != null) ? null : data_createFileInput((CyrerioString)"p", 0);
+            p_data_istream = (p_bi_free(p_data_istream) != null) ? null : data_createFileInput("p", 0);
 
             int count = bi_read8(p_data_istream);
             p_globalPalettes = new int[count][];
@@ -759,13 +759,13 @@ namespace TalteVan
         public void gfx_loadGroup(int index)
         {
             p_loadGlobalPalettes();
-            debug_text((CyrerioString)("gfx_loadGroup " + index));
+            debug_text("gfx_loadGroup " + index);
 
             int img = p_indexTable2[1090 + index];
             int group = p_indexTable2[1090 + index + 1] - img;
             try
             {
-                p_data_istream = (p_bi_free(p_data_istream) != null) ? null : data_createFileInput((CyrerioString)("g" + index), 0);
+                p_data_istream = (p_bi_free(p_data_istream) != null) ? null : data_createFileInput("g" + index, 0);
                 for (int i = 0; i < group; ++i)
                 {
                     cyrerio_loading(2, img);

@@ -70,22 +70,22 @@ namespace TalteVan
 
                 if (CENTRAL_POINT_YPOS_MAP_NAME + gfx_getFontHeight(FONT_MENU_BOOK_LEVEL) < 131 && menu_bookNameLen < MENU_MAP_NAME_WIDTH_LIMIT)
                 {
-                    gfx_drawString(FONT_MENU_BOOK_LEVEL, p_allTexts[LEVEL_NAME_STORY_2 + menu_selectedBook], CENTRAL_POINT_XPOS, CENTRAL_POINT_YPOS_MAP_NAME, (int)(TA_HCENTER | TA_TOP));
+                    gfx_drawString(FONT_MENU_BOOK_LEVEL, p_allTexts[LEVEL_NAME_STORY_2 + menu_selectedBook], CENTRAL_POINT_XPOS, CENTRAL_POINT_YPOS_MAP_NAME, TA_HCENTER | TA_TOP);
                 }
 
                 if (menu_selectedLevel > menu_lastUnlockedLevel)
                 {
                     if (isM3Level(menu_selectedLevel))
                     {
-                        gfx_drawString(FONT_MENU_MSG, txt_stringParam(p_allTexts[MSG_LOCKED_CHALLENGE], (TalteVan.CyrerioString)("" + (getLastSelectedLvl() + 1)), 1), menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)), (int)(TA_HCENTER | TA_TOP));
+                        gfx_drawString(FONT_MENU_MSG, txt_stringParam(p_allTexts[MSG_LOCKED_CHALLENGE], "" + (getLastSelectedLvl() + 1), 1), menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)), TA_HCENTER | TA_TOP);
                     }
-                    gfx_drawImage(IMAGE_LOCK, menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE + gfx_getFontHeight(FONT_MAP_LOCKED)), (int)(TA_HCENTER | TA_TOP), 0);
+                    gfx_drawImage(IMAGE_LOCK, menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE + gfx_getFontHeight(FONT_MAP_LOCKED)), TA_HCENTER | TA_TOP, 0);
                 }
                 else if (isM3Level(menu_selectedLevel) && menu_selectedLevel > 0)
                 {
                     if (menu_selectedLevel == menu_lastUnlockedLevel)
                     {
-                        gfx_drawString(FONT_MENU_MSG, txt_stringParam(p_allTexts[MSG_LOCKED_CHALLENGE], (TalteVan.CyrerioString)("" + (getLastSelectedLvl() + 1)), 1), menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)), (int)(TA_HCENTER | TA_TOP));
+                        gfx_drawString(FONT_MENU_MSG, txt_stringParam(p_allTexts[MSG_LOCKED_CHALLENGE], "" + (getLastSelectedLvl() + 1), 1), menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)), TA_HCENTER | TA_TOP);
                     }
                     else
                     {
@@ -93,16 +93,16 @@ namespace TalteVan
 
                         s = txt_addThousandSeparator_s(highscore, p_allTexts[SCORE_PERCENT]);
 
-                        gfx_drawString(FONT_MENU_MSG, txt_stringParam(p_allTexts[MSG_LOCKED_CHALLENGE], (TalteVan.CyrerioString)("" + (getLastSelectedLvl() + 1)), 1), menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)), (int)(TA_HCENTER | TA_TOP));
-                        gfx_drawString(FONT_MENU_MSG, s, menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE + gfx_getFontHeight(FONT_MENU_BOOK_LEVEL) + gfx_getFontHeight(FONT_MAP_LOCKED)), (int)(TA_HCENTER | TA_TOP));
-                        gfx_drawString(FONT_MAP_LOCKED, p_allTexts[SCORE], menu_paint_book_position, ((CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)) + gfx_getFontHeight(FONT_MENU_BOOK_LEVEL)), (int)(TA_HCENTER | TA_TOP));
+                        gfx_drawString(FONT_MENU_MSG, txt_stringParam(p_allTexts[MSG_LOCKED_CHALLENGE], "" + (getLastSelectedLvl() + 1), 1), menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)), TA_HCENTER | TA_TOP);
+                        gfx_drawString(FONT_MENU_MSG, s, menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE + gfx_getFontHeight(FONT_MENU_BOOK_LEVEL) + gfx_getFontHeight(FONT_MAP_LOCKED)), TA_HCENTER | TA_TOP);
+                        gfx_drawString(FONT_MAP_LOCKED, p_allTexts[SCORE], menu_paint_book_position, ((CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)) + gfx_getFontHeight(FONT_MENU_BOOK_LEVEL)), TA_HCENTER | TA_TOP);
                     }
                 }
                 else
                 {
                     if (menu_selectedLevel != menu_lastUnlockedLevel)
                     {
-                        gfx_drawString(FONT_MAP_LOCKED, p_allTexts[SCORE], menu_paint_book_position, CENTRAL_POINT_YPOS_MAP_SELECTION_FADE, (int)(TA_HCENTER | TA_TOP));
+                        gfx_drawString(FONT_MAP_LOCKED, p_allTexts[SCORE], menu_paint_book_position, CENTRAL_POINT_YPOS_MAP_SELECTION_FADE, TA_HCENTER | TA_TOP);
                     }
                 }
 
@@ -110,12 +110,12 @@ namespace TalteVan
                 {
                     if (menu_selectedLevel == 0)
                     {
-                        gfx_drawString(FONT_MENU_MSG, p_allTexts[AVAILABLE_LATER], menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)), (int)(TA_HCENTER | TA_TOP));
+                        gfx_drawString(FONT_MENU_MSG, p_allTexts[AVAILABLE_LATER], menu_paint_book_position, (CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED)), TA_HCENTER | TA_TOP);
                     }
 
                     if (menu_selectedLevel != 0)
                     {
-                        gfx_drawString(FONT_MENU_MSG, txt_stringParam(p_allTexts[BONUS_LEVEL], (TalteVan.CyrerioString)("" + (menu_selectedLevel > 5 ? 2 : 1)), 1), menu_paint_book_position, CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED), (int)(TA_HCENTER | TA_TOP));
+                        gfx_drawString(FONT_MENU_MSG, txt_stringParam(p_allTexts[BONUS_LEVEL], "" + (menu_selectedLevel > 5 ? 2 : 1), 1), menu_paint_book_position, CENTRAL_POINT_YPOS_MAP_SELECTION_FADE - gfx_getFontHeight(FONT_MAP_LOCKED), TA_HCENTER | TA_TOP);
                     }
                 }
 
@@ -427,7 +427,7 @@ namespace TalteVan
                 menu_paintButton(150 - ((em_getCurrentMenuWidth() + headerWidthAdd) >> 1), PARAG_START_Y, TXT_HEADER_WIDTH + headerWidthAdd, gfx_getFontHeight(FONT_MENU_TITLE), MENU_BUTTON_STATE_ACTIVE);
             }
 
-            gfx_drawString(FONT_MENU_TITLE, strHeader, 150, PARAG_START_Y - ((gfx_getFontHeight(FONT_MENU_TITLE) + BUTTON_MIDDLE_PART_TITLE_HEIGHT) >> 1) + (gfx_getFontHeight(FONT_MENU_TITLE) >> 3) + (headerHeightAdd >> 1), (int)(TA_HCENTER | TA_TOP));
+            gfx_drawString(FONT_MENU_TITLE, strHeader, 150, PARAG_START_Y - ((gfx_getFontHeight(FONT_MENU_TITLE) + BUTTON_MIDDLE_PART_TITLE_HEIGHT) >> 1) + (gfx_getFontHeight(FONT_MENU_TITLE) >> 3) + (headerHeightAdd >> 1), TA_HCENTER | TA_TOP);
 
             game_drawShadowFrame(FRAME_START_X, PARAG_START_Y + headerHeightAdd, FRAME_WIDTH, FRAME_HEIGHT - headerHeightAdd);
             menu_drawFrame(FRAME_START_X, PARAG_START_Y + headerHeightAdd, FRAME_WIDTH, FRAME_HEIGHT - headerHeightAdd, true);

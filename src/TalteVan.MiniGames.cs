@@ -16,14 +16,14 @@ namespace TalteVan
         public void setTutorial(int tutorial)
         {
             int value = cyrerio_getIntOption(16);
-            if (tutorial == 4194307)
+            if (tutorial == TUTORIAL_M3_SSR)
             {
                 transX = 0;
                 transY = 0;
-                tutorial = (int)(p_options[7] == 0 ? (1 << 5) : tutorial);
-                tutorial = (int)(p_options[7] == 2 ? (1 << 6) : tutorial);
-                tutorial = (int)(p_options[7] == 1 ? (1 << 7) : tutorial);
-                tutorial = (int)(p_options[7] == 3 ? (1 << 8) : tutorial);
+                tutorial = p_options[OPT_LVL] == M3_BOOK_ID_2 ? TUTORIAL_LVL_6 : tutorial;
+                tutorial = p_options[OPT_LVL] == M3_BOOK_ID_3 ? TUTORIAL_LVL_7 : tutorial;
+                tutorial = p_options[OPT_LVL] == M3_BOOK_ID_1 ? TUTORIAL_LVL_8 : tutorial;
+                tutorial = p_options[OPT_LVL] == M3_BOOK_ID_4 ? TUTORIAL_LVL_9 : tutorial;
             }
 
             if ((value & tutorial) == 0)
@@ -49,7 +49,7 @@ namespace TalteVan
 
         public bool closeWindow(int keyCode, int x, int y)
         {
-            if (	   cyrerio_isKey(keyCode, 57)
+            if (	   cyrerio_isKey(keyCode, CYRERIO_POINTER_DOWN)
                 && !emi_isPointerOnUpArrow()
                 && !emi_isPointerOnDownArrow()) {
 
@@ -460,12 +460,12 @@ namespace TalteVan
             int percent = 0;
             int x = 0;
             int y = 0;
-            int opount = 0;
+            int ttl = 0;
 
             for (count = 0; count < particles.Length; count += 8)
             {
-                opount = particles[count + 5];
-                if (opount > 0)
+                ttl = particles[count + 5];
+                if (ttl > 0)
                 {
                     img = -1;
                     x = particles[count] >> 10;
@@ -477,13 +477,13 @@ namespace TalteVan
                             {
                                 continue;
                             }
-                            percent = ((1000 - opount) * 9) / 1000;
+                            percent = ((1000 - ttl) * 9) / 1000;
                             x -= levelX;
                             y -= levelY;
                             img = particles[count + 6] + percent;
                             break;
                         case 2:
-                            percent = ((1000 - opount) * 9) / 1000;
+                            percent = ((1000 - ttl) * 9) / 1000;
                             img = particles[count + 6] - percent;
                             break;
                         case 1:
@@ -491,13 +491,13 @@ namespace TalteVan
                             {
                                 continue;
                             }
-                            percent = ((1500 - opount) * 9) / 1500;
+                            percent = ((1500 - ttl) * 9) / 1500;
                             x -= levelX;
                             y -= levelY;
                             img = particles[count + 6] + percent;
                             break;
                         case 4:
-                            percent = ((1000- opount) * 18) / 1000;
+                            percent = ((1000- ttl) * 18) / 1000;
                             percent = percent >= 9 ? (18 - percent) - 1 : percent;
                             img = particles[count + 6] + percent;
                             break;
@@ -507,23 +507,23 @@ namespace TalteVan
                             break;
 
                         case 32:
-                            percent = ((600 - opount) * 5) / 600;
+                            percent = ((600 - ttl) * 5) / 600;
                             x -= levelX;
                             y -= levelY;
                             img = particles[count + 6] - percent;
                             break;
                         case 64:
-                            percent = ((1200 - opount) * 9) / 1200;
+                            percent = ((1200 - ttl) * 9) / 1200;
                             img = particles[count + 6] - percent;
                             break;
                         case 128:
-                            percent = ((300 - opount) * 9) / 300;
+                            percent = ((300 - ttl) * 9) / 300;
                             x -= levelX;
                             y -= levelY;
                             img = particles[count + 6] + percent;
                             break;
                         case 256:
-                            percent = ((800 - opount) * 9) / 800;
+                            percent = ((800 - ttl) * 9) / 800;
                             img = particles[count + 6] - percent;
                             break;
                     }
@@ -546,7 +546,7 @@ namespace TalteVan
             case 5:
                 {
                     int index;
-                    index = p_options[7];
+                    index = p_options[OPT_LVL];
                     gfx_loadGroup(4);
 
                     sfx_loadGroup(3); // sounds of finddiferences
@@ -620,7 +620,7 @@ namespace TalteVan
                     sfx_loadGroup(3); // sounds of finddiferences
                     // switch of different search types
                     sfx_loadGroup(5); // sounds of play finddifferences
-                    switch (p_options[7])
+                    switch (p_options[OPT_LVL])
                     {
                     case 0: // hisenburg
                         if (index < 8) // easy
@@ -997,17 +997,17 @@ namespace TalteVan
 
         public void setHint(int count)
         {
-            debug_text((TalteVan.CyrerioString)"TRYING HINT TRYING HINT");
+            debug_text("TRYING HINT TRYING HINT");
             if (elementLeft <= 0 || isHintVisible || moveBezierDT >> 8 < 256) {
                 return;
             }
 
             if (isWobble || isBezier) {
-                debug_text((TalteVan.CyrerioString)"HINT isWobble! HINT isBezier!");
+                debug_text("HINT isWobble! HINT isBezier!");
                 return;
             }
 
-            debug_text((TalteVan.CyrerioString)("HINT! HINT! HINT! = " + count));
+            debug_text("HINT! HINT! HINT! = " + count);
             for (int i = 0; i < count; ++i) {
                 if (!objElement[i].isFound) {
                     hintX = objElement[i].x;
@@ -1063,7 +1063,7 @@ namespace TalteVan
                     return;
                 }
                 m3_initWobble(txt_stringParam(
-            p_allTexts[93], (TalteVan.CyrerioString)(elementLeft + ""), 1),
+            p_allTexts[93], elementLeft + "", 1),
                     false);
             }
         }
@@ -1090,7 +1090,7 @@ namespace TalteVan
         }
         public void mg_keyReleased(int keyCode)
         {
-            if (cyrerio_isKey(keyCode, 57))
+            if (cyrerio_isKey(keyCode, CYRERIO_POINTER_DOWN))
             {
                 if (cyrerio_isPointerOnSoftkey1())
                 {
@@ -1109,7 +1109,7 @@ namespace TalteVan
         }
         public void mg_keyPressed(int keyCode)
         {
-            if (cyrerio_isKey(keyCode, 57)) {
+            if (cyrerio_isKey(keyCode, CYRERIO_POINTER_DOWN)) {
                 if (isPointInWnd(p_touchdata[p_mt_last].upx, p_touchdata[p_mt_last].upy)) {
                     f_cursorX = (p_touchdata[p_mt_last].upx - wndX) << 8;
                     f_cursorY = (p_touchdata[p_mt_last].upy - wndY) << 8;
