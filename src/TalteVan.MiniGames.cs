@@ -31,7 +31,6 @@ namespace TalteVan
                 value |= tutorial;
                 cyrerio_setIntOption(16, value);
                 cyrerio_saveOptions();    
-                TalteVan.CyrerioString allTutorials = (TalteVan.CyrerioString)"";
                 int index;
                 for (index = 0; index < 30; ++index)
                 {
@@ -41,8 +40,7 @@ namespace TalteVan
                     }
                 }
 
-                allTutorials = p_allTexts[75 + index];
-                initMessage(allTutorials, -1);
+                initMessage(p_allTexts[75 + index], -1);
             }
         }
 
