@@ -91,8 +91,8 @@ namespace TalteVan
 
         public int em_getMenuType(int menuId)
         {
-            int num = this.p_indexTable2[1229 + menuId];
-            return (int)(short)(this.p_indexTable2[1154 + num] & -32769);
+            int menuOffset = this.p_indexTable2[1229 + menuId];
+            return (int)(short)(this.p_indexTable2[1154 + menuOffset] & -32769);
         }
 
         public bool em_isCustomizationActive()
@@ -108,45 +108,45 @@ namespace TalteVan
 
         public int em_getMenuLength(int menuId)
         {
-            int num = this.p_indexTable2[1229 + menuId];
-            int num2 = this.p_indexTable2[1154 + num];
-            if (num2 != 5 && num2 != 0)
+            int menuOffset = this.p_indexTable2[1229 + menuId];
+            int menuType = this.p_indexTable2[1154 + menuOffset];
+            if (menuType != 5 && menuType != 0)
             {
                 return 0;
             }
-            int num3 = 0;
-            for (int i = 3; i < this.p_indexTable2[1154 + (num + 2)] + 3; i++)
+            int visibleCount = 0;
+            for (int i = 3; i < this.p_indexTable2[1154 + (menuOffset + 2)] + 3; i++)
             {
-                int num4 = this.p_indexTable2[1154 + (num + i)];
-                if (num4 != -1 && this.p_indexTable2[1250 + (num4 * 4 + 2)] != 2)
+                int elementId = this.p_indexTable2[1154 + (menuOffset + i)];
+                if (elementId != -1 && this.p_indexTable2[1250 + (elementId * 4 + 2)] != 2)
                 {
-                    num3++;
+                    visibleCount++;
                 }
             }
-            return num3;
+            return visibleCount;
         }
 
         public int em_getMenuTopic(int menuId)
         {
-            int num = this.p_indexTable2[1229 + menuId];
-            return this.p_indexTable2[1154 + (num + 1)];
+            int menuOffset = this.p_indexTable2[1229 + menuId];
+            return this.p_indexTable2[1154 + (menuOffset + 1)];
         }
 
         public int em_getMenuElementFromMenu(int menuId, int n)
         {
-            int num = this.p_indexTable2[1229 + menuId];
-            int num2 = this.p_indexTable2[1154 + num];
-            int num3 = 0;
-            for (int i = 3; i < this.p_indexTable2[1154 + (num + 2)] + 3; i++)
+            int menuOffset = this.p_indexTable2[1229 + menuId];
+            int menuType = this.p_indexTable2[1154 + menuOffset];
+            int visibleCount = 0;
+            for (int i = 3; i < this.p_indexTable2[1154 + (menuOffset + 2)] + 3; i++)
             {
-                int num4 = this.p_indexTable2[1154 + (num + i)];
-                if (num4 != -1 && this.p_indexTable2[1250 + (num4 * 4 + 2)] != 2)
+                int elementId = this.p_indexTable2[1154 + (menuOffset + i)];
+                if (elementId != -1 && this.p_indexTable2[1250 + (elementId * 4 + 2)] != 2)
                 {
-                    if (num3 == n)
+                    if (visibleCount == n)
                     {
-                        return num4;
+                        return elementId;
                     }
-                    num3++;
+                    visibleCount++;
                 }
             }
             return -1;
@@ -155,9 +155,9 @@ namespace TalteVan
         public void p_em_initCurrentMenu()
         {
             int menuId = p_em_menuStack[p_em_stackPos];
-            int num = this.p_indexTable2[1229 + menuId];
-            this.p_em_currentMenuType = (int)(short)(this.p_indexTable2[1154 + num] & -32769);
-            this.p_em_currentMenuTopic = this.p_indexTable2[1154 + (num + 1)];
+            int menuOffset = this.p_indexTable2[1229 + menuId];
+            this.p_em_currentMenuType = (int)(short)(this.p_indexTable2[1154 + menuOffset] & -32769);
+            this.p_em_currentMenuTopic = this.p_indexTable2[1154 + (menuOffset + 1)];
             this.p_em_currentMenuLength = 0;
             this.p_em_currentMenuScroll = 0;
             debug_text((TalteVan.CyrerioString)"init 0");
@@ -205,45 +205,45 @@ namespace TalteVan
             else {
                 this.p_em_maxLines = (emi_getTextboxBottomLimit() - emi_getTextboxTopLimit()) / ((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3));
             }
-            debug_text((TalteVan.CyrerioString)("initcurrentmenu: menuid=" + menuId + ", index=" + num));
+            debug_text((TalteVan.CyrerioString)("initcurrentmenu: menuid=" + menuId + ", index=" + menuOffset));
             if (this.p_em_currentMenuType == 0 || this.p_em_currentMenuType == 5)
             {
-                int num3 = -1;
-                for (int i = 3; i < this.p_indexTable2[1154 + (num + 2)] + 3; i++)
+                int firstEnabled = -1;
+                for (int i = 3; i < this.p_indexTable2[1154 + (menuOffset + 2)] + 3; i++)
                 {
-                    int num4 = this.p_indexTable2[1154 + (num + i)];
-                    if (num4 != -1 && this.p_indexTable2[1250 + (num4 * 4 + 2)] != 2)
+                    int elementId = this.p_indexTable2[1154 + (menuOffset + i)];
+                    if (elementId != -1 && this.p_indexTable2[1250 + (elementId * 4 + 2)] != 2)
                     {
-                        this.p_em_currentMenuElements[this.p_em_currentMenuLength] = num4;
-                        if (num3 == -1 && this.p_indexTable2[1250 + (num4 * 4 + 2)] == 0)
+                        this.p_em_currentMenuElements[this.p_em_currentMenuLength] = elementId;
+                        if (firstEnabled == -1 && this.p_indexTable2[1250 + (elementId * 4 + 2)] == 0)
                         {
-                            num3 = this.p_em_currentMenuLength;
+                            firstEnabled = this.p_em_currentMenuLength;
                         }
                         this.p_em_currentMenuLength++;
                     }
                 }
-                if (this.p_indexTable2[1250 + (this.p_em_currentMenuElements[this.p_em_currentMenuPointer] * 4 + 2)] != 0 && num3 > -1)
+                if (this.p_indexTable2[1250 + (this.p_em_currentMenuElements[this.p_em_currentMenuPointer] * 4 + 2)] != 0 && firstEnabled > -1)
                 {
-                    this.p_em_currentMenuPointer = num3;
+                    this.p_em_currentMenuPointer = firstEnabled;
                 }
             }
             else if (this.p_em_currentMenuType == 1)
             {
-                TalteVan.CyrerioString cyrerioString = (TalteVan.CyrerioString)"";
-                int num5 = this.p_indexTable2[1154 + (num + 2)];
-                int num6 = this.p_indexTable2[1154 + (num + 3)];
-                int num7 = num5;
+                TalteVan.CyrerioString menuText = (TalteVan.CyrerioString)"";
+                int elementCount = this.p_indexTable2[1154 + (menuOffset + 2)];
+                int textIndex = this.p_indexTable2[1154 + (menuOffset + 3)];
+                int num7 = elementCount;
 
                 if (num7 != 0 && num7 == 1)
                 {
-                    cyrerioString = this.p_allTexts[num6];
+                    menuText = this.p_allTexts[textIndex];
 
                     if (menuId == 3)
                     {
-                        cyrerioString = cyrerioString + (TalteVan.CyrerioString)"\n\n" + (TalteVan.CyrerioString)this.p_allTexts[111];
+                        menuText = menuText + (TalteVan.CyrerioString)"\n\n" + (TalteVan.CyrerioString)this.p_allTexts[111];
                     }
                 }
-                p_tb_makeBordered((p_mainGroupsLoaded ? 3 : 0), cyrerioString, 42, emi_getTextboxTopLimit(), 216, emi_getTextboxBottomLimit() - emi_getTextboxTopLimit(), 0, 0, 12, false);
+                p_tb_makeBordered((p_mainGroupsLoaded ? 3 : 0), menuText, 42, emi_getTextboxTopLimit(), 216, emi_getTextboxBottomLimit() - emi_getTextboxTopLimit(), 0, 0, 12, false);
                 p_tb_handleInput(-1, false);
                 this.p_em_textboxCurrentLine = 0;
                 this.p_em_currentMenuLength++;
@@ -308,10 +308,10 @@ namespace TalteVan
         }
         public int em_getElementPosition(int menuid, int elementid)
         {
-            int num = this.p_indexTable2[1229 + menuid];
-            for (int i = 0; i < p_indexTable2[1154 + (num + 2)]; i++)
+            int menuOffset = this.p_indexTable2[1229 + menuid];
+            for (int i = 0; i < p_indexTable2[1154 + (menuOffset + 2)]; i++)
             {
-                if (p_indexTable2[1154 + (num + 3 + i)] == elementid)
+                if (p_indexTable2[1154 + (menuOffset + 3 + i)] == elementid)
                 {
                     return i;
                 }
@@ -322,24 +322,24 @@ namespace TalteVan
 
         public int em_getElementAmount(int menuid)
         {
-            int num = this.p_indexTable2[1229 + menuid];
-            return this.p_indexTable2[1154 + (num + 2)];
+            int menuOffset = this.p_indexTable2[1229 + menuid];
+            return this.p_indexTable2[1154 + (menuOffset + 2)];
         }
         public int em_getElementIdAtPos(int menuid, int pos)
         {
-            int num = this.p_indexTable2[1229 + menuid];
-            return p_indexTable2[1154 + (num + pos + 3)];
+            int menuOffset = this.p_indexTable2[1229 + menuid];
+            return p_indexTable2[1154 + (menuOffset + pos + 3)];
         }
 
         public void em_insertElementToPosition(int menuid, int elementid, int pos)
         {
             debug_text((TalteVan.CyrerioString)("*******em_insertElementAtPosition:" + menuid + "," + elementid + "," + pos));
-            int num = this.p_indexTable2[1229 + menuid];
-            for (int i = this.p_indexTable2[1154 + (num + 2)] - 1; i > pos; i--)
+            int menuOffset = this.p_indexTable2[1229 + menuid];
+            for (int i = this.p_indexTable2[1154 + (menuOffset + 2)] - 1; i > pos; i--)
             {
-                this.p_indexTable2[1154 + (num + i + 3)] = this.p_indexTable2[1154 + (num + i + 2)];
+                this.p_indexTable2[1154 + (menuOffset + i + 3)] = this.p_indexTable2[1154 + (menuOffset + i + 2)];
             }
-            this.p_indexTable2[1154 + (num + pos + 3)] = (short)elementid;
+            this.p_indexTable2[1154 + (menuOffset + pos + 3)] = (short)elementid;
         }
 
         public void em_insertElement(int menuid, int elementid, int beforeElement)
@@ -350,27 +350,27 @@ namespace TalteVan
         public void em_addElement(int menuid, int elementid, int afterElement)
         {
             debug_text((TalteVan.CyrerioString)("*******em_addElement:" + menuid + "," + elementid + "," + afterElement));
-            int num = this.em_getElementPosition(menuid, afterElement);
-            int num2 = this.p_indexTable2[1229 + menuid];
-            debug_text((TalteVan.CyrerioString)("*******new beforeElement pos:" + (num2 + 4 + num)));
-            this.em_insertElement(menuid, elementid, (int)this.p_indexTable2[1154 + (num2 + 4 + num)]);
+            int elementPosition = this.em_getElementPosition(menuid, afterElement);
+            int menuOffset = this.p_indexTable2[1229 + menuid];
+            debug_text((TalteVan.CyrerioString)("*******new beforeElement pos:" + (menuOffset + 4 + elementPosition)));
+            this.em_insertElement(menuid, elementid, (int)this.p_indexTable2[1154 + (menuOffset + 4 + elementPosition)]);
         }
         public void em_replaceElement(int menuId, int newId, int oldId)
         {
             int elementPosition = this.em_getElementPosition(menuId, oldId);
-            int num = this.p_indexTable2[1229 + menuId];
-            p_indexTable2[1154 + (num + 3 + elementPosition)] = (short)newId;
+            int menuOffset = this.p_indexTable2[1229 + menuId];
+            p_indexTable2[1154 + (menuOffset + 3 + elementPosition)] = (short)newId;
         }
         public void em_removeElement(int menuid, int elementid)
         {
-            int num = this.em_getElementPosition(menuid, elementid);
-            int num2 = this.p_indexTable2[1229 + menuid];
-            int num3 = this.p_indexTable2[1154 + (num2 + 2)];
-            for (int i = num; i < num3 - 1; i++)
+            int elementPosition = this.em_getElementPosition(menuid, elementid);
+            int menuOffset = this.p_indexTable2[1229 + menuid];
+            int elementCount = this.p_indexTable2[1154 + (menuOffset + 2)];
+            for (int i = elementPosition; i < elementCount - 1; i++)
             {
-                this.p_indexTable2[1154 + (num2 + i + 3)] = this.p_indexTable2[1154 + (num2 + i + 4)];
+                this.p_indexTable2[1154 + (menuOffset + i + 3)] = this.p_indexTable2[1154 + (menuOffset + i + 4)];
             }
-            this.p_indexTable2[1154 + (num2 + num3 + 3 - 1)] = -1;
+            this.p_indexTable2[1154 + (menuOffset + elementCount + 3 - 1)] = -1;
         }
         public int em_getCurrentMenuElementHeight()
         {
@@ -378,11 +378,11 @@ namespace TalteVan
             {
                 return 0;
             }
-            int num = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
+            int lineHeight = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
             if (this.p_em_currentMenuType == 5) {
-                num = emi_getExtendedMenuHeight();
+                lineHeight = emi_getExtendedMenuHeight();
             }
-            return num;
+            return lineHeight;
         }
 
         public int em_getCurrentMenuHeight()
@@ -391,16 +391,16 @@ namespace TalteVan
             {
                 return 0;
             }
-            int num = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
+            int lineHeight = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
             if (this.p_em_currentMenuType == 5) {
-                num = emi_getExtendedMenuHeight();
+                lineHeight = emi_getExtendedMenuHeight();
             }
-            int num2 = this.p_em_currentMenuLength * num;
-            if (num2 > emi_getTextboxBottomLimit() - emi_getTextboxTopLimit())
+            int menuHeight = this.p_em_currentMenuLength * lineHeight;
+            if (menuHeight > emi_getTextboxBottomLimit() - emi_getTextboxTopLimit())
             {
-                num2 = emi_getTextboxBottomLimit() - emi_getTextboxTopLimit();
+                menuHeight = emi_getTextboxBottomLimit() - emi_getTextboxTopLimit();
             }
-            return num2;
+            return menuHeight;
         }
         public int em_getCurrentMenuWidth()
         {
@@ -408,37 +408,37 @@ namespace TalteVan
             {
                 return 0;
             }
-            int pem_currentMenuPointer = this.p_em_currentMenuPointer;
-            int num = 0;
+            int savedPointer = this.p_em_currentMenuPointer;
+            int maxWidth = 0;
             for (int i = 0; i < this.p_em_currentMenuLength; i++)
             {
                 this.p_em_currentMenuPointer = i;
-                int num2 = this.em_getSelectWidth(3);
-                if (num2 > num)
+                int itemWidth = this.em_getSelectWidth(3);
+                if (itemWidth > maxWidth)
                 {
-                    num = num2;
+                    maxWidth = itemWidth;
                 }
             }
-            this.p_em_currentMenuPointer = pem_currentMenuPointer;
-            return num;
+            this.p_em_currentMenuPointer = savedPointer;
+            return maxWidth;
         }
         public int em_getSelectWidth(int font)
         {
             int result = 0;
-            int num = this.p_em_currentMenuElements[p_em_currentMenuPointer] * 4;
-            int num2 = this.p_indexTable2[1250 + (num + 1)];
+            int elementOffset = this.p_em_currentMenuElements[p_em_currentMenuPointer] * 4;
+            int optionIndex = this.p_indexTable2[1250 + (elementOffset + 1)];
             TalteVan.StringBuffer stringBuffer = new TalteVan.StringBuffer();
-            stringBuffer.append(p_allTexts[(int)p_indexTable2[1250 + (num + 3)]]);
-            if (p_indexTable2[1250 + num] == 4)
+            stringBuffer.append(p_allTexts[(int)p_indexTable2[1250 + (elementOffset + 3)]]);
+            if (p_indexTable2[1250 + elementOffset] == 4)
             {
                 stringBuffer.append(" : ");
-                stringBuffer.append((p_options[num2] != 0 ? p_allTexts[11] : p_allTexts[12]));
+                stringBuffer.append((p_options[optionIndex] != 0 ? p_allTexts[11] : p_allTexts[12]));
                 result = gfx_stringWidth(font, stringBuffer.toString());
             }
-            else if (p_indexTable2[1250 + num] == 6)
+            else if (p_indexTable2[1250 + elementOffset] == 6)
             {
                 stringBuffer.append(" : ");
-                stringBuffer.append(p_em_getMultiOptionText(p_em_currentMenuElements[p_em_currentMenuPointer], (int)p_options_multioption[num2]));
+                stringBuffer.append(p_em_getMultiOptionText(p_em_currentMenuElements[p_em_currentMenuPointer], (int)p_options_multioption[optionIndex]));
                 result = gfx_stringWidth(font, stringBuffer.toString());
             }
             else
@@ -465,17 +465,17 @@ namespace TalteVan
             bool pointingDown = false;
             if (this.p_em_currentMenuTopic != -1)
             {
-                int num = this.p_em_currentMenuElements[this.p_em_currentMenuPointer];
-                int num2 = this.p_indexTable2[1250 + num * 4];
-                int num3 = this.p_indexTable2[1250 + (num * 4 + 1)];
+                int elementId = this.p_em_currentMenuElements[this.p_em_currentMenuPointer];
+                int elementType = this.p_indexTable2[1250 + elementId * 4];
+                int optionIndex = this.p_indexTable2[1250 + (elementId * 4 + 1)];
                 if (this.p_touchdata[this.p_mt_last].upy <= 499 - gfx_getFontHeight(3))
                 {
-                    if (num2 == 5 || num2 == 6)
+                    if (elementType == 5 || elementType == 6)
                     {
-                        int num4 = gfx_stringWidth(3, this.p_allTexts[(int)this.p_indexTable2[1250 + (num * 4 + 3)]] + ((num2 == 6) ? ((TalteVan.CyrerioString)" : " + this.p_em_getMultiOptionText(num, (int)this.p_options_multioption[num3])) : (TalteVan.CyrerioString)"")) + ((num2 == 6) ? 1 : 1) + 2 + 4 >> 1;
+                        int halfWidth = gfx_stringWidth(3, this.p_allTexts[(int)this.p_indexTable2[1250 + (elementId * 4 + 3)]] + ((elementType == 6) ? ((TalteVan.CyrerioString)" : " + this.p_em_getMultiOptionText(elementId, (int)this.p_options_multioption[optionIndex])) : (TalteVan.CyrerioString)"")) + ((elementType == 6) ? 1 : 1) + 2 + 4 >> 1;
                         int upx = this.p_touchdata[this.p_mt_last].upx;
-                        pointingLeft = ((upx < 150 - num4 || upx < gfx_getFontHeight(3) + 1 >> 1) && !(upx < 150 - num4 - (gfx_getFontHeight(3) + 1 >> 1)));
-                        pointingRight = ((upx > 150 + num4 || upx > 300 - (gfx_getFontHeight(3) + 1 >> 1)) && !(upx > 150 + num4 + (gfx_getFontHeight(3) + 1 >> 1)));
+                        pointingLeft = ((upx < 150 - halfWidth || upx < gfx_getFontHeight(3) + 1 >> 1) && !(upx < 150 - halfWidth - (gfx_getFontHeight(3) + 1 >> 1)));
+                        pointingRight = ((upx > 150 + halfWidth || upx > 300 - (gfx_getFontHeight(3) + 1 >> 1)) && !(upx > 150 + halfWidth + (gfx_getFontHeight(3) + 1 >> 1)));
                     }
                 }
             }
@@ -635,16 +635,16 @@ namespace TalteVan
         {
             if (this.p_em_currentMenuType == 0 || this.p_em_currentMenuType == 5)
             {
-                int num = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
+                int lineHeight = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
                 if (this.p_em_currentMenuType == 5)
                 {
-                    num = emi_getExtendedMenuHeight();
+                    lineHeight = emi_getExtendedMenuHeight();
                 }
-                this.p_em_cursorY = emi_getTextboxTopLimit() + (this.p_em_currentMenuPointer - this.p_em_currentMenuScroll) * num;
-                int num2 = this.p_em_currentMenuLength * num;
-                if (num2 < emi_getTextboxBottomLimit() - emi_getTextboxTopLimit())
+                this.p_em_cursorY = emi_getTextboxTopLimit() + (this.p_em_currentMenuPointer - this.p_em_currentMenuScroll) * lineHeight;
+                int menuHeight = this.p_em_currentMenuLength * lineHeight;
+                if (menuHeight < emi_getTextboxBottomLimit() - emi_getTextboxTopLimit())
                 {
-                    this.p_em_cursorY += (emi_getTextboxBottomLimit() - emi_getTextboxTopLimit() - num2 >> 1);
+                    this.p_em_cursorY += (emi_getTextboxBottomLimit() - emi_getTextboxTopLimit() - menuHeight >> 1);
                 }
             }
             else
@@ -671,34 +671,34 @@ namespace TalteVan
             {
                 return;
             }
-            int num = y + (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1);
-            int num2 = (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1);
-            int num3 = gap >> 1;
-            int num4 = 150 - num3;
-            int num5 = 150 + num3;
-            int num6 = ((num2 & 1) != 0) ? num2 : (num2 + 1);
-            bool flag = false;
-            if (num4 - num6 < 0)
+            int centerY = y + (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1);
+            int halfHeight = (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1);
+            int halfGap = gap >> 1;
+            int leftX = 150 - halfGap;
+            int rightX = 150 + halfGap;
+            int arrowWidth = ((halfHeight & 1) != 0) ? halfHeight : (halfHeight + 1);
+            bool clamped = false;
+            if (leftX - arrowWidth < 0)
             {
-                num4 = num6;
-                flag = true;
+                leftX = arrowWidth;
+                clamped = true;
             }
-            if (num5 + num6 >= 300)
+            if (rightX + arrowWidth >= 300)
             {
-                num5 = 300 - num6;
-                flag = true;
+                rightX = 300 - arrowWidth;
+                clamped = true;
             }
-            if (!flag || this.cursorBlink)
+            if (!clamped || this.cursorBlink)
             {
                 gfx_setColor(this.p_em_isPointerOnArrow(0) ? 14725967 : 16762940);
                 if (left)
                 {
-                    gfx_fillTriangle(num4 - 1, num - num2, num4 - num6, num, num4 - 1, num + num2);
+                    gfx_fillTriangle(leftX - 1, centerY - halfHeight, leftX - arrowWidth, centerY, leftX - 1, centerY + halfHeight);
                 }
                 gfx_setColor(this.p_em_isPointerOnArrow(1) ? 14725967 : 16762940);
                 if (right)
                 {
-                    gfx_fillTriangle(num5 + 1, num - num2, num5 + num6, num, num5 + 1, num + num2);
+                    gfx_fillTriangle(rightX + 1, centerY - halfHeight, rightX + arrowWidth, centerY, rightX + 1, centerY + halfHeight);
                 }
             }
         }
@@ -735,21 +735,21 @@ namespace TalteVan
                 back_text_index = -1;
             }
             gfx_setBackgroundColor(0);
-            bool flag = false;
-            bool flag2 = false;
+            bool selectPressed = false;
+            bool backPressed = false;
             if (this.p_touchdata[this.p_mt_last].upy > 499 - gfx_getFontHeight(3) && this.p_touchdata[this.p_mt_last].upy < 500)
             {
                 if (this.p_touchdata[this.p_mt_last].upx < 150 - gfx_getFontHeight(3))
                 {
-                    flag = true;
+                    selectPressed = true;
                 }
                 else if (this.p_touchdata[this.p_mt_last].upx > 150 + gfx_getFontHeight(3))
                 {
-                    flag2 = true;
+                    backPressed = true;
                 }
             }
             gfx_setColor(16762940);
-            if (flag)
+            if (selectPressed)
             {
                 gfx_setColor(14725967);
             }
@@ -758,7 +758,7 @@ namespace TalteVan
                 gfx_drawString((!this.p_mainGroupsLoaded) ? 0 : 3, this.p_allTexts[select_text_index], 4, 499, 36);
             }
             gfx_setColor(16762940);
-            if (flag2)
+            if (backPressed)
             {
                 gfx_setColor(14725967);
             }
