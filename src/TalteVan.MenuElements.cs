@@ -14,19 +14,19 @@ namespace TalteVan
             }
             if (!p_em_scrolled && cyrerio_isKey(k, 57))
             {
-                debug_text((TalteVan.CyrerioString)"POINTER RELEASED");
+                debug_text("POINTER RELEASED");
                 if (p_tb_inputHandleFlags == 0 && (p_em_currentMenuType == 0 || p_em_currentMenuType == 5) && p_em_currentMenuType != 2)
                 {
                     if (emi_isPointerOnUpArrow())
                     {
-                        debug_text((TalteVan.CyrerioString)"TRIGGER 5z");
+                        debug_text("TRIGGER 5z");
                         mrp_keyPressed(58);
                         mrp_keyReleased(58);
                         return;
                     }
                     if (emi_isPointerOnDownArrow())
                     {
-                        debug_text((TalteVan.CyrerioString)"TRIGGER 6z");
+                        debug_text("TRIGGER 6z");
                         mrp_keyPressed(59);
                         mrp_keyReleased(59);
                         return;
@@ -36,36 +36,36 @@ namespace TalteVan
                 {
                     if (p_touchdata[p_mt_last].upx < 150 - gfx_getFontHeight(3))
                     {
-                        debug_text((TalteVan.CyrerioString)"TRIGGER 1d");
+                        debug_text("TRIGGER 1d");
                         mrp_keyPressed(62);
                     }
                     else if (p_touchdata[p_mt_last].upx > 150 + gfx_getFontHeight(3))
                     {
-                        debug_text((TalteVan.CyrerioString)"TRIGGER 2d");
+                        debug_text("TRIGGER 2d");
                         mrp_keyPressed(63);
                     }
                     if (p_tb_inputHandleFlags == 0 && p_em_currentMenuType != 2)
                     {
                         if (p_em_isPointerOnArrow(1))
                         {
-                            debug_text((TalteVan.CyrerioString)"TRIGGER 3e");
+                            debug_text("TRIGGER 3e");
                             mrp_keyPressed(61);
                         }
                         if (p_em_isPointerOnArrow(0))
                         {
-                            debug_text((TalteVan.CyrerioString)"TRIGGER 4e");
+                            debug_text("TRIGGER 4e");
                             mrp_keyPressed(60);
                         }
                     }
                 }
                 else if (p_em_isPointerOnArrow(1))
                 {
-                    debug_text((TalteVan.CyrerioString)"TRIGGER 3f");
+                    debug_text("TRIGGER 3f");
                     mrp_keyPressed(61);
                 }
                 else if (p_em_isPointerOnArrow(0))
                 {
-                    debug_text((TalteVan.CyrerioString)"TRIGGER 4f");
+                    debug_text("TRIGGER 4f");
                     mrp_keyPressed(60);
                 }
                 else if (!p_em_confirming)
@@ -92,7 +92,7 @@ namespace TalteVan
         public int em_getMenuType(int menuId)
         {
             int menuOffset = this.p_indexTable2[1229 + menuId];
-            return (int)(short)(this.p_indexTable2[1154 + menuOffset] & -32769);
+            return (short)(this.p_indexTable2[1154 + menuOffset] & -32769);
         }
 
         public bool em_isCustomizationActive()
@@ -156,11 +156,11 @@ namespace TalteVan
         {
             int menuId = p_em_menuStack[p_em_stackPos];
             int menuOffset = this.p_indexTable2[1229 + menuId];
-            this.p_em_currentMenuType = (int)(short)(this.p_indexTable2[1154 + menuOffset] & -32769);
+            this.p_em_currentMenuType = (short)(this.p_indexTable2[1154 + menuOffset] & -32769);
             this.p_em_currentMenuTopic = this.p_indexTable2[1154 + (menuOffset + 1)];
             this.p_em_currentMenuLength = 0;
             this.p_em_currentMenuScroll = 0;
-            debug_text((TalteVan.CyrerioString)"init 0");
+            debug_text("init 0");
             p_tb_handleInput(0, false);
             int h = (!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3);
             if (this.p_em_currentMenuType == 5) {
@@ -205,7 +205,7 @@ namespace TalteVan
             else {
                 this.p_em_maxLines = (emi_getTextboxBottomLimit() - emi_getTextboxTopLimit()) / ((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3));
             }
-            debug_text((TalteVan.CyrerioString)("initcurrentmenu: menuid=" + menuId + ", index=" + menuOffset));
+            debug_text("initcurrentmenu: menuid=" + menuId + ", index=" + menuOffset);
             if (this.p_em_currentMenuType == 0 || this.p_em_currentMenuType == 5)
             {
                 int firstEnabled = -1;
@@ -229,7 +229,7 @@ namespace TalteVan
             }
             else if (this.p_em_currentMenuType == 1)
             {
-                TalteVan.CyrerioString menuText = (TalteVan.CyrerioString)"";
+                TalteVan.CyrerioString menuText = "";
                 int elementCount = this.p_indexTable2[1154 + (menuOffset + 2)];
                 int textIndex = this.p_indexTable2[1154 + (menuOffset + 3)];
                 int num7 = elementCount;
@@ -240,7 +240,7 @@ namespace TalteVan
 
                     if (menuId == 3)
                     {
-                        menuText = menuText + (TalteVan.CyrerioString)"\n\n" + (TalteVan.CyrerioString)this.p_allTexts[111];
+                        menuText = menuText + "\n\n" + this.p_allTexts[111];
                     }
                 }
                 p_tb_makeBordered((p_mainGroupsLoaded ? 3 : 0), menuText, 42, emi_getTextboxTopLimit(), 216, emi_getTextboxBottomLimit() - emi_getTextboxTopLimit(), 0, 0, 12, false);
@@ -265,7 +265,7 @@ namespace TalteVan
         
         public void em_pushMenu(int menuid)
         {
-            debug_text((TalteVan.CyrerioString)("push menu: " + menuid));
+            debug_text("push menu: " + menuid);
             if (this.p_em_stackPos >= 0)
             {
                 this.p_em_pointerStack[this.p_em_stackPos] = this.p_em_currentMenuPointer;
@@ -301,7 +301,7 @@ namespace TalteVan
 
         public void em_popMenu()
         {
-            debug_text((TalteVan.CyrerioString)"********************* em_popMenu()");
+            debug_text("********************* em_popMenu()");
             this.p_em_stackPos--;
             this.p_em_currentMenuPointer = this.p_em_pointerStack[this.p_em_stackPos];
             p_em_initCurrentMenu();
@@ -316,7 +316,7 @@ namespace TalteVan
                     return i;
                 }
             }
-            debug_text((TalteVan.CyrerioString)("error menuelement " + elementid + " not found from menu " + menuid));
+            debug_text("error menuelement " + elementid + " not found from menu " + menuid);
             return -1;
         }
 
@@ -333,7 +333,7 @@ namespace TalteVan
 
         public void em_insertElementToPosition(int menuid, int elementid, int pos)
         {
-            debug_text((TalteVan.CyrerioString)("*******em_insertElementAtPosition:" + menuid + "," + elementid + "," + pos));
+            debug_text("*******em_insertElementAtPosition:" + menuid + "," + elementid + "," + pos);
             int menuOffset = this.p_indexTable2[1229 + menuid];
             for (int i = this.p_indexTable2[1154 + (menuOffset + 2)] - 1; i > pos; i--)
             {
@@ -344,16 +344,16 @@ namespace TalteVan
 
         public void em_insertElement(int menuid, int elementid, int beforeElement)
         {
-            debug_text((TalteVan.CyrerioString)("*******em_insertElement:" + menuid + "," + elementid + "," + beforeElement));
+            debug_text("*******em_insertElement:" + menuid + "," + elementid + "," + beforeElement);
             this.em_insertElementToPosition(menuid, elementid, this.em_getElementPosition(menuid, beforeElement));
         }
         public void em_addElement(int menuid, int elementid, int afterElement)
         {
-            debug_text((TalteVan.CyrerioString)("*******em_addElement:" + menuid + "," + elementid + "," + afterElement));
+            debug_text("*******em_addElement:" + menuid + "," + elementid + "," + afterElement);
             int elementPosition = this.em_getElementPosition(menuid, afterElement);
             int menuOffset = this.p_indexTable2[1229 + menuid];
-            debug_text((TalteVan.CyrerioString)("*******new beforeElement pos:" + (menuOffset + 4 + elementPosition)));
-            this.em_insertElement(menuid, elementid, (int)this.p_indexTable2[1154 + (menuOffset + 4 + elementPosition)]);
+            debug_text("*******new beforeElement pos:" + (menuOffset + 4 + elementPosition));
+            this.em_insertElement(menuid, elementid, this.p_indexTable2[1154 + (menuOffset + 4 + elementPosition)]);
         }
         public void em_replaceElement(int menuId, int newId, int oldId)
         {
@@ -428,7 +428,7 @@ namespace TalteVan
             int elementOffset = this.p_em_currentMenuElements[p_em_currentMenuPointer] * 4;
             int optionIndex = this.p_indexTable2[1250 + (elementOffset + 1)];
             TalteVan.StringBuffer stringBuffer = new TalteVan.StringBuffer();
-            stringBuffer.append(p_allTexts[(int)p_indexTable2[1250 + (elementOffset + 3)]]);
+            stringBuffer.append(p_allTexts[p_indexTable2[1250 + (elementOffset + 3)]]);
             if (p_indexTable2[1250 + elementOffset] == 4)
             {
                 stringBuffer.append(" : ");
@@ -438,7 +438,7 @@ namespace TalteVan
             else if (p_indexTable2[1250 + elementOffset] == 6)
             {
                 stringBuffer.append(" : ");
-                stringBuffer.append(p_em_getMultiOptionText(p_em_currentMenuElements[p_em_currentMenuPointer], (int)p_options_multioption[optionIndex]));
+                stringBuffer.append(p_em_getMultiOptionText(p_em_currentMenuElements[p_em_currentMenuPointer], p_options_multioption[optionIndex]));
                 result = gfx_stringWidth(font, stringBuffer.toString());
             }
             else
@@ -472,7 +472,7 @@ namespace TalteVan
                 {
                     if (elementType == 5 || elementType == 6)
                     {
-                        int halfWidth = gfx_stringWidth(3, this.p_allTexts[(int)this.p_indexTable2[1250 + (elementId * 4 + 3)]] + ((elementType == 6) ? ((TalteVan.CyrerioString)" : " + this.p_em_getMultiOptionText(elementId, (int)this.p_options_multioption[optionIndex])) : (TalteVan.CyrerioString)"")) + ((elementType == 6) ? 1 : 1) + 2 + 4 >> 1;
+                        int halfWidth = gfx_stringWidth(3, this.p_allTexts[this.p_indexTable2[1250 + (elementId * 4 + 3)]] + ((elementType == 6) ? (" : " + this.p_em_getMultiOptionText(elementId, this.p_options_multioption[optionIndex])) : "")) + ((elementType == 6) ? 1 : 1) + 2 + 4 >> 1;
                         int upx = this.p_touchdata[this.p_mt_last].upx;
                         pointingLeft = ((upx < 150 - halfWidth || upx < gfx_getFontHeight(3) + 1 >> 1) && !(upx < 150 - halfWidth - (gfx_getFontHeight(3) + 1 >> 1)));
                         pointingRight = ((upx > 150 + halfWidth || upx > 300 - (gfx_getFontHeight(3) + 1 >> 1)) && !(upx > 150 + halfWidth + (gfx_getFontHeight(3) + 1 >> 1)));
