@@ -19,38 +19,38 @@ namespace TalteVan
             }
             else
             {
-                int num = x;
-                int num2 = y;
-                int num3 = x;
-                int num4 = y;
-                int num5 = 0;
-                while (isTokenState(num, num2, 65536))
+                int curX = x;
+                int curY = y;
+                int prevX = x;
+                int prevY = y;
+                int count = 0;
+                while (isTokenState(curX, curY, 65536))
                 {
-                    num3 = num;
-                    num4 = num2;
-                    num5++;
-                    chainOrder[m3_getRoomOffset(num, num2)] = 0;
-                    if (isTokenState(num, num2, 131072))
+                    prevX = curX;
+                    prevY = curY;
+                    count++;
+                    chainOrder[m3_getRoomOffset(curX, curY)] = 0;
+                    if (isTokenState(curX, curY, 131072))
                     {
-                        num--;
+                        curX--;
                     }
-                    else if (isTokenState(num, num2, 262144))
+                    else if (isTokenState(curX, curY, 262144))
                     {
-                        num++;
+                        curX++;
                     }
-                    else if (isTokenState(num, num2, 524288))
+                    else if (isTokenState(curX, curY, 524288))
                     {
-                        num2--;
+                        curY--;
                     }
-                    else if (isTokenState(num, num2, 1048576))
+                    else if (isTokenState(curX, curY, 1048576))
                     {
-                        num2++;
+                        curY++;
                     }
-                    setTokenState(num3, num4, -65537);
-                    setTokenState(num3, num4, -1966081);
+                    setTokenState(prevX, prevY, -65537);
+                    setTokenState(prevX, prevY, -1966081);
                 }
                 setTokenState(x, y, 65536);
-                result = num5;
+                result = count;
             }
             return result;
         }
@@ -67,24 +67,24 @@ namespace TalteVan
 
         public bool isToken(int x, int y)
         {
-            int num = m3_getOffset(x, y);
-            int num2 = m3_getRoomOffsetFromGlobal(x, y);
+            int offset = m3_getOffset(x, y);
+            int roomOffset = m3_getRoomOffsetFromGlobal(x, y);
             bool result;
-            if (tokenDelta[num2] != 0)
+            if (tokenDelta[roomOffset] != 0)
             {
                 result = false;
             }
             else
             {
-                result = (levelMap[num] != 5 && levelMap[num] < 35 && levelMap[num] != 0 && (tokenRoom[num2] & 120) != 0);
+                result = (levelMap[offset] != 5 && levelMap[offset] < 35 && levelMap[offset] != 0 && (tokenRoom[roomOffset] & 120) != 0);
             }
             return result;
         }
 
         public void setTokenState(int x, int y, int state)
         {
-            int num = m3_getRoomOffset(x, y);
-            if (tokenDelta[num] != 0 || num < gridWidthT)
+            int roomOffset = m3_getRoomOffset(x, y);
+            if (tokenDelta[roomOffset] != 0 || roomOffset < gridWidthT)
             {
                 return;
             }
@@ -96,12 +96,12 @@ namespace TalteVan
                 case -262145:
                 case -131073:
                 case -65537:
-                    tokenRoom[num] &= state;
+                    tokenRoom[roomOffset] &= state;
                     break;
                 case 65536:
-                    if ((tokenRoom[num] & 120) != 0)
+                    if ((tokenRoom[roomOffset] & 120) != 0)
                     {
-                        tokenRoom[num] |= state;
+                        tokenRoom[roomOffset] |= state;
                         tokenEndX = x;
                         tokenEndY = y;
                     }
@@ -112,8 +112,8 @@ namespace TalteVan
                 case 1048576:
                     if (!isPowerBomb)
                     {
-                        tokenRoom[num] &= -1966081;
-                        tokenRoom[num] |= state;
+                        tokenRoom[roomOffset] &= -1966081;
+                        tokenRoom[roomOffset] |= state;
                     }
                     break;
             }
@@ -121,21 +121,21 @@ namespace TalteVan
 
         public int getNeighbourShineSide(int x, int y)
         {
-            int num = tokenRoom[m3_getRoomOffset(x, y)] & 124;
+            int tokenType = tokenRoom[m3_getRoomOffset(x, y)] & 124;
             int result;
-            if (isTokenState(x - 1, y, 65536) && !isTokenState(x - 1, y, 1966080) && (tokenRoom[m3_getRoomOffset(x - 1, y)] & 124) == num)
+            if (isTokenState(x - 1, y, 65536) && !isTokenState(x - 1, y, 1966080) && (tokenRoom[m3_getRoomOffset(x - 1, y)] & 124) == tokenType)
             {
                 result = 131072;
             }
-            else if (isTokenState(x + 1, y, 65536) && !isTokenState(x + 1, y, 1966080) && (tokenRoom[m3_getRoomOffset(x + 1, y)] & 124) == num)
+            else if (isTokenState(x + 1, y, 65536) && !isTokenState(x + 1, y, 1966080) && (tokenRoom[m3_getRoomOffset(x + 1, y)] & 124) == tokenType)
             {
                 result = 262144;
             }
-            else if (isTokenState(x, y - 1, 65536) && !isTokenState(x, y - 1, 1966080) && (tokenRoom[m3_getRoomOffset(x, y - 1)] & 124) == num)
+            else if (isTokenState(x, y - 1, 65536) && !isTokenState(x, y - 1, 1966080) && (tokenRoom[m3_getRoomOffset(x, y - 1)] & 124) == tokenType)
             {
                 result = 524288;
             }
-            else if (isTokenState(x, y + 1, 65536) && !isTokenState(x, y + 1, 1966080) && (tokenRoom[m3_getRoomOffset(x, y + 1)] & 124) == num)
+            else if (isTokenState(x, y + 1, 65536) && !isTokenState(x, y + 1, 1966080) && (tokenRoom[m3_getRoomOffset(x, y + 1)] & 124) == tokenType)
             {
                 result = 1048576;
             }
@@ -207,31 +207,31 @@ namespace TalteVan
         {
             if (off >= 0 && off <= levelMaxOff)
             {
-                int num = off % levelWidthT - roomTX;
-                int num2 = off / levelWidthT - roomTY;
-                int num3 = num2 * gridWidthT + num;
+                int tx = off % levelWidthT - roomTX;
+                int ty = off / levelWidthT - roomTY;
+                int roomOffset = ty * gridWidthT + tx;
                 if (levelMap[off] == 4 && destroy)
                 {
                     levelMap[off] = 3;
-                    particles_addExplosion(getRoomTX2MapX(num) + tileWidthHalf, getRoomTY2MapY(num2) + tileHeightHalf, img_PARTICLE_GROUND2, chainLen);
+                    particles_addExplosion(getRoomTX2MapX(tx) + tileWidthHalf, getRoomTY2MapY(ty) + tileHeightHalf, img_PARTICLE_GROUND2, chainLen);
                 }
                 else if (levelMap[off] == 3 && destroy)
                 {
                     levelMap[off] = 1;
-                    particles_addExplosion(getRoomTX2MapX(num) + tileWidthHalf, getRoomTY2MapY(num2) + tileHeightHalf, img_PARTICLE_GROUND, chainLen);
+                    particles_addExplosion(getRoomTX2MapX(tx) + tileWidthHalf, getRoomTY2MapY(ty) + tileHeightHalf, img_PARTICLE_GROUND, chainLen);
                     statsGroundsNum++;
                 }
-                if (num > 0 && num < gridWidthT - 1 && num2 > 0 && num2 < gridHeightT - 1)
+                if (tx > 0 && tx < gridWidthT - 1 && ty > 0 && ty < gridHeightT - 1)
                 {
                     int value = 0;
-                    value = getGemColor(num3);
+                    value = getGemColor(roomOffset);
                     if (value != -1)
                     {
-                        particles_addGemEffect(getRoomTX2MapX(num) + tileWidthHalf, getRoomTY2MapY(num2) + tileHeightHalf, value, chainLen);
+                        particles_addGemEffect(getRoomTX2MapX(tx) + tileWidthHalf, getRoomTY2MapY(ty) + tileHeightHalf, value, chainLen);
                     }
-                    value = tokenRoom[num3];
-                    statsStoneNum += ((tokenRoom[num3] == 4) ? 1 : 0);
-                    tokenRoom[num3] = (isToken(num + roomTX, num2 + roomTY) || tokenRoom[num3] == 4 ? 2 : tokenRoom[num3]);
+                    value = tokenRoom[roomOffset];
+                    statsStoneNum += ((tokenRoom[roomOffset] == 4) ? 1 : 0);
+                    tokenRoom[roomOffset] = (isToken(tx + roomTX, ty + roomTY) || tokenRoom[roomOffset] == 4 ? 2 : tokenRoom[roomOffset]);
                     updatePowerUpNum(value);
                     if ((value & 128) != 0)
                     {
@@ -239,18 +239,18 @@ namespace TalteVan
                     }
                     if (chainLen < 5 && (value & 128) != 0)
                     {
-                        tokenRoom[num3] = (value & -2031746);
+                        tokenRoom[roomOffset] = (value & -2031746);
                         levelMap[off] = 3;
-                        particles_addExplosion(getRoomTX2MapX(num) + tileWidthHalf, getRoomTY2MapY(num2) + tileHeightHalf, 1378, chainLen);
+                        particles_addExplosion(getRoomTX2MapX(tx) + tileWidthHalf, getRoomTY2MapY(ty) + tileHeightHalf, 1378, chainLen);
                         p_playSound(17, 128, 1);
                     }
-                    else if (chainLen >= 5 && tokenRoom[num3] == 2)
+                    else if (chainLen >= 5 && tokenRoom[roomOffset] == 2)
                     {
-                        particle_addSingle(getRoomTX2MapX(num) + tileWidthHalf, getRoomTY2MapY(num2) + tileHeightHalf, 1391, 32);
+                        particle_addSingle(getRoomTX2MapX(tx) + tileWidthHalf, getRoomTY2MapY(ty) + tileHeightHalf, 1391, 32);
                         moveBezierDT = 0;
-                        addTokenExpTab((short)(getScrPosFromTX(num) + tileWidthHalf), (short)(getScrPosFromTY(num2) + tileHeightHalf), (sbyte)(value & 124));
+                        addTokenExpTab((short)(getScrPosFromTX(tx) + tileWidthHalf), (short)(getScrPosFromTY(ty) + tileHeightHalf), (sbyte)(value & 124));
                     }
-                    if (tokenRoom[num3] == 2 && value != 2)
+                    if (tokenRoom[roomOffset] == 2 && value != 2)
                     {
                         statsTokenNum++;
                         statsScoreNum += 50;
@@ -270,11 +270,11 @@ namespace TalteVan
         {
             if (off >= 0 && off < levelMaxOff)
             {
-                int num = off % levelWidthT - roomTX;
-                int num2 = off / levelWidthT - roomTY;
-                if (num >= 0 && num2 >= 0 && num2 < gridHeightT && num < gridWidthT)
+                int tx = off % levelWidthT - roomTX;
+                int ty = off / levelWidthT - roomTY;
+                if (tx >= 0 && ty >= 0 && ty < gridHeightT && tx < gridWidthT)
                 {
-                    tokenRoom[num2 * gridWidthT + num] |= 2097152;
+                    tokenRoom[ty * gridWidthT + tx] |= 2097152;
                     if (power != 0)
                     {
                         setVibrate(off - 1, power - 1);
@@ -303,7 +303,7 @@ namespace TalteVan
 
         public bool checkNeighbour(int off)
         {
-            int num = off;
+            int current = off;
             longestTempChain++;
             if (longestTempChain > 3)
             {
@@ -312,11 +312,11 @@ namespace TalteVan
             bool result;
             for (int i = 8; i <= 11; i++)
             {
-                if (pathGrid[num] == 0)
+                if (pathGrid[current] == 0)
                 {
-                    if ((off = getTokenNeighbourOff(num, i)) != -1)
+                    if ((off = getTokenNeighbourOff(current, i)) != -1)
                     {
-                        pathGrid[num] = (sbyte)i;
+                        pathGrid[current] = (sbyte)i;
                         checkNeighbour(off);
                         result = true;
                         return result;
@@ -359,8 +359,8 @@ namespace TalteVan
                 {
                     for (int j = 0; j < gridWidthT; j++)
                     {
-                        int num = i * gridWidthT + j;
-                        if (tokenDelta[num] != 0)
+                        int offset = i * gridWidthT + j;
+                        if (tokenDelta[offset] != 0)
                         {
                             result = 3;
                             return result;
@@ -377,10 +377,10 @@ namespace TalteVan
                         {
                             pathGrid[j++] = 0;
                         }
-                        int num2 = k * gridWidthT + i;
+                        int offset = k * gridWidthT + i;
                         longestTempChain = 0;
                         j = 0;
-                        checkNeighbour(num2);
+                        checkNeighbour(offset);
                         if (isPossibleChain)
                         {
                             result = longestTempChain;
@@ -394,13 +394,13 @@ namespace TalteVan
                     CyrerioString p_eventtext = (CyrerioString)"tab[] = {";
                     debug_text((CyrerioString)"AUTOSHUFFLE FOR DATA:");
                     int j = 0;
-                    int num2 = 0;
+                    int offset = 0;
                     for (i = 0; i < gridHeightT; i++)
                     {
                         for (j = 0; j < gridWidthT; j++)
                         {
-                            p_eventtext += (CyrerioString)(tokenRoom[num2] + ",");
-                            num2++;
+                            p_eventtext += (CyrerioString)(tokenRoom[offset] + ",");
+                            offset++;
                         }
                     }
                     debug_text(p_eventtext + (CyrerioString)"};");
@@ -578,18 +578,18 @@ namespace TalteVan
                 }
                 if (isPointInGrid(p_touchdata[p_mt_last].upx, p_touchdata[p_mt_last].upy) && powerupSelector == 0 && p_touchdata[p_mt_last].state == 1)
                 {
-                    int num = (p_touchdata[p_mt_last].upx - wndX - dynaX + levelX) / tileWidth;
-                    int num2 = (p_touchdata[p_mt_last].upy - wndY - dynaY + levelY) / tileHeight;
+                    int mapTX = (p_touchdata[p_mt_last].upx - wndX - dynaX + levelX) / tileWidth;
+                    int mapTY = (p_touchdata[p_mt_last].upy - wndY - dynaY + levelY) / tileHeight;
                     if (p_mt_count > 1)
                     {
                         resetToken();
                     }
                     if (p_mt_count < 2 && p_touchdata[p_mt_last].state == 1)
                     {
-                        if (isRoom(num, num2))
+                        if (isRoom(mapTX, mapTY))
                         {
-                            selectorTX = getRoomTX(num);
-                            selectorTY = getRoomTY(num2);
+                            selectorTX = getRoomTX(mapTX);
+                            selectorTY = getRoomTY(mapTY);
                             selectorToFX();
                             updateCursor();
                         }
@@ -605,7 +605,7 @@ namespace TalteVan
                     moveScreen();
                     if (!isPowerBomb)
                     {
-                        interpolate(tokenEndX, tokenEndY, num - roomTX, num2 - roomTY);
+                        interpolate(tokenEndX, tokenEndY, mapTX - roomTX, mapTY - roomTY);
                     }
                 }
                 positionX = levelX + cursorX - wndX - dynaX;
@@ -671,12 +671,12 @@ namespace TalteVan
         {
             isBrowseH = true;
             isBrowseV = true;
-            bool flag = false;
+            bool atLevelEnd = false;
             if (pathTX == getRoomTX(endLevelTX) && pathTY == getRoomTY(endLevelTY))
             {
-                flag = true;
+                atLevelEnd = true;
             }
-            if (pathTX - selectorTX < 0 && (pathTX == 0 || flag))
+            if (pathTX - selectorTX < 0 && (pathTX == 0 || atLevelEnd))
             {
                 browseArrowX = wndX + dynaX + 27;
                 browseArrowY = getScrPosFromTY(pathTY) + tileHeightHalf;
@@ -699,7 +699,7 @@ namespace TalteVan
                     isBrowseV = false;
                 }
             }
-            else if (pathTX - selectorTX >= 0 && (pathTX == gridWidthT - 1 || flag))
+            else if (pathTX - selectorTX >= 0 && (pathTX == gridWidthT - 1 || atLevelEnd))
             {
                 browseArrowX = wndX + ((dynaX == 0) ? wndWidth : (dynaX + gridWidth)) - 27;
                 browseArrowY = getScrPosFromTY(pathTY) + tileHeightHalf;
@@ -722,7 +722,7 @@ namespace TalteVan
                     isBrowseV = false;
                 }
             }
-            else if (pathTY - selectorTY < 0 && (pathTY == 0 || flag))
+            else if (pathTY - selectorTY < 0 && (pathTY == 0 || atLevelEnd))
             {
                 browseArrowY = wndY + dynaY + 27;
                 browseArrowX = getScrPosFromTX(pathTX) + tileWidthHalf;
@@ -745,7 +745,7 @@ namespace TalteVan
                     isBrowseH = false;
                 }
             }
-            else if (pathTY - selectorTY >= 0 && (pathTY == gridHeightT - 1 || flag))
+            else if (pathTY - selectorTY >= 0 && (pathTY == gridHeightT - 1 || atLevelEnd))
             {
                 browseArrowY = wndY + ((dynaY == 0) ? wndHeight : (dynaY + gridHeight)) - 27;
                 browseArrowX = getScrPosFromTX(pathTX) + tileWidthHalf;
@@ -784,18 +784,18 @@ namespace TalteVan
 
         public bool updateSelectorTXY()
         {
-            int num = (f_cursorX >> 8) / tileWidth + roomTX;
-            int num2 = (f_cursorY >> 8) / tileHeight + roomTY;
-            selectorTX = getRoomTX(num);
-            selectorTY = getRoomTY(num2);
+            int mapTX = (f_cursorX >> 8) / tileWidth + roomTX;
+            int mapTY = (f_cursorY >> 8) / tileHeight + roomTY;
+            selectorTX = getRoomTX(mapTX);
+            selectorTY = getRoomTY(mapTY);
             bool result;
-            if (tokenMap[num2 * levelWidthT + num] == 1 || isCursorNotAllowed(num2 * levelWidthT + num))
+            if (tokenMap[mapTY * levelWidthT + mapTX] == 1 || isCursorNotAllowed(mapTY * levelWidthT + mapTX))
             {
                 result = false;
             }
             else
             {
-                if (isToken(num, num2))
+                if (isToken(mapTX, mapTY))
                 {
                     selectToken(selectorTX, selectorTY);
                 }
@@ -811,10 +811,10 @@ namespace TalteVan
 
         public void moveScreen()
         {
-            int num = wndWidth >> 2;
-            int num2 = wndHeight >> 2;
+            int marginX = wndWidth >> 2;
+            int marginY = wndHeight >> 2;
             moveDelta += f_cameraSpeed;
-            if (p_touchdata[p_mt_last].upx - wndX >= wndWidth - num)
+            if (p_touchdata[p_mt_last].upx - wndX >= wndWidth - marginX)
             {
                 if (levelX - roomX < gridWidth - wndWidth)
                 {
@@ -822,12 +822,12 @@ namespace TalteVan
                     updateCursor();
                 }
             }
-            else if (p_touchdata[p_mt_last].upx - wndX <= num && levelX > roomX)
+            else if (p_touchdata[p_mt_last].upx - wndX <= marginX && levelX > roomX)
             {
                 tileLayer_moveHorizontal(-(moveDelta >> 8));
                 updateCursor();
             }
-            if (p_touchdata[p_mt_last].upy - wndY >= wndHeight - num2 - dynaY)
+            if (p_touchdata[p_mt_last].upy - wndY >= wndHeight - marginY - dynaY)
             {
                 if (levelY - roomY - dynaY < gridHeightT * tileHeight - wndHeight)
                 {
@@ -835,7 +835,7 @@ namespace TalteVan
                     updateCursor();
                 }
             }
-            else if (p_touchdata[p_mt_last].upy - wndY <= num2 && levelY > roomY)
+            else if (p_touchdata[p_mt_last].upy - wndY <= marginY && levelY > roomY)
             {
                 tileLayer_moveVertical(-(moveDelta >> 8));
                 updateCursor();
@@ -873,10 +873,10 @@ namespace TalteVan
                             break;
                     }
                 }
-                int num = chainLen;
+                int oldChainLen = chainLen;
                 chainLen = getChainLen(tokenStartX, tokenStartY);
                 updateTokenVibrate();
-                if (chainLen > num)
+                if (chainLen > oldChainLen)
                 {
                     this.p_playSound(9, 128, 1);
                 }
@@ -987,20 +987,20 @@ namespace TalteVan
 
         public void m3_drawArrowSel(int x, int y, int type)
         {
-            int num = (int)sinTbl[selectedArrowsAngle & 511] >> 13;
+            int swing = (int)sinTbl[selectedArrowsAngle & 511] >> 13;
             switch (type & 1966080)
             {
                 case 131072:
-                    gfx_drawImage(1346, x - tileWidthHalf + num, y, 3, 0);
+                    gfx_drawImage(1346, x - tileWidthHalf + swing, y, 3, 0);
                     return;
                 case 262144:
-                    gfx_drawImage(1347, x + tileWidthHalf + num, y, 3, 0);
+                    gfx_drawImage(1347, x + tileWidthHalf + swing, y, 3, 0);
                     return;
                 case 524288:
-                    gfx_drawImage(1348, x, y - tileHeightHalf + num, 3, 0);
+                    gfx_drawImage(1348, x, y - tileHeightHalf + swing, 3, 0);
                     return;
                 case 1048576:
-                    gfx_drawImage(1349, x, y + tileHeightHalf + num, 3, 0);
+                    gfx_drawImage(1349, x, y + tileHeightHalf + swing, 3, 0);
                     return;
             }
         }
