@@ -391,22 +391,22 @@ namespace TalteVan
                 }
                 if (isReschufflePossible())
                 {
-                    CyrerioString p_eventtext = (CyrerioString)"tab[] = {";
-                    debug_text((CyrerioString)"AUTOSHUFFLE FOR DATA:");
+                    CyrerioString p_eventtext = "tab[] = {";
+                    debug_text("AUTOSHUFFLE FOR DATA:");
                     int j = 0;
                     int offset = 0;
                     for (i = 0; i < gridHeightT; i++)
                     {
                         for (j = 0; j < gridWidthT; j++)
                         {
-                            p_eventtext += (CyrerioString)(tokenRoom[offset] + ",");
+                            p_eventtext += tokenRoom[offset] + ",";
                             offset++;
                         }
                     }
-                    debug_text(p_eventtext + (CyrerioString)"};");
+                    debug_text(p_eventtext + "};");
                     resetToken();
                     reschuffle();
-                    debug_text((CyrerioString)("EVENT: setAutoReschuffle = " + longestTempChain));
+                    debug_text("EVENT: setAutoReschuffle = " + longestTempChain);
                 }
                 result = longestTempChain;
             }
@@ -460,7 +460,7 @@ namespace TalteVan
                     if (!isWaterFlowing && tokenExpTabLen <= 0 && ((isAnimEnd && isAnimFinished) || timerMap <= 0) && gametime - gameOver > 4000)
                     {
                         saveLevelStatistics(0, statsLevelNum, statsScoreNum + timerMap * 100 / timerMapConst * 50, statsTokenNum, statsSpadeNum, statsBombNum, statsSwapNum, StatsReshuffleNum, statsFrozenNum, statsStoneNum, statsLongestChain, timerMap * 100 / timerMapConst, statsGroundsNum * 100 / statsGroundsMax);
-                        m3_initWobble(txt_stringParam(p_allTexts[29], (CyrerioString)("" + statsLevelNum), 1), true);
+                        m3_initWobble(txt_stringParam(p_allTexts[29], "" + statsLevelNum, 1), true);
                         if (isAnimEnd)
                         {
                             this.p_playSound(6, 128, 1);
@@ -987,7 +987,7 @@ namespace TalteVan
 
         public void m3_drawArrowSel(int x, int y, int type)
         {
-            int swing = (int)sinTbl[selectedArrowsAngle & 511] >> 13;
+            int swing = sinTbl[selectedArrowsAngle & 511] >> 13;
             switch (type & 1966080)
             {
                 case 131072:
