@@ -158,16 +158,16 @@ namespace TalteVan
                         switch (tokenExpTab[i].type)
                         {
                             case 8:
-                                gfx_drawImage(img_TOKEN_FIRST, moveBezierX, moveBezierY, 3, 0);
+                                gfx_drawImage(img_TOKEN_FIRST, moveBezierX, moveBezierY, ANCHOR_HVCENTER, 0);
                                 break;
                             case 16:
-                                gfx_drawImage(img_TOKEN_FIRST + 1, moveBezierX, moveBezierY, 3, 0);
+                                gfx_drawImage(img_TOKEN_FIRST + 1, moveBezierX, moveBezierY, ANCHOR_HVCENTER, 0);
                                 break;
                             case 32:
-                                gfx_drawImage(img_TOKEN_FIRST + 2, moveBezierX, moveBezierY, 3, 0);
+                                gfx_drawImage(img_TOKEN_FIRST + 2, moveBezierX, moveBezierY, ANCHOR_HVCENTER, 0);
                                 break;
                             case 64:
-                                gfx_drawImage(img_TOKEN_FIRST + 3, moveBezierX, moveBezierY, 3, 0);
+                                gfx_drawImage(img_TOKEN_FIRST + 3, moveBezierX, moveBezierY, ANCHOR_HVCENTER, 0);
                                 break;
                         }
                     }
@@ -991,16 +991,16 @@ namespace TalteVan
             switch (type & 1966080)
             {
                 case 131072:
-                    gfx_drawImage(1346, x - tileWidthHalf + swing, y, 3, 0);
+                    gfx_drawImage(1346, x - tileWidthHalf + swing, y, ANCHOR_HVCENTER, 0);
                     return;
                 case 262144:
-                    gfx_drawImage(1347, x + tileWidthHalf + swing, y, 3, 0);
+                    gfx_drawImage(1347, x + tileWidthHalf + swing, y, ANCHOR_HVCENTER, 0);
                     return;
                 case 524288:
-                    gfx_drawImage(1348, x, y - tileHeightHalf + swing, 3, 0);
+                    gfx_drawImage(1348, x, y - tileHeightHalf + swing, ANCHOR_HVCENTER, 0);
                     return;
                 case 1048576:
-                    gfx_drawImage(1349, x, y + tileHeightHalf + swing, 3, 0);
+                    gfx_drawImage(1349, x, y + tileHeightHalf + swing, ANCHOR_HVCENTER, 0);
                     return;
             }
         }
