@@ -12,7 +12,7 @@ namespace TalteVan
             {
                 emi_gameMenu_keyReleased(k, p_em_menuStack[p_em_stackPos]);
             }
-            if (!p_em_scrolled && cyrerio_isKey(k, 57))
+            if (!p_em_scrolled && cyrerio_isKey(k, CYRERIO_POINTER_DOWN))
             {
                 debug_text("POINTER RELEASED");
                 if (p_tb_inputHandleFlags == 0 && (p_em_currentMenuType == 0 || p_em_currentMenuType == 5) && p_em_currentMenuType != 2)
@@ -34,12 +34,12 @@ namespace TalteVan
                 }
                 if (p_touchdata[p_mt_last].upy > 499 - gfx_getFontHeight(3) && (!p_em_pointerSelect() || p_em_confirming))
                 {
-                    if (p_touchdata[p_mt_last].upx < 150 - gfx_getFontHeight(3))
+                    if (p_touchdata[p_mt_last].upx < CENTRAL_POINT_XPOS - gfx_getFontHeight(3))
                     {
                         debug_text("TRIGGER 1d");
                         mrp_keyPressed(62);
                     }
-                    else if (p_touchdata[p_mt_last].upx > 150 + gfx_getFontHeight(3))
+                    else if (p_touchdata[p_mt_last].upx > CENTRAL_POINT_XPOS + gfx_getFontHeight(3))
                     {
                         debug_text("TRIGGER 2d");
                         mrp_keyPressed(63);
@@ -474,18 +474,18 @@ namespace TalteVan
                     {
                         int halfWidth = gfx_stringWidth(3, this.p_allTexts[this.p_indexTable2[1250 + (elementId * 4 + 3)]] + ((elementType == 6) ? (" : " + this.p_em_getMultiOptionText(elementId, this.p_options_multioption[optionIndex])) : "")) + ((elementType == 6) ? 1 : 1) + 2 + 4 >> 1;
                         int upx = this.p_touchdata[this.p_mt_last].upx;
-                        pointingLeft = ((upx < 150 - halfWidth || upx < gfx_getFontHeight(3) + 1 >> 1) && !(upx < 150 - halfWidth - (gfx_getFontHeight(3) + 1 >> 1)));
-                        pointingRight = ((upx > 150 + halfWidth || upx > 300 - (gfx_getFontHeight(3) + 1 >> 1)) && !(upx > 150 + halfWidth + (gfx_getFontHeight(3) + 1 >> 1)));
+                        pointingLeft = ((upx < CENTRAL_POINT_XPOS - halfWidth || upx < gfx_getFontHeight(3) + 1 >> 1) && !(upx < CENTRAL_POINT_XPOS - halfWidth - (gfx_getFontHeight(3) + 1 >> 1)));
+                        pointingRight = ((upx > CENTRAL_POINT_XPOS + halfWidth || upx > CANVAS_WIDTH - (gfx_getFontHeight(3) + 1 >> 1)) && !(upx > CENTRAL_POINT_XPOS + halfWidth + (gfx_getFontHeight(3) + 1 >> 1)));
                     }
                 }
             }
-            if (this.p_touchdata[this.p_mt_last].upy > 499 - gfx_getFontHeight(3) && this.p_touchdata[this.p_mt_last].upx > 150 - (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1) && this.p_touchdata[this.p_mt_last].upx < 150 + (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1))
+            if (this.p_touchdata[this.p_mt_last].upy > 499 - gfx_getFontHeight(3) && this.p_touchdata[this.p_mt_last].upx > CENTRAL_POINT_XPOS - (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1) && this.p_touchdata[this.p_mt_last].upx < CENTRAL_POINT_XPOS + (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1))
             {
-                if (this.p_touchdata[this.p_mt_last].upy < 500 + (499 - gfx_getFontHeight(3)) >> 1)
+                if (this.p_touchdata[this.p_mt_last].upy < CANVAS_HEIGHT + (499 - gfx_getFontHeight(3)) >> 1)
                 {
                     pointingUp = true;
                 }
-                if (this.p_touchdata[this.p_mt_last].upy > 500 + (499 - gfx_getFontHeight(3)) >> 1)
+                if (this.p_touchdata[this.p_mt_last].upy > CANVAS_HEIGHT + (499 - gfx_getFontHeight(3)) >> 1)
                 {
                     pointingDown = true;
                 }
@@ -674,8 +674,8 @@ namespace TalteVan
             int centerY = y + (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1);
             int halfHeight = (((!this.p_mainGroupsLoaded) ? 15 : gfx_getFontHeight(3)) >> 1);
             int halfGap = gap >> 1;
-            int leftX = 150 - halfGap;
-            int rightX = 150 + halfGap;
+            int leftX = CENTRAL_POINT_XPOS - halfGap;
+            int rightX = CENTRAL_POINT_XPOS + halfGap;
             int arrowWidth = ((halfHeight & 1) != 0) ? halfHeight : (halfHeight + 1);
             bool clamped = false;
             if (leftX - arrowWidth < 0)
@@ -683,9 +683,9 @@ namespace TalteVan
                 leftX = arrowWidth;
                 clamped = true;
             }
-            if (rightX + arrowWidth >= 300)
+            if (rightX + arrowWidth >= CANVAS_WIDTH)
             {
-                rightX = 300 - arrowWidth;
+                rightX = CANVAS_WIDTH - arrowWidth;
                 clamped = true;
             }
             if (!clamped || this.cursorBlink)
@@ -737,13 +737,13 @@ namespace TalteVan
             gfx_setBackgroundColor(0);
             bool selectPressed = false;
             bool backPressed = false;
-            if (this.p_touchdata[this.p_mt_last].upy > 499 - gfx_getFontHeight(3) && this.p_touchdata[this.p_mt_last].upy < 500)
+            if (this.p_touchdata[this.p_mt_last].upy > 499 - gfx_getFontHeight(3) && this.p_touchdata[this.p_mt_last].upy < CANVAS_HEIGHT)
             {
-                if (this.p_touchdata[this.p_mt_last].upx < 150 - gfx_getFontHeight(3))
+                if (this.p_touchdata[this.p_mt_last].upx < CENTRAL_POINT_XPOS - gfx_getFontHeight(3))
                 {
                     selectPressed = true;
                 }
-                else if (this.p_touchdata[this.p_mt_last].upx > 150 + gfx_getFontHeight(3))
+                else if (this.p_touchdata[this.p_mt_last].upx > CENTRAL_POINT_XPOS + gfx_getFontHeight(3))
                 {
                     backPressed = true;
                 }
@@ -771,7 +771,7 @@ namespace TalteVan
         {
             gfx_setBackgroundColor(0);
             gfx_setColor(15709851);
-            gfx_drawString((!this.p_mainGroupsLoaded) ? 0 : 5, this.p_allTexts[this.p_em_currentMenuTopic], 150, 16, 17);
+            gfx_drawString((!this.p_mainGroupsLoaded) ? 0 : FONT_MENU_TITLE, this.p_allTexts[this.p_em_currentMenuTopic], CENTRAL_POINT_XPOS, 16, 17);
         }
     }
 }
