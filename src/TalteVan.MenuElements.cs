@@ -451,7 +451,7 @@ namespace TalteVan
 
         public TalteVan.CyrerioString p_em_getMultiOptionText(int elementid, int value)
         {
-            return (TalteVan.CyrerioString)"";
+            return "";
 
         }
         public void p_em_setMultiOption(int elementid, int optionIndex, int value)
