@@ -19,60 +19,60 @@ namespace TalteVan
     {
         public CyrerioString bi_getString(ByteInput bi)
         {
-            CyrerioString cyrerioString = (CyrerioString)"";
-            int num = ((bi.pos + 2 > bi.limit && !p_bi_fillbuf_fwd(bi, 2)) ? (-1) : ((bi.buf[bi.pos] & 0xFF) << 8 | (bi.buf[bi.pos + 1] & 0xFF)));
-            if (num < 0 || (bi.pos + (num + 2) > bi.limit && !p_bi_fillbuf_fwd(bi, num + 2)))
+            CyrerioString result = (CyrerioString)"";
+            int remaining = ((bi.pos + 2 > bi.limit && !p_bi_fillbuf_fwd(bi, 2)) ? (-1) : ((bi.buf[bi.pos] & 0xFF) << 8 | (bi.buf[bi.pos + 1] & 0xFF)));
+            if (remaining < 0 || (bi.pos + (remaining + 2) > bi.limit && !p_bi_fillbuf_fwd(bi, remaining + 2)))
             {
                 return null;
             }
             bi.pos += 2;
-            while (num > 0)
+            while (remaining > 0)
             {
                 sbyte[] buf = bi.buf;
-                int num2 = bi.pos;
-                bi.pos = num2 + 1;
-                int num3 = buf[num2] & 0xFF;
-                num--;
-                int num4 = (((num3 & 0x80) != 0) ? (((num3 & 0x20) == 0) ? 1 : (((num3 & 0x10) != 0) ? 3 : 2)) : 0);
-                num3 &= 0x7F >> num4;
-                while (num4-- > 0)
+                int bytePos = bi.pos;
+                bi.pos = bytePos + 1;
+                int codePoint = buf[bytePos] & 0xFF;
+                remaining--;
+                int extraBytes = (((codePoint & 0x80) != 0) ? (((codePoint & 0x20) == 0) ? 1 : (((codePoint & 0x10) != 0) ? 3 : 2)) : 0);
+                codePoint &= 0x7F >> extraBytes;
+                while (extraBytes-- > 0)
                 {
                     sbyte[] buf2 = bi.buf;
-                    int num5 = bi.pos;
-                    bi.pos = num5 + 1;
-                    int num6 = buf2[num5] & 0xFF;
-                    num--;
-                    num3 = (num3 << 6) | (num6 & 0x3F);
+                    int nextBytePos = bi.pos;
+                    bi.pos = nextBytePos + 1;
+                    int nextByte = buf2[nextBytePos] & 0xFF;
+                    remaining--;
+                    codePoint = (codePoint << 6) | (nextByte & 0x3F);
                 }
-                cyrerioString = cyrerioString + (CyrerioString)(char)num3;
+                result = result + (CyrerioString)(char)codePoint;
             }
-            return cyrerioString;
+            return result;
         }
         public int bi_getBytes(ByteInput bi, sbyte[] arr, int start, int len)
         {
-            int num = 0;
+            int total = 0;
             while (len > 0)
             {
-                int num2 = ((4096 < len) ? 4096 : len);
-                if (bi.pos + num2 > bi.limit)
+                int chunk = ((4096 < len) ? 4096 : len);
+                if (bi.pos + chunk > bi.limit)
                 {
-                    p_bi_fillbuf_fwd(bi, num2);
+                    p_bi_fillbuf_fwd(bi, chunk);
                 }
-                num2 = bi.limit - bi.pos;
-                if (num2 > len)
+                chunk = bi.limit - bi.pos;
+                if (chunk > len)
                 {
-                    num2 = len;
+                    chunk = len;
                 }
-                if (num2 <= 0)
+                if (chunk <= 0)
                 {
                     break;
                 }
-                Array.Copy(bi.buf, bi.pos, arr, start + num, num2);
-                bi.pos += num2;
-                num += num2;
-                len -= num2;
+                Array.Copy(bi.buf, bi.pos, arr, start + total, chunk);
+                bi.pos += chunk;
+                total += chunk;
+                len -= chunk;
             }
-            return num;
+            return total;
         }
         public ByteInput p_bi_free(ByteInput bi)
         {
@@ -125,9 +125,9 @@ namespace TalteVan
             {
                 byte[] bytes = BitConverter.GetBytes(data.Length);
                 isolatedStorageFileStream.Write(bytes, 0, 4);
-                byte[] array = new byte[data.Length];
-                Buffer.BlockCopy(data, 0, array, 0, data.Length);
-                isolatedStorageFileStream.Write(array, 0, data.Length);
+                byte[] dataBytes = new byte[data.Length];
+                Buffer.BlockCopy(data, 0, dataBytes, 0, data.Length);
+                isolatedStorageFileStream.Write(dataBytes, 0, data.Length);
                 isolatedStorageFileStream.Close();
                 return true;
             }
@@ -151,15 +151,15 @@ namespace TalteVan
             }
             if (isolatedStorageFileStream != null)
             {
-                byte[] array = new byte[4];
-                isolatedStorageFileStream.Read(array, 0, 4);
-                int num = BitConverter.ToInt32(array, 0);
-                array = new byte[num];
-                isolatedStorageFileStream.Read(array, 0, num);
+                byte[] bytes = new byte[4];
+                isolatedStorageFileStream.Read(bytes, 0, 4);
+                int dataLength = BitConverter.ToInt32(bytes, 0);
+                bytes = new byte[dataLength];
+                isolatedStorageFileStream.Read(bytes, 0, dataLength);
                 isolatedStorageFileStream.Close();
-                sbyte[] array2 = new sbyte[array.Length];
-                Buffer.BlockCopy(array, 0, array2, 0, array.Length);
-                return array2;
+                sbyte[] result = new sbyte[bytes.Length];
+                Buffer.BlockCopy(bytes, 0, result, 0, bytes.Length);
+                return result;
             }
             return null;
         }
@@ -211,10 +211,10 @@ namespace TalteVan
             p_data_istream = ((p_bi_free(p_data_istream) == null) ? data_createFileInput((CyrerioString)("b" + group), filepos) : null);
             for (int i = 0; i < filesize >> 1; i++)
             {
-                short[] obj = shorttable;
-                int num = i;
-                int num2 = (((p_data_istream.pos += 2) <= p_data_istream.limit || p_bi_fillbuf_rev(p_data_istream, 2)) ? ((p_data_istream.buf[p_data_istream.pos - 2] << 8) | (p_data_istream.buf[p_data_istream.pos - 1] & 0xFF)) : (-1));
-                obj[num] = (short)num2;
+                short[] table = shorttable;
+                int index = i;
+                int value = (((p_data_istream.pos += 2) <= p_data_istream.limit || p_bi_fillbuf_rev(p_data_istream, 2)) ? ((p_data_istream.buf[p_data_istream.pos - 2] << 8) | (p_data_istream.buf[p_data_istream.pos - 1] & 0xFF)) : (-1));
+                table[index] = (short)value;
             }
             p_data_istream = p_bi_free(p_data_istream);
             return shorttable;
@@ -249,26 +249,26 @@ namespace TalteVan
         }
         public void be_writeString(CyrerioString str)
         {
-            int num = str.length();
-            int num2 = 0;
-            for (int i = 0; i < num; i++)
+            int charCount = str.length();
+            int utf8Length = 0;
+            for (int i = 0; i < charCount; i++)
             {
                 char c = str.charAt(i);
                 if (c >= '\u0001' && c <= '\u007f')
                 {
-                    num2++;
+                    utf8Length++;
                 }
                 else if (c > '\u07ff')
                 {
-                    num2 += 3;
+                    utf8Length += 3;
                 }
                 else
                 {
-                    num2 += 2;
+                    utf8Length += 2;
                 }
             }
-            be_writeShort((short)num2);
-            for (int j = 0; j < num; j++)
+            be_writeShort((short)utf8Length);
+            for (int j = 0; j < charCount; j++)
             {
                 char c = str.charAt(j);
                 if (c >= '\u0001' && c <= '\u007f')
@@ -291,10 +291,10 @@ namespace TalteVan
         public sbyte[] be_getByteArray()
         {
             p_binaryWriter.Close();
-            byte[] array = ((MemoryStream)p_binaryWriter.BaseStream).ToArray();
-            sbyte[] array2 = new sbyte[array.Length];
-            Buffer.BlockCopy(array, 0, array2, 0, array.Length);
-            return array2;
+            byte[] bytes = ((MemoryStream)p_binaryWriter.BaseStream).ToArray();
+            sbyte[] result = new sbyte[bytes.Length];
+            Buffer.BlockCopy(bytes, 0, result, 0, bytes.Length);
+            return result;
         }
         public void be_close()
         {
@@ -328,13 +328,13 @@ namespace TalteVan
 
         public void p_setPhoneLanguage()
         {
-            CyrerioString cyrerioString = new CyrerioString(System.Globalization.CultureInfo.CurrentUICulture.ToString());
-            debug_text((CyrerioString)"phone locale: [" + cyrerioString + (CyrerioString)"]");
-            for (sbyte b = 0; b < 5; b = (sbyte)(b + 1))
+            CyrerioString locale = new CyrerioString(System.Globalization.CultureInfo.CurrentUICulture.ToString());
+            debug_text((CyrerioString)"phone locale: [" + locale + (CyrerioString)"]");
+            for (sbyte languageIndex = 0; languageIndex < 5; languageIndex = (sbyte)(languageIndex + 1))
             {
-                if (cyrerioString.toUpperCase().startsWith(p_localelist[b]))
+                if (locale.toUpperCase().startsWith(p_localelist[languageIndex]))
                 {
-                    p_options[3] = b;
+                    p_options[3] = languageIndex;
                     return;
                 }
             }
@@ -372,14 +372,14 @@ namespace TalteVan
         }
         public CyrerioString txt_stringParam(CyrerioString s, CyrerioString p1, int n)
         {
-            CyrerioString cyrerioString = (CyrerioString)("%" + n);
-            int num = s.indexOf(cyrerioString);
-            if (num == -1)
+            CyrerioString marker = (CyrerioString)("%" + n);
+            int index = s.indexOf(marker);
+            if (index == -1)
             {
                 return s;
             }
-            CyrerioString cyrerioString2 = s.substring(0, num) + p1 + s.substring(num + cyrerioString.length(), s.length());
-            return cyrerioString2;
+            CyrerioString result = s.substring(0, index) + p1 + s.substring(index + marker.length(), s.length());
+            return result;
         }
         public CyrerioString txt_stringParam(CyrerioString s, CyrerioString[] strings)
         {
@@ -435,33 +435,33 @@ namespace TalteVan
         {
             for (int i = 0; i < p_keyCounter; i++)
             {
-                int num = p_keyBuffer[i];
+                int key = p_keyBuffer[i];
                 if (p_keyTypeBuffer[i])
                 {
-                    p_keys[num] = true;
-                    if (p_tb_inputHandleFlags == 0 || (p_tb_inputHandleFlags != 0 && !p_tb_keyPressed(num)))
+                    p_keys[key] = true;
+                    if (p_tb_inputHandleFlags == 0 || (p_tb_inputHandleFlags != 0 && !p_tb_keyPressed(key)))
                     {
                         if (!p_gameDisplay)
                         {
-                            menu_keyPressed(num);
+                            menu_keyPressed(key);
                         }
                         else
                         {
-                            game_keyPressed(num);
+                            game_keyPressed(key);
                         }
                     }
                     continue;
                 }
-                if (p_keys[num])
+                if (p_keys[key])
                 {
-                    p_keys[num] = false;
+                    p_keys[key] = false;
                     if (!p_gameDisplay)
                     {
-                        menu_keyReleased(num);
+                        menu_keyReleased(key);
                     }
                     else
                     {
-                        game_keyReleased(num);
+                        game_keyReleased(key);
                     }
                 }
             }
@@ -481,8 +481,8 @@ namespace TalteVan
             {
                 for (int i = 0; i < gameKeyCode >> 16; i++)
                 {
-                    int num = p_indexTable2[(gameKeyCode & 0xFFFF) + i];
-                    if (num < 80 && p_keys[num])
+                    int key = p_indexTable2[(gameKeyCode & 0xFFFF) + i];
+                    if (key < 80 && p_keys[key])
                     {
                         return true;
                     }
@@ -758,7 +758,7 @@ namespace TalteVan
             frameNum++;
             p_lasttime = smoothtime;
             p_realtime = p_xna_getCurrentMS() - p_starttime;
-            int num = p_realtime - p_lasttime;
+            int delta = p_realtime - p_lasttime;
             for (int i = 0; i < 3; i++)
             {
                 p_timebuffer[i] = p_timebuffer[i + 1];
@@ -780,7 +780,7 @@ namespace TalteVan
             smoothtime += p_mspf;
             smoothtime += p_realtime - smoothtime >> 2;
             timedelta = smoothtime - timedelta;
-            if (num < -1000 || num > 1000)
+            if (delta < -1000 || delta > 1000)
             {
                 timedelta = 10;
             }
@@ -809,9 +809,9 @@ namespace TalteVan
         }
         public void sfx_loadGroup(int groupIndex)
         {
-            int num = p_indexTable2[1124 + groupIndex];
-            int num2 = p_indexTable2[1118 + groupIndex];
-            int offset = p_indexTable3[65 + num];
+            int firstSound = p_indexTable2[1124 + groupIndex];
+            int soundCount = p_indexTable2[1118 + groupIndex];
+            int offset = p_indexTable3[65 + firstSound];
             if (p_soundGroupLoaded[groupIndex])
             {
                 debug_text((CyrerioString)"soundgroup already loaded");
@@ -819,43 +819,43 @@ namespace TalteVan
             }
             p_soundGroupLoaded[groupIndex] = true;
             System.IO.Stream stream = TitleContainer.OpenStream("s");
-            for (int i = num; i < num + num2; i++)
+            for (int i = firstSound; i < firstSound + soundCount; i++)
             {
                 cyrerio_loading(3, i);
-                int num3 = p_indexTable1[3100 + i];
-                if (num3 != 0)
+                int soundType = p_indexTable1[3100 + i];
+                if (soundType != 0)
                 {
-                    int num4 = p_indexTable2[1130 + i];
-                    int num5 = p_indexTable3[113 + i];
-                    if (num3 == 19 || num3 == 3)
+                    int realIndex = p_indexTable2[1130 + i];
+                    int soundSize = p_indexTable3[113 + i];
+                    if (soundType == 19 || soundType == 3)
                     {
-                        p_soundEffects[num4] = new Sound(stream, offset, offset + num5, num3);
+                        p_soundEffects[realIndex] = new Sound(stream, offset, offset + soundSize, soundType);
                     }
                     else
                     {
-                        debug_text((CyrerioString)("Unsupported sound type=" + num3));
+                        debug_text((CyrerioString)("Unsupported sound type=" + soundType));
                     }
-                    offset += num5;
+                    offset += soundSize;
                 }
             }
             
         }
         public void sfx_unloadGroup(int groupIndex)
         {
-            int num = p_indexTable2[1124 + groupIndex];
-            int num2 = p_indexTable2[1118 + groupIndex];
-            int value = p_indexTable3[65 + num];
+            int firstSound = p_indexTable2[1124 + groupIndex];
+            int soundCount = p_indexTable2[1118 + groupIndex];
+            int value = p_indexTable3[65 + firstSound];
             if (p_soundGroupLoaded[groupIndex])
             {
-                for (int i = num; i < num + num2; i++)
+                for (int i = firstSound; i < firstSound + soundCount; i++)
                 {
                     if (p_indexTable1[3100 + i] != 0)
                     {
-                        int num3 = p_indexTable2[1130 + i];
-                        if (p_soundEffects[num3] != null)
+                        int realIndex = p_indexTable2[1130 + i];
+                        if (p_soundEffects[realIndex] != null)
                         {
-                            p_soundEffects[num3].Close();
-                            p_soundEffects[num3] = null;
+                            p_soundEffects[realIndex].Close();
+                            p_soundEffects[realIndex] = null;
                         }
                     }
                 }
@@ -877,12 +877,12 @@ namespace TalteVan
                 }
                 p_xna_sfx_mediaPlayer_inUse = false;
             }
-            int num = p_indexTable2[1130 + index];
-            int num2 = p_indexTable1[3100 + index];
-            debug_text((CyrerioString)("sfx_playExt " + index + ", " + priority + ", " + loopCount + " type=" + num2 + " realindex=" + num));
-            if (p_soundEffects[num] != null)
+            int realIndex = p_indexTable2[1130 + index];
+            int soundType = p_indexTable1[3100 + index];
+            debug_text((CyrerioString)("sfx_playExt " + index + ", " + priority + ", " + loopCount + " type=" + soundType + " realindex=" + realIndex));
+            if (p_soundEffects[realIndex] != null)
             {
-                p_soundEffects[num].Play(loopCount);
+                p_soundEffects[realIndex].Play(loopCount);
             }
             else
             {
@@ -896,18 +896,18 @@ namespace TalteVan
             {
                 return;
             }
-            int num = p_indexTable2[1130 + index];
-            if (p_soundEffects[num] != null)
+            int realIndex = p_indexTable2[1130 + index];
+            if (p_soundEffects[realIndex] != null)
             {
-                p_soundEffects[num].Stop();
+                p_soundEffects[realIndex].Stop();
             }
         }
         public int sfx_getPlayLength(int index)
         {
-            int num = p_indexTable2[1130 + index];
-            if (p_soundEffects[num] != null)
+            int realIndex = p_indexTable2[1130 + index];
+            if (p_soundEffects[realIndex] != null)
             {
-                return p_soundEffects[num].Length();
+                return p_soundEffects[realIndex].Length();
             }
             return 0;
         }
@@ -957,7 +957,7 @@ namespace TalteVan
             {
                 return;
             }
-            bool flag = MediaPlayer.GameHasControl;
+            bool gameHasControl = MediaPlayer.GameHasControl;
             if (p_xna_sfx_mediaPlayer_inUse)
             {
                 return;
