@@ -19,7 +19,7 @@ namespace TalteVan
     {
         public CyrerioString bi_getString(ByteInput bi)
         {
-            CyrerioString result = (CyrerioString)"";
+            CyrerioString result = "";
             int remaining = ((bi.pos + 2 > bi.limit && !p_bi_fillbuf_fwd(bi, 2)) ? (-1) : ((bi.buf[bi.pos] & 0xFF) << 8 | (bi.buf[bi.pos + 1] & 0xFF)));
             if (remaining < 0 || (bi.pos + (remaining + 2) > bi.limit && !p_bi_fillbuf_fwd(bi, remaining + 2)))
             {
@@ -44,7 +44,7 @@ namespace TalteVan
                     remaining--;
                     codePoint = (codePoint << 6) | (nextByte & 0x3F);
                 }
-                result = result + (CyrerioString)(char)codePoint;
+                result = result + (char)codePoint;
             }
             return result;
         }
@@ -96,7 +96,7 @@ namespace TalteVan
             try
             {
                 System.IO.Stream stream = TitleContainer.OpenStream(filename.toString());
-                stream.Seek((long)skip, SeekOrigin.Begin);
+                stream.Seek(skip, SeekOrigin.Begin);
                 return new DataByteInput
                 {
                     stream = stream,
@@ -183,7 +183,7 @@ namespace TalteVan
             {
                 bytetable = new sbyte[filesize];
             }
-            p_data_istream = ((p_bi_free(p_data_istream) == null) ? data_createFileInput((CyrerioString)("b" + group), filepos) : null);
+            p_data_istream = ((p_bi_free(p_data_istream) == null) ? data_createFileInput("b" + group, filepos) : null);
             bi_getBytes(p_data_istream, bytetable, 0, filesize);
             p_data_istream = p_bi_free(p_data_istream);
             return bytetable;
@@ -194,7 +194,7 @@ namespace TalteVan
             {
                 inttable = new int[filesize >> 2];
             }
-            p_data_istream = ((p_bi_free(p_data_istream) == null) ? data_createFileInput((CyrerioString)("b" + group), filepos) : null);
+            p_data_istream = ((p_bi_free(p_data_istream) == null) ? data_createFileInput("b" + group, filepos) : null);
             for (int i = 0; i < filesize >> 2; i++)
             {
                 inttable[i] = (((p_data_istream.pos += 4) <= p_data_istream.limit || p_bi_fillbuf_rev(p_data_istream, 4)) ? ((p_data_istream.buf[p_data_istream.pos - 4] << 24) | ((p_data_istream.buf[p_data_istream.pos - 3] & 0xFF) << 16) | ((p_data_istream.buf[p_data_istream.pos - 2] & 0xFF) << 8) | (p_data_istream.buf[p_data_istream.pos - 1] & 0xFF)) : (-1));
@@ -208,7 +208,7 @@ namespace TalteVan
             {
                 shorttable = new short[filesize >> 1];
             }
-            p_data_istream = ((p_bi_free(p_data_istream) == null) ? data_createFileInput((CyrerioString)("b" + group), filepos) : null);
+            p_data_istream = ((p_bi_free(p_data_istream) == null) ? data_createFileInput("b" + group, filepos) : null);
             for (int i = 0; i < filesize >> 1; i++)
             {
                 short[] table = shorttable;
@@ -277,13 +277,13 @@ namespace TalteVan
                 }
                 else if (c > '\u07ff')
                 {
-                    p_binaryWriter.Write((byte)(0xE0 | ((int)(c >> 12) & 0xF)));
-                    p_binaryWriter.Write((byte)(0x80 | ((int)(c >> 6) & 0x3F)));
+                    p_binaryWriter.Write((byte)(0xE0 | ((c >> 12) & 0xF)));
+                    p_binaryWriter.Write((byte)(0x80 | ((c >> 6) & 0x3F)));
                     p_binaryWriter.Write((byte)(0x80 | (c & 0x3F)));
                 }
                 else
                 {
-                    p_binaryWriter.Write((byte)(0xC0 | ((int)(c >> 6) & 0x1F)));
+                    p_binaryWriter.Write((byte)(0xC0 | ((c >> 6) & 0x1F)));
                     p_binaryWriter.Write((byte)(0x80 | (c & 0x3F)));
                 }
             }
@@ -329,7 +329,7 @@ namespace TalteVan
         public void p_setPhoneLanguage()
         {
             CyrerioString locale = new CyrerioString(System.Globalization.CultureInfo.CurrentUICulture.ToString());
-            debug_text((CyrerioString)"phone locale: [" + locale + (CyrerioString)"]");
+            debug_text("phone locale: [" + locale + "]");
             for (sbyte languageIndex = 0; languageIndex < 5; languageIndex = (sbyte)(languageIndex + 1))
             {
                 if (locale.toUpperCase().startsWith(p_localelist[languageIndex]))
@@ -342,7 +342,7 @@ namespace TalteVan
         }
         public void txt_unloadGroup(int groupIndex)
         {
-            debug_text((CyrerioString)("unload text group: " + groupIndex));
+            debug_text("unload text group: " + groupIndex);
             for (int i = p_indexTable2[1076 + groupIndex]; i < p_indexTable2[1076 + (groupIndex + 1)]; i++)
             {
                 p_allTexts[i] = null;
@@ -350,19 +350,19 @@ namespace TalteVan
         }
         public void txt_loadGroup(int groupIndex)
         {
-            debug_text((CyrerioString)("load text group: " + groupIndex));
+            debug_text("load text group: " + groupIndex);
             if (p_allTexts[p_indexTable2[1076 + groupIndex]] != null)
             {
-                debug_text((CyrerioString)("textgroup already loaded " + groupIndex + ". not p_loading"));
+                debug_text("textgroup already loaded " + groupIndex + ". not p_loading");
                 return;
             }
             try
             {
-                p_data_istream = ((p_bi_free(p_data_istream) == null) ? data_createFileInput((CyrerioString)"l", p_indexTable3[groupIndex + p_options[3] * 13]) : null);
+                p_data_istream = ((p_bi_free(p_data_istream) == null) ? data_createFileInput("l", p_indexTable3[groupIndex + p_options[3] * 13]) : null);
                 for (int i = p_indexTable2[1076 + groupIndex]; i < p_indexTable2[1076 + (groupIndex + 1)]; i++)
                 {
                     p_allTexts[i] = bi_getString(p_data_istream);
-                    debug_text((CyrerioString)("text[" + i + "] loaded: ") + p_allTexts[i]);
+                    debug_text("text[" + i + "] loaded: " + p_allTexts[i]);
                 }
                 p_data_istream = p_bi_free(p_data_istream);
             }
@@ -372,7 +372,7 @@ namespace TalteVan
         }
         public CyrerioString txt_stringParam(CyrerioString s, CyrerioString p1, int n)
         {
-            CyrerioString marker = (CyrerioString)("%" + n);
+            CyrerioString marker = "%" + n;
             int index = s.indexOf(marker);
             if (index == -1)
             {
@@ -392,7 +392,7 @@ namespace TalteVan
 
         public void cyrerio_resetKeys()
         {
-            debug_text((CyrerioString)"cyrerio_resetKeys()");
+            debug_text("cyrerio_resetKeys()");
             p_keyCounter = 0;
             for (int i = 0; i < 80; i++)
             {
@@ -475,7 +475,7 @@ namespace TalteVan
                 {
                     return p_keys[gameKeyCode];
                 }
-                debug_text((CyrerioString)"ERROR cyrerio_isKey(int gameKeyCode) out of bounds");
+                debug_text("ERROR cyrerio_isKey(int gameKeyCode) out of bounds");
             }
             else
             {
@@ -532,7 +532,7 @@ namespace TalteVan
             }
             mrp_multitouch_reset();
             p_multitouch_initialized = true;
-            debug_text((CyrerioString)"MultiTouch Initialized!");
+            debug_text("MultiTouch Initialized!");
         }
         public void mrp_multitouch_move(int tid, long time, int x, int y)
         {
@@ -814,7 +814,7 @@ namespace TalteVan
             int offset = p_indexTable3[65 + firstSound];
             if (p_soundGroupLoaded[groupIndex])
             {
-                debug_text((CyrerioString)"soundgroup already loaded");
+                debug_text("soundgroup already loaded");
                 return;
             }
             p_soundGroupLoaded[groupIndex] = true;
@@ -833,7 +833,7 @@ namespace TalteVan
                     }
                     else
                     {
-                        debug_text((CyrerioString)("Unsupported sound type=" + soundType));
+                        debug_text("Unsupported sound type=" + soundType);
                     }
                     offset += soundSize;
                 }
@@ -879,19 +879,19 @@ namespace TalteVan
             }
             int realIndex = p_indexTable2[1130 + index];
             int soundType = p_indexTable1[3100 + index];
-            debug_text((CyrerioString)("sfx_playExt " + index + ", " + priority + ", " + loopCount + " type=" + soundType + " realindex=" + realIndex));
+            debug_text("sfx_playExt " + index + ", " + priority + ", " + loopCount + " type=" + soundType + " realindex=" + realIndex);
             if (p_soundEffects[realIndex] != null)
             {
                 p_soundEffects[realIndex].Play(loopCount);
             }
             else
             {
-                debug_text((CyrerioString)("Error: Sound not loaded == sfx_playExt " + index));
+                debug_text("Error: Sound not loaded == sfx_playExt " + index);
             }
         }
         public void sfx_stop(int index)
         {
-            debug_text((CyrerioString)("sfx_stop " + index));
+            debug_text("sfx_stop " + index);
             if (p_indexTable1[3100 + index] == 0)
             {
                 return;
@@ -923,7 +923,7 @@ namespace TalteVan
         }
         public void sfx_stopAll()
         {
-            debug_text((CyrerioString)"sfx_stopAll");
+            debug_text("sfx_stopAll");
             for (int i = 0; i < 24; i++)
             {
                 if (p_soundEffects[i] != null)
@@ -940,7 +940,7 @@ namespace TalteVan
 
         public void sfx_pauseAll()
         {
-            debug_text((CyrerioString)"sfx_pauseAll");
+            debug_text("sfx_pauseAll");
             for (int i = 0; i < 24; i++)
             {
                 if (p_soundEffects[i] != null)
@@ -952,7 +952,7 @@ namespace TalteVan
 
         public void sfx_unpauseAll()
         {
-            debug_text((CyrerioString)"sfx_unpauseAll");
+            debug_text("sfx_unpauseAll");
             if (p_options[0] == 0)
             {
                 return;
@@ -980,7 +980,7 @@ namespace TalteVan
         }
         public CyrerioString xbla_getPlayerId()
         {
-            return (CyrerioString)"";
+            return "";
         }
         public int xbla_leaderboard_load(int leaderboardId, bool pivotGamer, int startingPage, int numScoresPerPage, int timeScope, int valueType)
         {
@@ -1032,7 +1032,7 @@ namespace TalteVan
         public CyrerioString xbla_leaderboard_getAlias(int leaderboardId, int index)
         {
             //  always return a generic alias.
-            return (CyrerioString)"The Dude";
+            return "The Dude";
         }
         public int xbla_leaderboard_getScore(int leaderboardId, int index)
         {
@@ -1071,7 +1071,7 @@ namespace TalteVan
         public CyrerioString xbla_achievements_getId(int index)
         {
             // won't matter if we say blank
-            return (CyrerioString)"";
+            return "";
         }
         public bool xbla_achievement_isHidden(CyrerioString achievementName)
         {
@@ -1080,19 +1080,19 @@ namespace TalteVan
         }
         public CyrerioString xbla_achievement_getDateEarned(CyrerioString achievementKey)
         {
-            return (CyrerioString)"";
+            return "";
         }
         public CyrerioString xbla_achievement_getName(CyrerioString achievementKey)
         {
-            return (CyrerioString)"";
+            return "";
         }
         public CyrerioString xbla_achievement_getDescription(CyrerioString achievementKey)
         {
-            return (CyrerioString)"";
+            return "";
         }
         public CyrerioString xbla_achievement_getHowToEarn(CyrerioString achievementKey)
         {
-            return (CyrerioString)"";
+            return "";
         }
         public bool xbla_achievement_isCompleted(CyrerioString achievementName)
         {
