@@ -865,7 +865,7 @@ namespace TalteVan
 
         public void p_playSound(int index, int priority, int loopCount)
         {
-            if (p_options[0] == 0 || p_indexTable1[3100 + index] == 0)
+            if (p_options[OPT_ENABLE_MUSIC] == 0 || p_indexTable1[3100 + index] == 0)
             {
                 return;
             }
@@ -935,7 +935,7 @@ namespace TalteVan
 
         public void sfx_setOptionSound(int isOn)
         {
-            p_options[0] = (sbyte)isOn;
+            p_options[OPT_ENABLE_MUSIC] = (sbyte)isOn;
         }
 
         public void sfx_pauseAll()
@@ -953,7 +953,7 @@ namespace TalteVan
         public void sfx_unpauseAll()
         {
             debug_text("sfx_unpauseAll");
-            if (p_options[0] == 0)
+            if (p_options[OPT_ENABLE_MUSIC] == 0)
             {
                 return;
             }
