@@ -331,8 +331,8 @@ namespace TalteVan
 				break;
 				case 2:
 				case 18:
-				uint num1 = (uint) ((int) (color >> 24 & (uint) byte.MaxValue) + 1);
-				rgb1 = (uint) ((int) (color & 16711935U) * (int) num1 >> 8) & 16711935U | (uint) ((int) (color >> 8 & (uint) byte.MaxValue | 16711680U) * (int) num1 & 4278255360L);
+				uint alphaScale = (uint) ((int) (color >> 24 & (uint) byte.MaxValue) + 1);
+				rgb1 = (uint) ((int) (color & 16711935U) * (int) alphaScale >> 8) & 16711935U | (uint) ((int) (color >> 8 & (uint) byte.MaxValue | 16711680U) * (int) alphaScale & 4278255360L);
 				break;
 				case 1:
 				case 17:
@@ -475,8 +475,8 @@ namespace TalteVan
 						switch (p_blendmode)
 						{
 							case 18:
-								uint num1 = (uint) ((int) (color1 >> 24 & (uint) byte.MaxValue) + 1);
-								colorint = (uint) ((int) (color1 & 16711935U) * (int) num1 >> 8) & 16711935U | (uint) ((int) (color1 >> 8 & (uint) byte.MaxValue | 16711680U) * (int) num1 & 4278255360L);
+								uint alphaScale = (uint) ((int) (color1 >> 24 & (uint) byte.MaxValue) + 1);
+								colorint = (uint) ((int) (color1 & 16711935U) * (int) alphaScale >> 8) & 16711935U | (uint) ((int) (color1 >> 8 & (uint) byte.MaxValue | 16711680U) * (int) alphaScale & 4278255360L);
 								break;
 							case 17:
 								colorint = color1;
@@ -488,20 +488,20 @@ namespace TalteVan
 					}
 					else
 					{
-						uint num1 = (uint) ((int) (color1 >> 24 & (uint) byte.MaxValue) + 1);
+						uint alphaScale = (uint) ((int) (color1 >> 24 & (uint) byte.MaxValue) + 1);
 						switch (p_blendmode)
 						{
 							case 0:
 								colorint = color1 | 4278190080U;
 								break;
 							case 2:
-								colorint = (uint) ((int) (color1 & 16711935U) * (int) num1 >> 8) & 16711935U | (uint) ((int) (color1 >> 8 & (uint) byte.MaxValue | 16711680U) * (int) num1 & 4278255360L);
+								colorint = (uint) ((int) (color1 & 16711935U) * (int) alphaScale >> 8) & 16711935U | (uint) ((int) (color1 >> 8 & (uint) byte.MaxValue | 16711680U) * (int) alphaScale & 4278255360L);
 								break;
 							case 1:
 								colorint = color1;
 								break;
 							case 18:
-								colorint = (uint) ((int) (color1 & 16711935U) * (int) num1 >> 8) & 16711935U | (uint) ((int) (color1 >> 8 & (uint) byte.MaxValue | 16711680U) * (int) num1 & 4278255360L);
+								colorint = (uint) ((int) (color1 & 16711935U) * (int) alphaScale >> 8) & 16711935U | (uint) ((int) (color1 >> 8 & (uint) byte.MaxValue | 16711680U) * (int) alphaScale & 4278255360L);
 								break;
 							case 17:
 								colorint = color1;
@@ -676,21 +676,21 @@ namespace TalteVan
 				{
 					if (this.p_lb_fillScreen)
 					{
-						CyrerioString str1 = this.p_allTexts[20];
+						CyrerioString loadingText = this.p_allTexts[20];
 						for (int index = 0; index < 1 + this.p_loadingBoxCounter % 3; ++index)
-						str1 += (CyrerioString) ".";
+						loadingText += (CyrerioString) ".";
 						this.p_loadingBoxCounter++;
 						int width = gfx_stringWidth(0, p_allTexts[20] + (CyrerioString) "...");
-						int num = width + (width >> 2);
+						int boxWidth = width + (width >> 2);
 						int height = gfx_getFontHeight(0);
 						int y = 250 - (height >> 1) - height;
 						gfx_setColor(0);
-						gfx_fillRect(150 - (num >> 1) - 1, y + 2, num, height << 1);
+						gfx_fillRect(150 - (boxWidth >> 1) - 1, y + 2, boxWidth, height << 1);
 						gfx_setColor(7690295);
-						gfx_fillRect(150 - (num >> 1), y, num, height << 1);
+						gfx_fillRect(150 - (boxWidth >> 1), y, boxWidth, height << 1);
 						gfx_setColor(15709851);
-						gfx_drawRect(150 - (num >> 1), y, num, height << 1);
-						gfx_drawString(0, str1, 150 - (gfx_stringWidth(0, p_allTexts[20] + (CyrerioString) "...") >> 1), 250, 36);
+						gfx_drawRect(150 - (boxWidth >> 1), y, boxWidth, height << 1);
+						gfx_drawString(0, loadingText, 150 - (gfx_stringWidth(0, p_allTexts[20] + (CyrerioString) "...") >> 1), 250, 36);
 						this.p_lb_fillScreen = false;
 					}
 					else
@@ -706,8 +706,8 @@ namespace TalteVan
 		public void cyrerio_loading(int callerId, int objectId)
 		{
 			mrp_doTime();
-			long num = p_xna_getCurrentMS() - this.p_lastloadtime;
-			if (num >= 0L && num < 50L)
+			long elapsed = p_xna_getCurrentMS() - this.p_lastloadtime;
+			if (elapsed >= 0L && elapsed < 50L)
 				return;
 			if (!mainTextLoaded)
 				return;
