@@ -156,7 +156,7 @@ namespace TalteVan
 		
 		public int gfx_getFontHeight(int font)
 		{
-			return (font & 0x7F) < 3 ? 0 : (int)p_indexTable1[3096 + ((font & 0x7F) - 3)];
+			return (font & 0x7F) < 3 ? 0 : p_indexTable1[3096 + ((font & 0x7F) - 3)];
 		}
 		
 		public int gfx_stringWidth(int font, CyrerioString str)
@@ -564,7 +564,7 @@ namespace TalteVan
 		
 		public void p_loadOptions()
 		{
-			p_options = cyrerio_loadData((CyrerioString) "ropt");
+			p_options = cyrerio_loadData("ropt");
 			if(p_options == null || p_options.Length != 160)
 			{
 				if(p_options != null)
@@ -573,18 +573,18 @@ namespace TalteVan
 				for(int i = 0; i < 160; i++)
 					p_options[i] = 0;
 				p_options[0] = 1;
-				debug_text((CyrerioString) "soundoption index: ");
+				debug_text("soundoption index: ");
 				p_options[1] = 1;
-				debug_text((CyrerioString) ("vibraoption index: " + 1));
+				debug_text("vibraoption index: " + 1);
 				p_options[3] = -1;
-				debug_text((CyrerioString) ("options size: " + 160));
+				debug_text("options size: " + 160);
 			}
 			p_setPhoneLanguage();
 		}
 		
 		public void cyrerio_saveOptions()
 		{
-			cyrerio_saveData((CyrerioString) "ropt", p_options);
+			cyrerio_saveData("ropt", p_options);
 		}
 		
 		public void cyrerio_setIntOption(int index, int value)
@@ -597,7 +597,7 @@ namespace TalteVan
 		
 		public int cyrerio_getIntOption(int index)
 		{
-			return ((int) p_options[index] & (int) byte.MaxValue) << 24 | ((int) p_options[index + 1] & (int) byte.MaxValue) << 16 | ((int) p_options[index + 2] & (int) byte.MaxValue) << 8 | (int) p_options[index + 3] & (int) byte.MaxValue;
+			return (p_options[index] & byte.MaxValue) << 24 | (p_options[index + 1] & byte.MaxValue) << 16 | (p_options[index + 2] & byte.MaxValue) << 8 | p_options[index + 3] & byte.MaxValue;
 		}
 		
 		public void p_freeIndexTables()
@@ -610,7 +610,7 @@ namespace TalteVan
 		
 		public void p_loadIndexTables()
 		{
-			p_data_istream = p_bi_free(p_data_istream) == null ? (ByteInput) data_createFileInput((CyrerioString) "i", 0) : (ByteInput) null;
+			p_data_istream = p_bi_free(p_data_istream) == null ? data_createFileInput("i", 0) : null;
 			p_indexTable1 = new sbyte[3124];
 			bi_getBytes(p_data_istream, p_indexTable1, 0, 3124);
 			p_indexTable2 = new short[2399];
@@ -656,7 +656,7 @@ namespace TalteVan
 				if (!this.p_em_selectLanguageActive)
 				gfx_drawString(0, this.p_allTexts[2], this.dynamic_X_RES / 2, this.dynamic_Y_RES / 2, 33);
 				else
-				gfx_drawString(0, (CyrerioString) "Orientation not supported", this.dynamic_X_RES / 2, this.dynamic_Y_RES / 2, 33);
+				gfx_drawString(0, "Orientation not supported", this.dynamic_X_RES / 2, this.dynamic_Y_RES / 2, 33);
 				if (!this.p_inDisabledOrientation)
 				{
 					this.p_inDisabledOrientation = true;
@@ -678,9 +678,9 @@ namespace TalteVan
 					{
 						CyrerioString loadingText = this.p_allTexts[20];
 						for (int index = 0; index < 1 + this.p_loadingBoxCounter % 3; ++index)
-						loadingText += (CyrerioString) ".";
+						loadingText += ".";
 						this.p_loadingBoxCounter++;
-						int width = gfx_stringWidth(0, p_allTexts[20] + (CyrerioString) "...");
+						int width = gfx_stringWidth(0, p_allTexts[20] + "...");
 						int boxWidth = width + (width >> 2);
 						int height = gfx_getFontHeight(0);
 						int y = 250 - (height >> 1) - height;
@@ -690,7 +690,7 @@ namespace TalteVan
 						gfx_fillRect(150 - (boxWidth >> 1), y, boxWidth, height << 1);
 						gfx_setColor(15709851);
 						gfx_drawRect(150 - (boxWidth >> 1), y, boxWidth, height << 1);
-						gfx_drawString(0, loadingText, 150 - (gfx_stringWidth(0, p_allTexts[20] + (CyrerioString) "...") >> 1), 250, 36);
+						gfx_drawString(0, loadingText, 150 - (gfx_stringWidth(0, p_allTexts[20] + "...") >> 1), 250, 36);
 						this.p_lb_fillScreen = false;
 					}
 					else
@@ -711,8 +711,8 @@ namespace TalteVan
 				return;
 			if (!mainTextLoaded)
 				return;
-			cyrerio_setSoftkeyText1((CyrerioString) " ");
-			cyrerio_setSoftkeyText2((CyrerioString) " ");
+			cyrerio_setSoftkeyText1(" ");
+			cyrerio_setSoftkeyText2(" ");
 
 			if(p_mainGroupsLoaded)
 				game_loadingCallback(callerId, objectId);
@@ -730,7 +730,7 @@ namespace TalteVan
 		public void hideNotify()
 		{
 			if (this.p_em_introMode && !this.p_em_confirming && !this.p_initializingState)
-				mrp_keyPressed((int) this.p_indexTable2[8] - 10);
+				mrp_keyPressed(this.p_indexTable2[8] - 10);
 			this.repaintAll = true;
 			sfx_pauseAll();
 			if (this.p_gameDisplay && !this.p_initializingState)
@@ -747,7 +747,7 @@ namespace TalteVan
 			this.repaintScreen = true;
 			sfx_unpauseAll();
 			if (this.p_em_introMode && !this.p_em_confirming && !this.p_initializingState)
-				mrp_keyPressed((int) this.p_indexTable2[8] - 10);
+				mrp_keyPressed(this.p_indexTable2[8] - 10);
 		}
 		
 		public bool cyrerio_isPointerOnSoftkey1()
