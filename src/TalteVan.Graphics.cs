@@ -572,7 +572,7 @@ namespace TalteVan
 				p_options = new sbyte[160];
 				for(int i = 0; i < 160; i++)
 					p_options[i] = 0;
-				p_options[0] = 1;
+				p_options[OPT_ENABLE_MUSIC] = 1;
 				debug_text("soundoption index: ");
 				p_options[1] = 1;
 				debug_text("vibraoption index: " + 1);
@@ -676,11 +676,11 @@ namespace TalteVan
 				{
 					if (this.p_lb_fillScreen)
 					{
-						CyrerioString loadingText = this.p_allTexts[20];
+						CyrerioString loadingText = this.p_allTexts[TEXT_LOADING];
 						for (int index = 0; index < 1 + this.p_loadingBoxCounter % 3; ++index)
 						loadingText += ".";
 						this.p_loadingBoxCounter++;
-						int width = gfx_stringWidth(0, p_allTexts[20] + "...");
+						int width = gfx_stringWidth(0, p_allTexts[TEXT_LOADING] + "...");
 						int boxWidth = width + (width >> 2);
 						int height = gfx_getFontHeight(0);
 						int y = 250 - (height >> 1) - height;
@@ -690,7 +690,7 @@ namespace TalteVan
 						gfx_fillRect(150 - (boxWidth >> 1), y, boxWidth, height << 1);
 						gfx_setColor(15709851);
 						gfx_drawRect(150 - (boxWidth >> 1), y, boxWidth, height << 1);
-						gfx_drawString(0, loadingText, 150 - (gfx_stringWidth(0, p_allTexts[20] + "...") >> 1), 250, 36);
+						gfx_drawString(0, loadingText, 150 - (gfx_stringWidth(0, p_allTexts[TEXT_LOADING] + "...") >> 1), 250, 36);
 						this.p_lb_fillScreen = false;
 					}
 					else
