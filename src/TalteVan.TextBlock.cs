@@ -97,7 +97,7 @@ public partial class TalteVan // textblock functions
                         // Option checkbox / Settings menu
                         if (type == 4)
                         {
-                            text = text + (CyrerioString)" : ";
+                            text = text + " : ";
                             if (p_options[extra1] == 1)
                             {
                                 text = text + p_allTexts[11];
@@ -110,7 +110,7 @@ public partial class TalteVan // textblock functions
 
                         if (type == 6)
                         {
-                            text = text + (CyrerioString)" : ";
+                            text = text + " : ";
                             text = text + p_em_getMultiOptionText(p_em_currentMenuElements[i], p_options_multioption[extra1]);
                         }
 
@@ -155,7 +155,7 @@ public partial class TalteVan // textblock functions
                                 int x1;
                                 if (type == 6)
                                 {
-                                    x1 = gfx_stringWidth(3, p_allTexts[p_indexTable2[1250 + ((index >> 2) * 4) + 3]] + (CyrerioString)" : " + p_em_getMultiOptionText(index >> 2, p_options_multioption[extra1])) + 1 + 2 + 4;
+                                    x1 = gfx_stringWidth(3, p_allTexts[p_indexTable2[1250 + ((index >> 2) * 4) + 3]] + " : " + p_em_getMultiOptionText(index >> 2, p_options_multioption[extra1])) + 1 + 2 + 4;
                                 }
                                 else
                                 {
@@ -384,7 +384,7 @@ public partial class TalteVan // textblock functions
     // Perform scrolling when needed.
     public void p_tb_updateSmoothScroll()
     {
-        if (p_tb_text == (CyrerioString)null) // important for multiple overlapping boxes
+        if (p_tb_text == null) // important for multiple overlapping boxes
         {
             return;
         }
@@ -433,7 +433,7 @@ public partial class TalteVan // textblock functions
 
         for (int i = 0; i < (p_tb_lineCount); ++i)
         {
-            if ((p_tb_lines[i]) <= p_tb_scroll >> 10 && (int)p_tb_lines[i + 1] > p_tb_scroll >> 10)
+            if ((p_tb_lines[i]) <= p_tb_scroll >> 10 && p_tb_lines[i + 1] > p_tb_scroll >> 10)
             {
                 p_tbCurrentLine = i;
                 break;
@@ -648,7 +648,7 @@ public partial class TalteVan // textblock functions
         // One line may contain multiple stuff!
 
         int fontheight = gfx_getFontHeight(font);
-        int spacewidth = gfx_stringWidth(font, (CyrerioString)" "); // spacebar
+        int spacewidth = gfx_stringWidth(font, " "); // spacebar
         int tempy = 0; // maximum stuff height on current line
         int text_align = emulateOld ? 2 : 0; // 0 = left, 1 = right, 2 = center
 
@@ -798,7 +798,7 @@ public partial class TalteVan // textblock functions
                             // Add a fontchange
                             p_tb_stuff[stuffIndex++] = (short)(-(tempNum + 1));
                             font = tbi_getFont(id, tempNum);
-                            spacewidth = gfx_stringWidth(font, (CyrerioString)" ");
+                            spacewidth = gfx_stringWidth(font, " ");
                             fontheight = gfx_getFontHeight(font);
 
                             if (x == tempx)
@@ -1090,7 +1090,7 @@ public partial class TalteVan // textblock functions
             p_tb_lines[linepos++] = (short)y;
         }
 
-        debug_text((CyrerioString)("TEST TEST: " + y + " " + stuffIndex));
+        debug_text("TEST TEST: " + y + " " + stuffIndex);
         p_tb_stuffHeight = y;
         p_tb_stuffCount = stuffIndex;
         p_tb_imageCount = imageIndex;
@@ -1221,17 +1221,17 @@ public partial class TalteVan // textblock functions
         p_tbTextX = p_tbBorderX;
         p_tbTextY = p_tbBorderY;
 
-        debug_text((CyrerioString)("p_tbTextY right now 1: " + p_tbTextY));
+        debug_text("p_tbTextY right now 1: " + p_tbTextY);
         int textHeight = p_tb_stuffHeight;
-        debug_text((CyrerioString)("border " + p_tbBorderHeight));
-        debug_text((CyrerioString)("text " + textHeight));
+        debug_text("border " + p_tbBorderHeight);
+        debug_text("text " + textHeight);
 
         // Y align
         if (textHeight < p_tbBorderHeight)
         {
             p_tbTextY += ((p_tbBorderHeight - textHeight) >> 1);
         }
-        debug_text((CyrerioString)("p_tbTextY right now 2: " + p_tbTextY));
+        debug_text("p_tbTextY right now 2: " + p_tbTextY);
 
         // Crop the box around the text
         if (crop != 0)
@@ -1274,7 +1274,7 @@ public partial class TalteVan // textblock functions
                 p_tbBorderWidth -= (exbk >> 1);
             }
         }
-        debug_text((CyrerioString)("p_tbTextY right now 3: " + p_tbTextY));
+        debug_text("p_tbTextY right now 3: " + p_tbTextY);
         p_tbBorderX -= borderWidth;
         p_tbBorderY -= borderHeight;
         p_tbBorderWidth += (borderWidth << 1);
@@ -1282,6 +1282,6 @@ public partial class TalteVan // textblock functions
         p_tbFont = font;
 
         p_tbCurrentLine = 0;
-        debug_text((CyrerioString)("p_tbTextY right now 4: " + p_tbTextY));
+        debug_text("p_tbTextY right now 4: " + p_tbTextY);
     }
 }
