@@ -278,7 +278,7 @@ public partial class TalteVan // textblock functions
         int pressedType = p_em_getSoftkeyTextIconPressed(textIndex);
 
         bool pressed = false;
-        if (cyrerio_isKey(57)) // pointer
+        if (cyrerio_isKey(CYRERIO_POINTER_DOWN)) // pointer
         {
             pressed = p_em_isPointerOnSoftkeyIcon(align);
         }
@@ -491,7 +491,7 @@ public partial class TalteVan // textblock functions
             // Pointer normal input
             if ((p_tb_inputHandleFlags & 4) != 0)
             {
-                if (cyrerio_isKey(57))
+                if (cyrerio_isKey(CYRERIO_POINTER_DOWN))
                 {
                     if (emi_isPointerOnUpArrow() || emi_isPointerOnDownArrow())
                     {
@@ -517,7 +517,7 @@ public partial class TalteVan // textblock functions
                     }
                 }
             }
-            if (cyrerio_isKey(57) && p_tb_pointerPressedInside) // pointer
+            if (cyrerio_isKey(CYRERIO_POINTER_DOWN) && p_tb_pointerPressedInside) // pointer
             {
                 // Drag -> scroll
                 p_tb_setScroll(p_tb_pointerOrigScroll + (((p_touchdata[p_mt_last].dny - p_touchdata[p_mt_last].upy)) << 10));
@@ -555,7 +555,7 @@ public partial class TalteVan // textblock functions
         }
         if ((p_tb_inputHandleFlags & 2) == 2)
         {
-            if (cyrerio_isKey(keyCode, 57)) // pointer
+            if (cyrerio_isKey(keyCode, CYRERIO_POINTER_DOWN)) // pointer
             {
                 p_tb_pointerPressedInside = false;
                 // Pointer drag
