@@ -441,7 +441,7 @@ namespace TalteVan
 
         public void m3_setState(int state)
         {
-            int bookNumber = p_options[7];
+            int bookNumber = p_options[OPT_LVL];
             int puzzleLevel = p_options[8];
 
             currentLevel = (bookNumber << 3) + puzzleLevel;
@@ -542,7 +542,7 @@ namespace TalteVan
             m3_restore();
 
             p_playSound(5, 128, 1);
-            p_playSound(7, 0, 0);
+            p_playSound(SND_MG_M3, 0, 0);
         }
 
         public void loadLevelBinaries(int book)
@@ -926,7 +926,7 @@ namespace TalteVan
             }
 
             // SELECT BLOCK GESTURE FLICK -> Choose Token Sequence
-            if (cyrerio_isKey(keyCode, 57))
+            if (cyrerio_isKey(keyCode, CYRERIO_POINTER_DOWN))
             {
                 if(isPointInGrid(p_touchdata[p_mt_last].upx, p_touchdata[p_mt_last].upy) && powerupSelector == 0)
                 {
@@ -971,7 +971,7 @@ namespace TalteVan
                 return;
             }
 
-            if (cyrerio_isKey(keyCode, 57))
+            if (cyrerio_isKey(keyCode, CYRERIO_POINTER_DOWN))
             {
                 if (cyrerio_isPointerOnSoftkey1() && isPowerupAvailable(122880))
                 {
