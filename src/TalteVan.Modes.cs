@@ -614,9 +614,9 @@ namespace TalteVan
             pathData = p_getFile_byte(p_indexTable3[137 + (path_index + ((level - 1) % 8)) * 3], p_indexTable3[137 + (path_index + ((level - 1) % 8)) * 3 + 1], p_indexTable3[137 + (path_index + ((level - 1) % 8)) * 3 + 2], null);
 
             levelMap = new sbyte[10000];
-            sbyte[] obj = p_getFile_byte(p_indexTable3[137 + (map_index + ((level - 1) % 8)) * 3], p_indexTable3[137 + (map_index + ((level - 1) % 8)) * 3 + 1], p_indexTable3[137 + (map_index + ((level - 1) % 8)) * 3 + 2], null);
-            decompressLevel(obj, 0, obj.Length);
-            obj = null;
+            sbyte[] mapData = p_getFile_byte(p_indexTable3[137 + (map_index + ((level - 1) % 8)) * 3], p_indexTable3[137 + (map_index + ((level - 1) % 8)) * 3 + 1], p_indexTable3[137 + (map_index + ((level - 1) % 8)) * 3 + 2], null);
+            decompressLevel(mapData, 0, mapData.Length);
+            mapData = null;
             levelTimes = p_getFile_int(14, 0, 4 * 32, null);
 
             debug_text("######### timerMap = " + timerMap);
