@@ -60,7 +60,7 @@ namespace TalteVan {
 		    gfx_drawImage(1150, 150+(menu_bookAnimAddY>>21)+97, 250-(menu_bookAnimAddY>>21)-119+247, 40, 0); /* right side of a book bottom */
 		    gfx_drawImage(1138+menu_currentBook, 150+(menu_bookAnimAddX>>20), 250+(menu_bookAnimAddY>>20), 3, 0); /* current "magazine" */
 		    if(firstBookView || (menu_lastUnlockedBook<menu_currentBook || (menu_lastUnlockedBook==0&&menu_lastUnlockedLevel==0))){
-			    gfx_drawImage(1142, 247+(menu_bookAnimAddX>>20), 191+(menu_bookAnimAddY>>20), 8, 0); /* "lock" image */
+			    gfx_drawImage(IMAGE_LOCK, 247+(menu_bookAnimAddX>>20), 191+(menu_bookAnimAddY>>20), 8, 0); /* "lock" image */
 			    gfx_drawImage(1143, 247+(menu_bookAnimAddX>>20), 191+(menu_bookAnimAddY>>20), 4, 0);
 		    }
 	    }
@@ -103,11 +103,11 @@ namespace TalteVan {
 		    gfx_drawImage(1138+cc, 150-menu_bookAnim%300+(menu_bookAnimAddX>>20), 250+aa, 3, 0);
 		    gfx_drawImage(1138+h, 150-menu_bookAnim%300+((right?1:-1)*300)+(menu_bookAnimAddX>>20), 250+bb, 3, 0);
 		    if(firstBookView || (menu_lastUnlockedBook<cc || (menu_lastUnlockedBook==0&&menu_lastUnlockedLevel==0))){
-			    gfx_drawImage(1142, 247-menu_bookAnim%300+(menu_bookAnimAddX>>20), 250+aa-59, 8, 0);
+			    gfx_drawImage(IMAGE_LOCK, 247-menu_bookAnim%300+(menu_bookAnimAddX>>20), 250+aa-59, 8, 0);
 			    gfx_drawImage(1143, 247-menu_bookAnim%300+(menu_bookAnimAddX>>20), 250+aa-59+87-87, 4, 0);
 		    }
 		    if(firstBookView || (menu_lastUnlockedBook<h || (menu_lastUnlockedBook==0&&menu_lastUnlockedLevel==0))){
-			    gfx_drawImage(1142, 247-menu_bookAnim%300+((right?1:-1)*300)+(menu_bookAnimAddX>>20), 250+bb-59, 8, 0);
+			    gfx_drawImage(IMAGE_LOCK, 247-menu_bookAnim%300+((right?1:-1)*300)+(menu_bookAnimAddX>>20), 250+bb-59, 8, 0);
 			    gfx_drawImage(1143, 247-menu_bookAnim%300+((right?1:-1)*300)+(menu_bookAnimAddX>>20), 250+bb-59+87-87, 4, 0);
 		    }
 	    }
@@ -560,14 +560,14 @@ namespace TalteVan {
 		    gfx_drawImage(menu_frame_TOP+7,  x+width-gfx_getImageWidth(menu_frame_TOP+7), y + height- gfx_getImageHeight(menu_frame_TOP+7), 20, 0);
 
 		    if(useVingette){
-			    gfx_drawImage(29,
+			    gfx_drawImage(SCP_CAT_USERINTERFACE,
 					    x-9+width,y+9, 24, 1);
-			    gfx_drawImage(29,
+			    gfx_drawImage(SCP_CAT_USERINTERFACE,
 					    x+9, (y-9+height), 36, 3);
 			    if (height>170){
-				    gfx_drawImage(29,
+				    gfx_drawImage(SCP_CAT_USERINTERFACE,
 						    x+9,(y+9), 20, 0);
-				    gfx_drawImage(29,
+				    gfx_drawImage(SCP_CAT_USERINTERFACE,
 						    (x-9+width), (y-9+height), 40, 2);
 			    }
 		    }
@@ -679,25 +679,25 @@ namespace TalteVan {
 			    switch(id){
 			    case 1:
 				    width = cyrerio_getIntOption(20)/1000;
-				    width = gfx_stringWidth(6, width/60+":"+((width%60)<10 ? "0":"")+width%60 );
+				    width = gfx_stringWidth(FONT_COMIC_SANDS_30, width/60+":"+((width%60)<10 ? "0":"")+width%60 );
 				    break;
 			    case 2:
-				    width = gfx_stringWidth(6, ""+game_longestChain);
+				    width = gfx_stringWidth(FONT_COMIC_SANDS_30, ""+game_longestChain);
 				    break;
 			    case 3:
-				    width = gfx_stringWidth(6, txt_addThousandSeparator_s(game_timeBonus, p_allTexts[94]));
+				    width = gfx_stringWidth(FONT_COMIC_SANDS_30, txt_addThousandSeparator_s(game_timeBonus, p_allTexts[TEXT_COMMA]));
 				    break;
 			    case 4:
-				    width = gfx_stringWidth(6, ""+game_tiles);
+				    width = gfx_stringWidth(FONT_COMIC_SANDS_30, ""+game_tiles);
 				    break;
 			    case 5:
-				    width = gfx_stringWidth(6, txt_addThousandSeparator_s(game_score, p_allTexts[94]));
+				    width = gfx_stringWidth(FONT_COMIC_SANDS_30, txt_addThousandSeparator_s(game_score, p_allTexts[TEXT_COMMA]));
 				    break;
 			    case 6:
-				    width = gfx_stringWidth(6, txt_addThousandSeparator_s(getLevelHighscore(menu_selectedBook, menu_selectedLevel),p_allTexts[94]));
+				    width = gfx_stringWidth(FONT_COMIC_SANDS_30, txt_addThousandSeparator_s(getLevelHighscore(menu_selectedBook, menu_selectedLevel),p_allTexts[TEXT_COMMA]));
 				    break;
 			    }
-			    return (width<<16 | gfx_getFontHeight(6));
+			    return (width<<16 | gfx_getFontHeight(FONT_COMIC_SANDS_30));
 		    }
 		    return ((65 << 16) | 64);
 	    }
