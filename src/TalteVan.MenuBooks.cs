@@ -9,7 +9,7 @@ namespace TalteVan {
 		    sbyte heightExMenu = (sbyte)((emi_getTextboxBottomLimit()-emi_getTextboxTopLimit())/emi_getExtendedMenuHeight());
 		    menu_elementLastY = y;
 		    int width = 42+em_getCurrentMenuWidth();
-		    int height = (int)menu_getButtonHeight();
+		    int height = menu_getButtonHeight();
 		    if (elementid == p_em_currentMenuElements[p_em_currentMenuPointer]) {
 			    menu_paintButton(150-(width>>1), y, width, height, 1);
 		    } else {
