@@ -956,7 +956,7 @@ namespace TalteVan
                 {
                     streamreader.ReadBytes(lenData);
                     chk = streamreader.ReadInt32();
-                    lenData = (int)streamreader.ReadInt32();
+                    lenData = streamreader.ReadInt32();
                 }
                 lenData &= -2;
                 byte[] data = streamreader.ReadBytes(lenData);
@@ -1216,7 +1216,7 @@ namespace TalteVan
 
             private static int decodeadpcm(byte[] source, int si, byte[] dest, int di, int bytes, int state)
             {
-                state = (state & -16777216) + 524288 + (int)((short)state);
+                state = (state & -16777216) + 524288 + (short)state;
                 for (; bytes > 0; bytes--)
                 {
                     int code = source[si++];
