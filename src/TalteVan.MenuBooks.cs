@@ -537,10 +537,10 @@ namespace TalteVan {
 		    int endx = x + (width>>1) + gfx_getImageWidth(menu_frame_TOP);
 		    for(xx = x+gfx_getImageWidth(menu_frame_TOP+4), xx2 = x + (width)-gfx_getImageWidth(menu_frame_TOP+5);
 			    xx <= (endx); xx+=gfx_getImageWidth(menu_frame_TOP), xx2-=gfx_getImageWidth(menu_frame_TOP)) {
-			    gfx_drawImage(menu_frame_TOP, xx, y, 20, 0);
-			    gfx_drawImage(menu_frame_TOP, xx2, y, 20, 0);
-			    gfx_drawImage(menu_frame_TOP+1, xx, y + height- gfx_getImageHeight(menu_frame_TOP+1), 20, 0);
-			    gfx_drawImage(menu_frame_TOP+1,  xx2, y + height- gfx_getImageHeight(menu_frame_TOP+1), 20, 0);
+			    gfx_drawImage(menu_frame_TOP, xx, y, ANCHOR_LHCENTER, 0);
+			    gfx_drawImage(menu_frame_TOP, xx2, y, ANCHOR_LHCENTER, 0);
+			    gfx_drawImage(menu_frame_TOP+1, xx, y + height- gfx_getImageHeight(menu_frame_TOP+1), ANCHOR_LHCENTER, 0);
+			    gfx_drawImage(menu_frame_TOP+1,  xx2, y + height- gfx_getImageHeight(menu_frame_TOP+1), ANCHOR_LHCENTER, 0);
 		    }
 
 		    /* side bar */
@@ -549,15 +549,15 @@ namespace TalteVan {
 		    int centery = y+(height>>1)+gfx_getImageHeight(menu_frame_TOP+2);
 		    for(yy=y+gfx_getImageHeight(menu_frame_TOP+4), yy2 = (y + height- gfx_getImageHeight(menu_frame_TOP+5));
 				    yy <= (centery); yy+=gfx_getImageHeight(menu_frame_TOP+2), yy2 -= gfx_getImageHeight(menu_frame_TOP+2)) {
-			    gfx_drawImage(menu_frame_TOP+2, x, yy, 20, 0);
-			    gfx_drawImage(menu_frame_TOP+2, x, yy2, 20, 0);
-			    gfx_drawImage(menu_frame_TOP+3, x+width-gfx_getImageWidth(menu_frame_TOP+3), yy, 20, 0);
-			    gfx_drawImage(menu_frame_TOP+3, x+width-gfx_getImageWidth(menu_frame_TOP+3), yy2, 20, 0);
+			    gfx_drawImage(menu_frame_TOP+2, x, yy, ANCHOR_LHCENTER, 0);
+			    gfx_drawImage(menu_frame_TOP+2, x, yy2, ANCHOR_LHCENTER, 0);
+			    gfx_drawImage(menu_frame_TOP+3, x+width-gfx_getImageWidth(menu_frame_TOP+3), yy, ANCHOR_LHCENTER, 0);
+			    gfx_drawImage(menu_frame_TOP+3, x+width-gfx_getImageWidth(menu_frame_TOP+3), yy2, ANCHOR_LHCENTER, 0);
 		    }
-		    gfx_drawImage(menu_frame_TOP+4,  x, y, 20, 0);
-		    gfx_drawImage(menu_frame_TOP+5,  x+width-gfx_getImageWidth(menu_frame_TOP+5), y, 20, 0);
-		    gfx_drawImage(menu_frame_TOP+6,  x,  y + height- gfx_getImageHeight(menu_frame_TOP+6), 20, 0);
-		    gfx_drawImage(menu_frame_TOP+7,  x+width-gfx_getImageWidth(menu_frame_TOP+7), y + height- gfx_getImageHeight(menu_frame_TOP+7), 20, 0);
+		    gfx_drawImage(menu_frame_TOP+4,  x, y, ANCHOR_LHCENTER, 0);
+		    gfx_drawImage(menu_frame_TOP+5,  x+width-gfx_getImageWidth(menu_frame_TOP+5), y, ANCHOR_LHCENTER, 0);
+		    gfx_drawImage(menu_frame_TOP+6,  x,  y + height- gfx_getImageHeight(menu_frame_TOP+6), ANCHOR_LHCENTER, 0);
+		    gfx_drawImage(menu_frame_TOP+7,  x+width-gfx_getImageWidth(menu_frame_TOP+7), y + height- gfx_getImageHeight(menu_frame_TOP+7), ANCHOR_LHCENTER, 0);
 
 		    if(useVingette){
 			    gfx_drawImage(SCP_CAT_USERINTERFACE,
@@ -566,7 +566,7 @@ namespace TalteVan {
 					    x+9, (y-9+height), 36, 3);
 			    if (height>170){
 				    gfx_drawImage(SCP_CAT_USERINTERFACE,
-						    x+9,(y+9), 20, 0);
+						    x+9,(y+9), ANCHOR_LHCENTER, 0);
 				    gfx_drawImage(SCP_CAT_USERINTERFACE,
 						    (x-9+width), (y-9+height), 40, 2);
 			    }
