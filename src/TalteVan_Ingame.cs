@@ -6,18 +6,18 @@ namespace TalteVan
 		{
 			if (this.isPowerSpade)
 			{
-				int num = this.m3_getOffset(this.getRoom2MapTX(selectorTX), this.getRoom2MapTY(selectorTY));
-				if (this.levelMap[num] == 3 || this.levelMap[num] == 4)
+				int mapOff = this.m3_getOffset(this.getRoom2MapTX(selectorTX), this.getRoom2MapTY(selectorTY));
+				if (this.levelMap[mapOff] == 3 || this.levelMap[mapOff] == 4)
 				{
-					bool isSoftGround = this.levelMap[num] == 3;
-					this.levelMap[num] = 1;
+					bool isSoftGround = this.levelMap[mapOff] == 3;
+					this.levelMap[mapOff] = 1;
 					this.isPowerSpade = false;
 					this.powerupHudAnimEnabled = false;
 					this.notifyHudPowerup |= 2;
 					this.statsSpadeNum++;
 					this.particles_addExplosion(this.getRoomTX2MapX(selectorTX) + tileWidthHalf, this.getRoomTY2MapY(selectorTY) + tileHeightHalf, isSoftGround ? this.img_PARTICLE_GROUND : this.img_PARTICLE_GROUND2, 0);
 					this.particle_addSingle(this.getRoomTX2MapX(selectorTX) + tileWidthHalf, this.getRoomTY2MapY(selectorTY) + tileHeightHalf, 1391, 32);
-					this.checkWaterFlowDirections(num);
+					this.checkWaterFlowDirections(mapOff);
 					this.p_playSound(13, 128, 1);
 				}
 				return true;
@@ -44,8 +44,8 @@ namespace TalteVan
 				}
 				else if (this.m3_setStartChain())
 				{
-					int num = this.m3_getRoomOffset(prevX, prevY);
-					int num2 = this.m3_getRoomOffset(tokenStartX, tokenStartY);
+					int prevOff = this.m3_getRoomOffset(prevX, prevY);
+					int startOff = this.m3_getRoomOffset(tokenStartX, tokenStartY);
 					if (prevX == tokenStartX && prevY == tokenStartY)
 					{
 						this.powerSwapNum = 20;
@@ -55,16 +55,16 @@ namespace TalteVan
 						this.setTokenState(prevX, prevY, -65537);
 						return true;
 					}
-					if ((this.tokenRoom[num] & 120) == (this.tokenRoom[num2] & 120))
+					if ((this.tokenRoom[prevOff] & 120) == (this.tokenRoom[startOff] & 120))
 					{
 						this.setTokenState(tokenStartX, tokenStartY, -65537);
 						return true;
 					}
 					this.particle_addSingle(this.getRoomTX2MapX(prevX) + tileWidthHalf, this.getRoomTY2MapY(prevY) + tileHeightHalf, 1391, 32);
 					this.particle_addSingle(this.getRoomTX2MapX(tokenStartX) + tileWidthHalf, this.getRoomTY2MapY(tokenStartY) + tileHeightHalf, 1391, 32);
-					int num3 = this.tokenRoom[num];
-					this.tokenRoom[num] = this.tokenRoom[num2];
-					this.tokenRoom[num2] = num3;
+					int token = this.tokenRoom[prevOff];
+					this.tokenRoom[prevOff] = this.tokenRoom[startOff];
+					this.tokenRoom[startOff] = token;
 					this.isPowerSwap = false;
 					this.powerupHudAnimEnabled = false;
 					this.notifyHudPowerup |= 8;
@@ -338,8 +338,8 @@ namespace TalteVan
 					}
 				}
 				statsLongestChain = ((chainLen > statsLongestChain) ? chainLen : statsLongestChain);
-				int num = 0;
-				int num2 = 0;
+				int mapOff = 0;
+				int roomOff = 0;
 				explodeShineX = this.getScrPosFromTX(tokenEndX) + tileWidthHalf;
 				explodeShineY = this.getScrPosFromTY(tokenEndY) + tileHeightHalf;
 				switch (this.getChainPower(chainLen))
@@ -374,23 +374,23 @@ namespace TalteVan
 				}
 				this.explode(this.m3_getOffsetFromRoom(tokenEndX, tokenEndY), this.getChainPower(chainLen), destroy);
 				int col = 0;
-				int num3 = 0;
+				int gemColor = 0;
 				for (; col < gridWidthT; col++)
 				{
 					for (int row = gridHeightT - 1; row > 0; row--)
 					{
 						if (this.isTokenState(col, row, 65536))
 						{
-							num2 = row * gridWidthT + col;
-							num3 = this.getGemColor(num2);
-							if (num3 != -1)
+							roomOff = row * gridWidthT + col;
+							gemColor = this.getGemColor(roomOff);
+							if (gemColor != -1)
 							{
-								this.particles_addGemEffect(this.getRoomTX2MapX(col) + tileWidthHalf, this.getRoomTY2MapY(row) + tileHeightHalf, num3, chainOrder[num2]);
+								this.particles_addGemEffect(this.getRoomTX2MapX(col) + tileWidthHalf, this.getRoomTY2MapY(row) + tileHeightHalf, gemColor, chainOrder[roomOff]);
 							}
-							if ((this.tokenRoom[num2] & 128) != 0)
+							if ((this.tokenRoom[roomOff] & 128) != 0)
 							{
-								this.tokenRoom[num2] &= -2031746;
-								this.particles_addExplosion(this.getRoomTX2MapX(col) + tileWidthHalf, this.getRoomTY2MapY(row) + tileHeightHalf, 1378, chainOrder[num2]);
+								this.tokenRoom[roomOff] &= -2031746;
+								this.particles_addExplosion(this.getRoomTX2MapX(col) + tileWidthHalf, this.getRoomTY2MapY(row) + tileHeightHalf, 1378, chainOrder[roomOff]);
 								statsFrozenNum++;
 								if (!isExplodeShine)
 								{
@@ -399,22 +399,22 @@ namespace TalteVan
 							}
 							else
 							{
-								this.updatePowerUpNum(this.tokenRoom[num2]);
-								this.tokenRoom[num2] = 2;
+								this.updatePowerUpNum(this.tokenRoom[roomOff]);
+								this.tokenRoom[roomOff] = 2;
 								statsTokenNum++;
 								statsScoreNum += 50;
 								this.particle_addSingle(this.getRoomTX2MapX(col) + tileWidthHalf, this.getRoomTY2MapY(row) + tileHeightHalf, 1391, 32);
-								num = this.m3_getOffset(this.getRoom2MapTX(col), this.getRoom2MapTY(row));
-								if (this.levelMap[num] == 4 && destroy)
+								mapOff = this.m3_getOffset(this.getRoom2MapTX(col), this.getRoom2MapTY(row));
+								if (this.levelMap[mapOff] == 4 && destroy)
 								{
-									this.levelMap[num] = 3;
-									this.particles_addExplosion(this.getRoomTX2MapX(col) + tileWidthHalf, this.getRoomTY2MapY(row) + tileHeightHalf, this.img_PARTICLE_GROUND2, chainOrder[num2]);
+									this.levelMap[mapOff] = 3;
+									this.particles_addExplosion(this.getRoomTX2MapX(col) + tileWidthHalf, this.getRoomTY2MapY(row) + tileHeightHalf, this.img_PARTICLE_GROUND2, chainOrder[roomOff]);
 								}
-								else if (this.levelMap[num] == 3 && destroy)
+								else if (this.levelMap[mapOff] == 3 && destroy)
 								{
-									this.levelMap[num] = 1;
+									this.levelMap[mapOff] = 1;
 									statsGroundsNum++;
-									this.particles_addExplosion(this.getRoomTX2MapX(col) + tileWidthHalf, this.getRoomTY2MapY(row) + tileHeightHalf, this.img_PARTICLE_GROUND, chainOrder[num2]);
+									this.particles_addExplosion(this.getRoomTX2MapX(col) + tileWidthHalf, this.getRoomTY2MapY(row) + tileHeightHalf, this.img_PARTICLE_GROUND, chainOrder[roomOff]);
 								}
 							}
 						}
@@ -474,26 +474,26 @@ namespace TalteVan
 		}
 		public void initArrowPower(int x, int y)
 		{
-			int num = this.m3_getRoomOffsetFromGlobal(x, y);
-			if ((this.tokenRoom[num] & 3840) != 0)
+			int roomOff = this.m3_getRoomOffsetFromGlobal(x, y);
+			if ((this.tokenRoom[roomOff] & 3840) != 0)
 			{
-				if ((this.tokenRoom[num] & 256) != 0)
+				if ((this.tokenRoom[roomOff] & 256) != 0)
 				{
 					this.addArrowPower(x, y, 256);
 				}
-				if ((this.tokenRoom[num] & 512) != 0)
+				if ((this.tokenRoom[roomOff] & 512) != 0)
 				{
 					this.addArrowPower(x, y, 512);
 				}
-				if ((this.tokenRoom[num] & 2048) != 0)
+				if ((this.tokenRoom[roomOff] & 2048) != 0)
 				{
 					this.addArrowPower(x, y, 2048);
 				}
-				if ((this.tokenRoom[num] & 1024) != 0)
+				if ((this.tokenRoom[roomOff] & 1024) != 0)
 				{
 					this.addArrowPower(x, y, 1024);
 				}
-				this.tokenRoom[num] = 2;
+				this.tokenRoom[roomOff] = 2;
 			}
 		}
 		public void addArrowPower(int tx, int ty, int type)
@@ -521,38 +521,38 @@ namespace TalteVan
 		}
 		public void updateArrowPower()
 		{
-			bool flag2 = false;
-			bool flag3 = false;
+			bool expandWater = false;
+			bool addTail = false;
 			if (gametime - this.timegentail > tileWidth * 50 >> 4)
 			{
-				flag3 = true;
+				addTail = true;
 				this.timegentail = gametime;
 			}
 			for (int i = 0; i < this.arrowPowerObj.Length; i++)
 			{
 				if (this.arrowPowerObj[i].type > 0)
 				{
-					int num = (this.arrowPowerObj[i].x >> 8) / tileWidth;
-					int num2 = (this.arrowPowerObj[i].y >> 8) / tileHeight;
-					int num3 = this.m3_getOffset(num, num2);
-					int num4 = num - roomTX;
-					int num5 = num2 - roomTY;
-					if (this.arrowPowerObj[i].type != 2 && num4 >= 0 && num4 < gridWidthT && num5 > 0 && num5 < gridHeightT)
+					int tx = (this.arrowPowerObj[i].x >> 8) / tileWidth;
+					int ty = (this.arrowPowerObj[i].y >> 8) / tileHeight;
+					int off = this.m3_getOffset(tx, ty);
+					int localTX = tx - roomTX;
+					int localTY = ty - roomTY;
+					if (this.arrowPowerObj[i].type != 2 && localTX >= 0 && localTX < gridWidthT && localTY > 0 && localTY < gridHeightT)
 					{
-						int tile = this.levelMap[num3];
+						int tile = this.levelMap[off];
 						if (tile == 1)
 						{
-							this.initArrowPower(num, num2);
+							this.initArrowPower(tx, ty);
 						}
 						if (tile == 3 || tile == 4)
 						{
-							this.levelMap[num3] = 1;
+							this.levelMap[off] = 1;
 						}
 						if (tile >= 1 && tile <= 4)
 						{
-							num3 = this.m3_getRoomOffsetFromGlobal(num, num2);
-							this.tokenRoom[num3] = 2;
-							flag2 = true;
+							off = this.m3_getRoomOffsetFromGlobal(tx, ty);
+							this.tokenRoom[off] = 2;
+							expandWater = true;
 						}
 						this.arrowPowerObj[i].acc += timedelta * this.f_arrow_power_acceleration >> 5;
 						this.f_arrowPowerSpeed = (timedelta * this.f_arrow_power_speed >> 5) + (this.arrowPowerObj[i].acc >> 8);
@@ -564,28 +564,28 @@ namespace TalteVan
 						this.arrowPowerObj[i].power = 1398;
 						this.arrowPowerObj[i].acc = gametime;
 					}
-					bool flag4 = false;
+					bool isMoving = false;
 					switch (this.arrowPowerObj[i].type)
 					{
 					case 256:
 						this.arrowPowerObj[i].y -= this.f_arrowPowerSpeed;
 						this.arrowPowerObj[i].power -= this.f_arrowPowerSpeed;
-						flag4 = true;
+						isMoving = true;
 						break;
 					case 512:
 						this.arrowPowerObj[i].y += this.f_arrowPowerSpeed;
 						this.arrowPowerObj[i].power -= this.f_arrowPowerSpeed;
-						flag4 = true;
+						isMoving = true;
 						break;
 					case 1024:
 						this.arrowPowerObj[i].x -= this.f_arrowPowerSpeed;
 						this.arrowPowerObj[i].power -= this.f_arrowPowerSpeed;
-						flag4 = true;
+						isMoving = true;
 						break;
 					case 2048:
 						this.arrowPowerObj[i].x += this.f_arrowPowerSpeed;
 						this.arrowPowerObj[i].power -= this.f_arrowPowerSpeed;
-						flag4 = true;
+						isMoving = true;
 						break;
 					case 2:
 						while (gametime - this.arrowPowerObj[i].acc > 50)
@@ -600,13 +600,13 @@ namespace TalteVan
 						}
 						break;
 					}
-					if (flag4 && flag3)
+					if (isMoving && addTail)
 					{
 						this.particle_addSingle(wndX + dynaX + (this.arrowPowerObj[i].x >> 8), wndY + dynaY + (this.arrowPowerObj[i].y >> 8), 1398, 128);
 					}
 				}
 			}
-			if (flag2)
+			if (expandWater)
 			{
 				this.waterExpansion();
 			}
@@ -617,29 +617,29 @@ namespace TalteVan
 			{
 				if (this.arrowPowerObj[i].type > 0)
 				{
-					int num = this.getScrPosX(this.arrowPowerObj[i].x >> 8) + dynaX + wndX;
-					int num2 = this.getScrPosY(this.arrowPowerObj[i].y >> 8) + dynaY + wndY;
-					int num3 = 10;
+					int drawX = this.getScrPosX(this.arrowPowerObj[i].x >> 8) + dynaX + wndX;
+					int drawY = this.getScrPosY(this.arrowPowerObj[i].y >> 8) + dynaY + wndY;
+					int arrowGap = 10;
 					switch (this.arrowPowerObj[i].type)
 					{
 					case 256:
-						this.gfx_drawImage(1372, num, num2, 3, 0);
-						this.gfx_drawImage(1373, num, num2 - num3, 33, 0);
+						this.gfx_drawImage(1372, drawX, drawY, 3, 0);
+						this.gfx_drawImage(1373, drawX, drawY - arrowGap, 33, 0);
 						break;
 					case 512:
-						this.gfx_drawImage(1372, num, num2, 3, 0);
-						this.gfx_drawImage(1373, num, num2 + num3, 17, 2);
+						this.gfx_drawImage(1372, drawX, drawY, 3, 0);
+						this.gfx_drawImage(1373, drawX, drawY + arrowGap, 17, 2);
 						break;
 					case 1024:
-						this.gfx_drawImage(1372, num, num2, 3, 0);
-						this.gfx_drawImage(1373, num - num3, num2, 10, 3);
+						this.gfx_drawImage(1372, drawX, drawY, 3, 0);
+						this.gfx_drawImage(1373, drawX - arrowGap, drawY, 10, 3);
 						break;
 					case 2048:
-						this.gfx_drawImage(1372, num, num2, 3, 0);
-						this.gfx_drawImage(1373, num + num3, num2, 6, 1);
+						this.gfx_drawImage(1372, drawX, drawY, 3, 0);
+						this.gfx_drawImage(1373, drawX + arrowGap, drawY, 6, 1);
 						break;
 					case 2:
-						this.gfx_drawImage(this.arrowPowerObj[i].power, num, num2, 3, 0);
+						this.gfx_drawImage(this.arrowPowerObj[i].power, drawX, drawY, 3, 0);
 						break;
 					}
 				}
@@ -651,92 +651,92 @@ namespace TalteVan
 			{
 				for (int j = gridHeightT - 1; j > 0; j--)
 				{
-					int num = this.m3_getOffset(this.getMapTX(i), this.getMapTY(j));
-					if (this.levelMap[num] == 1 && this.checkWaterFlowDirections(num))
+					int off = this.m3_getOffset(this.getMapTX(i), this.getMapTY(j));
+					if (this.levelMap[off] == 1 && this.checkWaterFlowDirections(off))
 					{
 						i = 0;
 						j = gridHeightT - 1;
 					}
-					this.tileLayer_updateMapEdge(num);
+					this.tileLayer_updateMapEdge(off);
 				}
 			}
 		}
 		public bool isTileNeighbour(int off, int tile)
 		{
-			int num = off;
-			num = off - 1;
-			if (num >= 0 && this.levelMap[num] == tile)
+			int neighbour = off;
+			neighbour = off - 1;
+			if (neighbour >= 0 && this.levelMap[neighbour] == tile)
 			{
 				return true;
 			}
-			num = off + 1;
-			if (num < levelMaxOff && this.levelMap[num] == tile)
+			neighbour = off + 1;
+			if (neighbour < levelMaxOff && this.levelMap[neighbour] == tile)
 			{
 				return true;
 			}
-			num = off + levelWidthT;
-			if (num < levelMaxOff && this.levelMap[num] == tile)
+			neighbour = off + levelWidthT;
+			if (neighbour < levelMaxOff && this.levelMap[neighbour] == tile)
 			{
 				return true;
 			}
-			num = off - levelWidthT;
-			return num >= 0 && this.levelMap[num] == tile;
+			neighbour = off - levelWidthT;
+			return neighbour >= 0 && this.levelMap[neighbour] == tile;
 		}
 		public int getTileNeighbourOff(int off, int tile)
 		{
-			int num = off;
-			num = off - 1;
-			if (num >= 0 && this.levelMap[num] == tile)
+			int neighbour = off;
+			neighbour = off - 1;
+			if (neighbour >= 0 && this.levelMap[neighbour] == tile)
 			{
-				return num;
+				return neighbour;
 			}
-			num = off + 1;
-			if (num < levelMaxOff && this.levelMap[num] == tile)
+			neighbour = off + 1;
+			if (neighbour < levelMaxOff && this.levelMap[neighbour] == tile)
 			{
-				return num;
+				return neighbour;
 			}
-			num = off + levelWidthT;
-			if (num < levelMaxOff && this.levelMap[num] == tile)
+			neighbour = off + levelWidthT;
+			if (neighbour < levelMaxOff && this.levelMap[neighbour] == tile)
 			{
-				return num;
+				return neighbour;
 			}
-			num = off - levelWidthT;
-			if (num >= 0 && this.levelMap[num] == tile)
+			neighbour = off - levelWidthT;
+			if (neighbour >= 0 && this.levelMap[neighbour] == tile)
 			{
-				return num;
+				return neighbour;
 			}
 			return -1;
 		}
 		public int getTokenNeighbourOff(int pos, int side)
 		{
-			int num = this.tokenRoom[pos] & 120;
-			int num2 = gridWidthT * gridHeightT;
+			int color = this.tokenRoom[pos] & 120;
+			int roomSize = gridWidthT * gridHeightT;
 			switch (side)
 			{
 			case 8:
 				pos -= gridWidthT;
-				if (pos >= gridWidthT && (this.tokenRoom[pos] & num) != 0)
+				if (pos >= gridWidthT && (this.tokenRoom[pos] & color) != 0)
 				{
 					return pos;
 				}
 				break;
 			case 9:
 				pos += gridWidthT;
-				if (pos < num2 && (this.tokenRoom[pos] & num) != 0)
+				if (pos < roomSize && (this.tokenRoom[pos] & color) != 0)
 				{
 					return pos;
 				}
 				break;
 			case 10:
 				pos--;
-				if (pos >= gridWidthT && (this.tokenRoom[pos] & num) != 0)
+				if (pos >= gridWidthT && (this.tokenRoom[pos] & color) != 0)
 				{
 					return pos;
 				}
 				break;
 			case 11:
 				pos++;
-				if (pos < num2 && (this.tokenRoom[pos] & num) != 0)
+				if (pos < roomSize && (this.tokenRoom[pos] & color) != 0)
 				{
 					return pos;
 				}
@@ -855,32 +855,32 @@ namespace TalteVan
 		}
 		public void tileDiagonalReplace(int off, int pattern, int tile)
 		{
-			int num = off;
-			if (this.levelMap[num] == pattern)
+			int pos = off;
+			if (this.levelMap[pos] == pattern)
 			{
-				this.setWater(num);
+				this.setWater(pos);
 			}
-			num = off + 1;
-			while (num < levelMaxOff && this.levelMap[num] == pattern)
+			pos = off + 1;
+			while (pos < levelMaxOff && this.levelMap[pos] == pattern)
 			{
-				this.setWater(num++);
+				this.setWater(pos++);
 			}
-			num = off - 1;
-			while (num >= 0 && this.levelMap[num] == pattern)
+			pos = off - 1;
+			while (pos >= 0 && this.levelMap[pos] == pattern)
 			{
-				this.setWater(num--);
+				this.setWater(pos--);
 			}
-			num = off + levelWidthT;
-			while (num < levelMaxOff && this.levelMap[num] == pattern)
+			pos = off + levelWidthT;
+			while (pos < levelMaxOff && this.levelMap[pos] == pattern)
 			{
-				this.setWater(num);
-				num += levelWidthT;
+				this.setWater(pos);
+				pos += levelWidthT;
 			}
-			num = off - levelWidthT;
-			while (num >= 0 && this.levelMap[num] == pattern)
+			pos = off - levelWidthT;
+			while (pos >= 0 && this.levelMap[pos] == pattern)
 			{
-				this.setWater(num);
-				num -= levelWidthT;
+				this.setWater(pos);
+				pos -= levelWidthT;
 			}
 		}
 		public sbyte generateToken()
@@ -894,18 +894,18 @@ namespace TalteVan
 				return false;
 			}
 			int i = 0;
-			int num = 0;
+			int roomOff = 0;
 			while (i < gridHeightT)
 			{
 				int j = 0;
 				while (j < gridWidthT)
 				{
-					if (this.tokenDelta[num] != 0 || (this.tokenDelta[num] == 0 && this.tokenRoom[num] == 2))
+					if (this.tokenDelta[roomOff] != 0 || (this.tokenDelta[roomOff] == 0 && this.tokenRoom[roomOff] == 2))
 					{
 						return false;
 					}
 					j++;
-					num++;
+					roomOff++;
 				}
 				i++;
 			}
@@ -915,15 +915,15 @@ namespace TalteVan
 		{
 			this.m3_initWobble(this.p_allTexts[32], false);
 			int i = 0;
-			int num = 0;
+			int roomOff = 0;
 			while (i < gridHeightT)
 			{
 				int j = 0;
 				while (j < gridWidthT)
 				{
-					schuffleMap[num] = (sbyte)(this.NextRandom() % 128);
+					schuffleMap[roomOff] = (sbyte)(this.NextRandom() % 128);
 					j++;
-					num++;
+					roomOff++;
 				}
 				i++;
 			}
@@ -946,31 +946,31 @@ namespace TalteVan
 			isWobble = true;
 			this.particles_addGemEffect(wndCenX + this.NextRandom() % wndWidth, wndCenY + this.NextRandom() % wndHeight, 1307 + this.NextRandom() % 4 * 9, 0);
 			int i = 0;
-			int num = 0;
+			int roomOff = 0;
 			while (i < gridHeightT)
 			{
 				int j = 0;
 				while (j < gridWidthT)
 				{
-					if ((this.tokenRoom[num] & 120) != 0)
+					if ((this.tokenRoom[roomOff] & 120) != 0)
 					{
-						schuffleMap[num] += (sbyte)timedelta;
-						if ((schuffleMap[num] & 255) >= 210)
+						schuffleMap[roomOff] += (sbyte)timedelta;
+						if ((schuffleMap[roomOff] & 255) >= 210)
 						{
-							if ((this.tokenRoom[num] & 128) != 0)
+							if ((this.tokenRoom[roomOff] & 128) != 0)
 							{
-								this.tokenRoom[num] = (this.generateToken() | 1 | 128);
+								this.tokenRoom[roomOff] = (this.generateToken() | 1 | 128);
 							}
 							else
 							{
-								this.tokenRoom[num] = this.generateToken();
+								this.tokenRoom[roomOff] = this.generateToken();
 							}
-							this.tokenDelta[num] = 0;
-							schuffleMap[num] = (sbyte)(this.NextRandom() % 64);
+							this.tokenDelta[roomOff] = 0;
+							schuffleMap[roomOff] = (sbyte)(this.NextRandom() % 64);
 						}
 					}
 					j++;
-					num++;
+					roomOff++;
 				}
 				i++;
 			}
@@ -978,22 +978,22 @@ namespace TalteVan
 		public void updateRoomToken()
 		{
 			int i = 0;
-			int num = 0;
-			int num2 = 0;
+			int roomOff = 0;
+			int mapOff = 0;
 			while (i < gridHeightT)
 			{
 				for (int j = 0; j < gridWidthT; j++)
 				{
-					num2 = this.m3_getOffset(this.getRoom2MapTX(j), this.getRoom2MapTY(i));
-					if (this.levelMap[num2] == 17 || this.levelMap[num2] == 16)
+					mapOff = this.m3_getOffset(this.getRoom2MapTX(j), this.getRoom2MapTY(i));
+					if (this.levelMap[mapOff] == 17 || this.levelMap[mapOff] == 16)
 					{
 						pathTX = j;
 						pathTY = i;
 					}
-					chainOrder[num] = 0;
-					this.tokenRoom[num] = ((i == 0) ? this.generateToken() : tokenMap[num2]);
-					this.tokenDelta[num] = 0;
-					num++;
+					chainOrder[roomOff] = 0;
+					this.tokenRoom[roomOff] = ((i == 0) ? this.generateToken() : tokenMap[mapOff]);
+					this.tokenDelta[roomOff] = 0;
+					roomOff++;
 				}
 				i++;
 			}
@@ -1001,8 +1001,8 @@ namespace TalteVan
 		public void updateMapToken()
 		{
 			int i = 0;
-			int num = 0;
-			int num2 = 0;
+			int roomOff = 0;
+			int mapOff = 0;
 			while (i < gridHeightT)
 			{
 				int j = 0;
@@ -1010,11 +1010,11 @@ namespace TalteVan
 				{
 					if (i != gridHeightT - 1 && j != gridWidthT - 1 && i != 0)
 					{
-						num2 = this.m3_getOffset(this.getRoom2MapTX(j), this.getRoom2MapTY(i));
-						tokenMap[num2] = (short)this.tokenRoom[num];
+						mapOff = this.m3_getOffset(this.getRoom2MapTX(j), this.getRoom2MapTY(i));
+						tokenMap[mapOff] = (short)this.tokenRoom[roomOff];
 					}
 					j++;
-					num++;
+					roomOff++;
 				}
 				i++;
 			}
@@ -1030,11 +1030,11 @@ namespace TalteVan
 			{
 				return 13;
 			}
-			int num = 1;
+			int order = 1;
 			while (this.isTokenState(px, py, 65536) && (px != tokenEndX || py != tokenEndY))
 			{
-				chainOrder[this.m3_getRoomOffset(px, py)] = (sbyte)num;
-				num++;
+				chainOrder[this.m3_getRoomOffset(px, py)] = (sbyte)order;
+				order++;
 				if (this.isTokenState(px, py, 131072))
 				{
 					px--;
@@ -1061,7 +1061,7 @@ namespace TalteVan
 					}
 				}
 			}
-			return num;
+			return order;
 		}
 	}
 }
