@@ -178,8 +178,8 @@ namespace TalteVan
 					this.resetToken();
 					return;
 				}
-				this.strMessage = (CyrerioString)"";
-				this.strMessage = this.txt_stringParam(this.p_allTexts[37], (CyrerioString)(20 - this.powerSpadeNum).ToString(), 1);
+				this.strMessage = "";
+				this.strMessage = this.txt_stringParam(this.p_allTexts[37], (20 - this.powerSpadeNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
 			case 4:
@@ -215,8 +215,8 @@ namespace TalteVan
 					this.resetToken();
 					return;
 				}
-				this.strMessage = (CyrerioString)"";
-				this.strMessage = this.txt_stringParam(this.p_allTexts[38], (CyrerioString)(20 - this.powerBombNum).ToString(), 1);
+				this.strMessage = "";
+				this.strMessage = this.txt_stringParam(this.p_allTexts[38], (20 - this.powerBombNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
 			case 8:
@@ -245,8 +245,8 @@ namespace TalteVan
 					this.resetToken();
 					return;
 				}
-				this.strMessage = (CyrerioString)"";
-				this.strMessage = this.txt_stringParam(this.p_allTexts[39], (CyrerioString)(20 - this.powerSwapNum).ToString(), 1);
+				this.strMessage = "";
+				this.strMessage = this.txt_stringParam(this.p_allTexts[39], (20 - this.powerSwapNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
 			case 16:
@@ -270,8 +270,8 @@ namespace TalteVan
 					}
 					return;
 				}
-				this.strMessage = (CyrerioString)"";
-				this.strMessage = this.txt_stringParam(this.p_allTexts[40], (CyrerioString)(20 - this.powerReshuffleNum).ToString(), 1);
+				this.strMessage = "";
+				this.strMessage = this.txt_stringParam(this.p_allTexts[40], (20 - this.powerReshuffleNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
 			}
@@ -748,7 +748,7 @@ namespace TalteVan
 		{
 			if (this.levelMap[off] > 18 && this.levelMap[off] < 34)
 			{
-				this.debug_text((CyrerioString)"START NEW ROOM - ");
+				this.debug_text("START NEW ROOM - ");
 				this.updateMapToken();
 				this.m3_setRoomXY(this.levelMap[off]);
 				int tileNeighbourOff = this.getTileNeighbourOff(off, 3);
@@ -811,7 +811,7 @@ namespace TalteVan
 				{
 					if (!isMoveToNextRoom)
 					{
-						this.debug_text((CyrerioString)("START MOVE TO NEXT ROOM -  globalOffset = " + off + " x,y = " + off % levelWidthT + ", " + off / levelWidthT));
+						this.debug_text("START MOVE TO NEXT ROOM -  globalOffset = " + off + " x,y = " + off % levelWidthT + ", " + off / levelWidthT);
 						globalOffset = off;
 						isMoveToNextRoom = true;
 						f_moveX = 0;
@@ -823,7 +823,7 @@ namespace TalteVan
 				{
 					if (this.isTileNeighbour(off, 16) && !isAnimEnd)
 					{
-						this.debug_text((CyrerioString)"End Level!");
+						this.debug_text("End Level!");
 						for (int i = 0; i < gridWidthT; i++)
 						{
 							for (int j = 0; j < gridHeightT; j++)
