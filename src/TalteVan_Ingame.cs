@@ -154,7 +154,7 @@ namespace TalteVan
 			}
 			switch (key)
 			{
-			case 2:
+			case TILE_MODE_SPADE:
 				if (this.isPowerBomb || this.isPowerSwap || !this.isPowerupAvailable(8192))
 				{
 					return;
@@ -182,7 +182,7 @@ namespace TalteVan
 				this.strMessage = this.txt_stringParam(this.p_allTexts[37], (20 - this.powerSpadeNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
-			case 4:
+			case TILE_MODE_BOMB:
 				if (this.isPowerSpade || this.isPowerSwap || !this.isPowerupAvailable(16384))
 				{
 					return;
@@ -219,7 +219,7 @@ namespace TalteVan
 				this.strMessage = this.txt_stringParam(this.p_allTexts[38], (20 - this.powerBombNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
-			case 8:
+			case TILE_MODE_SWAP:
 				if (this.isPowerSpade || this.isPowerBomb || !this.isPowerupAvailable(32768))
 				{
 					return;
@@ -928,13 +928,13 @@ namespace TalteVan
 				i++;
 			}
 			this.particles_addRotation(wndCenX + (tileWidthHalf >> 1), wndCenY, 100, 2000, 8);
-			this.game_setState(15);
+			this.game_setState(STATE_M3_SWAP_REJECT);
 		}
 		public void m3_reschuffle_disable()
 		{
 			this.particles_disabledGemEffect();
 			isWobble = false;
-			gameState = 2;
+			gameState = STATE_M3;
 		}
 		public void m3_reschuffle_logic()
 		{
