@@ -244,13 +244,13 @@ namespace TalteVan {
 		public CyrerioString txt_addThousandSeparator_s(CyrerioString text, CyrerioString separator) {
 			StringBuffer stringBuffer = new StringBuffer();
 
-			int j = text.length();
+			int length = text.length();
 
 			int sign = text.startsWith("-") ? 1 : 0;
-			int i = sign + (j - sign) % 3;
+			int i = sign + (length - sign) % 3;
 
 			stringBuffer.append(text.substring(0, i));
-			for (; +i < j; i += 3) {
+			for (; +i < length; i += 3) {
 				if (i > sign) {
 					stringBuffer.append(separator);
 				}
@@ -548,7 +548,7 @@ namespace TalteVan {
 
 			CyrerioString textToSet = (CyrerioString)"";
 
-			int mn_trophies_description__TH2_SELECTED_addPalette = -1;
+			int bodyTextId = -1;
 
 			switch (menuID) {
 				case 19: {
@@ -556,10 +556,10 @@ namespace TalteVan {
 
 						if ((cyrerio_getIntOption(12) & (1 << menu_selectedTrophy)) == 0) {
 							textToSet = strHeader;
-							mn_trophies_description__TH2_SELECTED_addPalette = 41 + menu_selectedTrophy;
+							bodyTextId = 41 + menu_selectedTrophy;
 						} else {
 							textToSet = strHeader;
-							mn_trophies_description__TH2_SELECTED_addPalette = 55 + menu_selectedTrophy;
+							bodyTextId = 55 + menu_selectedTrophy;
 						}
 
 						break;
@@ -608,7 +608,7 @@ namespace TalteVan {
 						menu_outroPage = 0;
 
 						textToSet = p_allTexts[73 + menu_outroPage];
-						mn_trophies_description__TH2_SELECTED_addPalette = 74 + menu_outroPage;
+						bodyTextId = 74 + menu_outroPage;
 
 						break;
 					}
@@ -624,7 +624,7 @@ namespace TalteVan {
 							em_pushMenu(18);
 						} else {
 							textToSet = p_allTexts[71 + menu_storyPage];
-							mn_trophies_description__TH2_SELECTED_addPalette = 72 + menu_storyPage;
+							bodyTextId = 72 + menu_storyPage;
 						}
 
 						break;
@@ -634,7 +634,7 @@ namespace TalteVan {
 						menu_helpPage = 0;
 
 						textToSet = p_allTexts[101];
-						mn_trophies_description__TH2_SELECTED_addPalette = 96;
+						bodyTextId = 96;
 
 						break;
 					}
@@ -643,7 +643,7 @@ namespace TalteVan {
 						menu_helpPage = 1;
 
 						textToSet = p_allTexts[102];
-						mn_trophies_description__TH2_SELECTED_addPalette = 97;
+						bodyTextId = 97;
 						break;
 					}
 
@@ -651,7 +651,7 @@ namespace TalteVan {
 						menu_helpPage = 2;
 
 						textToSet = p_allTexts[103];
-						mn_trophies_description__TH2_SELECTED_addPalette = 98;
+						bodyTextId = 98;
 						break;
 					}
 
@@ -659,7 +659,7 @@ namespace TalteVan {
 						menu_helpPage = 3;
 
 						textToSet = p_allTexts[104];
-						mn_trophies_description__TH2_SELECTED_addPalette = 99;
+						bodyTextId = 99;
 						break;
 					}
 
@@ -667,7 +667,7 @@ namespace TalteVan {
 						menu_helpPage = 4;
 
 						textToSet = p_allTexts[105];
-						mn_trophies_description__TH2_SELECTED_addPalette = 100;
+						bodyTextId = 100;
 						break;
 					}
 
@@ -742,8 +742,8 @@ namespace TalteVan {
 					}
 			}
 
-			if (mn_trophies_description__TH2_SELECTED_addPalette != -1) {
-				setTextboxWithHeader(textToSet, mn_trophies_description__TH2_SELECTED_addPalette);
+			if (bodyTextId != -1) {
+				setTextboxWithHeader(textToSet, bodyTextId);
 				return;
 			}
 		}
