@@ -141,8 +141,8 @@ namespace TalteVan {
 
 		public int p_bmfont_stringWidth(int font, CyrerioString s) {
 			int result = 0;
-			if ((CyrerioString)null == s) {
-				debug_text((CyrerioString)"BAD stuff here");
+			if (null == s) {
+				debug_text("BAD stuff here");
 				return result;
 			}
 
@@ -263,13 +263,13 @@ namespace TalteVan {
 		}
 
 		public CyrerioString txt_addThousandSeparator_s(int value, CyrerioString separator) {
-			return txt_addThousandSeparator_s((CyrerioString)("" + value), separator);
+			return txt_addThousandSeparator_s("" + value, separator);
 		}
 
 		public void emi_init() {
 			introAnimData = null;
 
-			charWidth = gfx_stringWidth(3, (CyrerioString)"a");
+			charWidth = gfx_stringWidth(3, "a");
 			headerHeightAdd = gfx_getFontHeight(5) - 17 - 42;
 			headerHeightAdd = (headerHeightAdd < 8) ? 8 : headerHeightAdd;
 		}
@@ -538,7 +538,7 @@ namespace TalteVan {
 		}
 
 		public void emi_gameMenu_init(int menuID) {
-			CyrerioString levelText = (CyrerioString)"";
+			CyrerioString levelText = "";
 
 			isTextboxWithHeader = false;
 
@@ -546,13 +546,13 @@ namespace TalteVan {
 			popupCatV = 0;
 			popupCatH = 0;
 
-			CyrerioString textToSet = (CyrerioString)"";
+			CyrerioString textToSet = "";
 
 			int bodyTextId = -1;
 
 			switch (menuID) {
 				case 19: {
-						strHeader = p_allTexts[118] + (CyrerioString)" " + (CyrerioString)"" + (CyrerioString)(menu_selectedTrophy + 1) + (CyrerioString)"/" + (CyrerioString)14;
+						strHeader = p_allTexts[118] + " " + "" + (menu_selectedTrophy + 1) + "/" + 14;
 
 						if ((cyrerio_getIntOption(12) & (1 << menu_selectedTrophy)) == 0) {
 							textToSet = strHeader;
@@ -576,7 +576,7 @@ namespace TalteVan {
 							statsAnimTimer = smoothtime;
 						}
 
-						levelText = txt_stringParam(p_allTexts[33], (CyrerioString)("" + currentLevel), 1);
+						levelText = txt_stringParam(p_allTexts[33], "" + currentLevel, 1);
 
 						menu_setTextBox(levelText, 21, 86, 258, 330);
 						break;
@@ -588,7 +588,7 @@ namespace TalteVan {
 						}
 
 						menu_textboxAnim = true;
-						levelText = txt_stringParam(p_allTexts[34], (CyrerioString)("" + currentLevel), 1);
+						levelText = txt_stringParam(p_allTexts[34], "" + currentLevel, 1);
 						menu_setTextBox(levelText, 21, 86, 258, 330);
 						break;
 					}
