@@ -292,7 +292,7 @@ namespace TalteVan
 	 */
 
         public int cyrerio_getXRes() {
-            return 300;
+            return CANVAS_WIDTH;
         }
 
         /**
@@ -302,7 +302,7 @@ namespace TalteVan
 	 */
 
         public int cyrerio_getYRes() {
-            return 500;
+            return CANVAS_HEIGHT;
         }
 
         /**
@@ -313,8 +313,8 @@ namespace TalteVan
 	 */
 
         public void mrp_initSize(int w, int h) {
-            dynamic_X_RES = 300;
-            dynamic_Y_RES = 500;
+            dynamic_X_RES = CANVAS_WIDTH;
+            dynamic_Y_RES = CANVAS_HEIGHT;
         }
 
         /**
@@ -643,7 +643,7 @@ namespace TalteVan
                 gfx_loadGroup(1);
                 txt_loadGroup(1);
                 if (!Microsoft.Xna.Framework.Media.MediaPlayer.GameHasControl) {
-                    p_options[0] = 0;
+                    p_options[OPT_ENABLE_MUSIC] = 0;
                     p_indexTable2[1276] = 2;
                     em_confirm(7);
                 }
@@ -707,7 +707,7 @@ namespace TalteVan
             if (p_em_gotoGame == true) {
                 return false;
             }
-            if (cyrerio_isKey(57)) // pointer drag
+            if (cyrerio_isKey(CYRERIO_POINTER_DOWN)) // pointer drag
             {
                 int h = p_mainGroupsLoaded ? gfx_getFontHeight(3) : 15;
                 if (p_em_currentMenuType == 5) {
@@ -743,7 +743,7 @@ namespace TalteVan
                 p_em_pointerSelect();
             } // Touch up
 
-            if (!p_em_scrolled && !cyrerio_isKey(57) && p_em_scrollVelocity != 0) {
+            if (!p_em_scrolled && !cyrerio_isKey(CYRERIO_POINTER_DOWN) && p_em_scrollVelocity != 0) {
                 p_em_scrollTimeLeft += timedelta;
                 while (p_em_scrollTimeLeft > 10) {
                     // Scroll movement calculated only in fixed step intervals
@@ -795,7 +795,7 @@ namespace TalteVan
         public bool p_em_pointerSelect() {
             int curX = p_touchdata[p_mt_last].upx;
             int curY = p_touchdata[p_mt_last].upy;
-            if ((curX < 0 || curX >= 300 || curY < emi_getTextboxTopLimit()) ||
+            if ((curX < 0 || curX >= CANVAS_WIDTH || curY < emi_getTextboxTopLimit()) ||
                     (curY >= emi_getTextboxBottomLimit()))
                 return false;
 
@@ -1030,7 +1030,7 @@ namespace TalteVan
             }
             if (elementid == 7) // EE_ACCEPT
             {
-                p_options[0] = 1;
+                p_options[OPT_ENABLE_MUSIC] = 1;
                 Microsoft.Xna.Framework.Media.MediaPlayer.Stop();
                 p_indexTable2[1276] = 0;
             }
