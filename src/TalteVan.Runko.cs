@@ -532,7 +532,7 @@ namespace TalteVan
 	 */
 
         public void p_em_selectLanguage() {
-            if (p_options[3] != (sbyte) -1)
+            if (p_options[3] != -1)
                 return;
             p_em_selectLanguageActive = true;
             CyrerioString[] srcArr =
@@ -555,8 +555,8 @@ namespace TalteVan
             p_em_gotoGame = false;
             em_resetStack();
             em_pushMenu(5);
-            if (p_options[3] != (sbyte) -1) {
-                p_em_currentMenuPointer = p_options[3] != (sbyte) -1 ? p_options[3] : 0;
+            if (p_options[3] != -1) {
+                p_em_currentMenuPointer = p_options[3] != -1 ? p_options[3] : 0;
             }
             cyrerio_resetKeys();
             debug_text(new CyrerioString("currentLangIndex:" + p_options[3]));
