@@ -270,7 +270,7 @@ namespace TalteVan {
 			introAnimData = null;
 
 			charWidth = gfx_stringWidth(3, "a");
-			headerHeightAdd = gfx_getFontHeight(5) - 17 - 42;
+			headerHeightAdd = gfx_getFontHeight(FONT_MENU_TITLE) - 17 - 42;
 			headerHeightAdd = (headerHeightAdd < 8) ? 8 : headerHeightAdd;
 		}
 
@@ -288,11 +288,11 @@ namespace TalteVan {
 			}
 
 			if (elementID == 9) {
-				if (gameState == 12) {
+				if (gameState == STATE_MESSAGE) {
 					hideMessage();
 				}
 
-				p_options[4] = 0;
+				p_options[OPT_MENU_SAVE_GAMES_LAYER] = 0;
 
 				for (int i = 5; i <= 159; i++) {
 					p_options[i] = 0;
@@ -324,8 +324,8 @@ namespace TalteVan {
 		}
 
 		public void introPaintStateGame(int addPosX) {
-			gfx_drawImage(1124, 150 + addPosX, 250, 3, 0);
-			gfx_drawImage(1134, 150 + addPosX, 389, 3, 0);
+			gfx_drawImage(1124, 150 + addPosX, 250, ANCHOR_HVCENTER, 0);
+			gfx_drawImage(1134, 150 + addPosX, 389, ANCHOR_HVCENTER, 0);
 			gfx_setClip(introClipX + addPosX, 0, 32, 500);
 
 			int frame = 1;
@@ -338,10 +338,10 @@ namespace TalteVan {
 				drawY = 250 + introAnimData[frame * stride + 2];
 				drawX -= 121;
 				drawY -= 121;
-				gfx_drawImage(introAnimData[frame * stride], drawX + addPosX, drawY, 20, 0);
+				gfx_drawImage(introAnimData[frame * stride], drawX + addPosX, drawY, ANCHOR_LHCENTER, 0);
 			}
 
-			gfx_setClip(0, 0, 300, 500);
+			gfx_setClip(0, 0, CANVAS_WIDTH, CANVAS_HEIGHT);
 		}
 
 		public void emi_introPaint() {
@@ -350,8 +350,8 @@ namespace TalteVan {
 			switch (intro_state) {
 				case 1: {
 						gfx_setColor(16777215);
-						gfx_fillRect(0, 0, 300, 500);
-						gfx_drawImage(1122, 150, 250, 3, 0);
+						gfx_fillRect(0, 0, CANVAS_WIDTH, CANVAS_HEIGHT);
+						gfx_drawImage(1122, 150, 250, ANCHOR_HVCENTER, 0);
 						intro_timer += timedelta;
 
 						if (intro_timer > 3000) {
@@ -365,8 +365,8 @@ namespace TalteVan {
 				case 0: {
 						gfx_setColor(0);
 
-						gfx_fillRect(0, 0, 300, 500);
-						gfx_drawImage(1123, 150, 250, 3, 0);
+						gfx_fillRect(0, 0, CANVAS_WIDTH, CANVAS_HEIGHT);
+						gfx_drawImage(IMG_INTRO_DORTMUND, 150, 250, ANCHOR_HVCENTER, 0);
 						intro_timer += timedelta;
 
 						if (intro_timer > 3000) {
@@ -430,15 +430,15 @@ namespace TalteVan {
 				int currentMenu = (p_game_menuInited && p_em_stackPos >= 0) ? p_em_menuStack[p_em_stackPos] : 0;
 
 				if (currentMenu == 2) {
-					if (gfx_stringWidth(5, p_allTexts[129]) > 153) {
-						headerWidthAdd = gfx_stringWidth(5, p_allTexts[129]) - 153;
+					if (gfx_stringWidth(FONT_MENU_TITLE, p_allTexts[129]) > TXT_HEADER_WIDTH) {
+						headerWidthAdd = gfx_stringWidth(FONT_MENU_TITLE, p_allTexts[129]) - TXT_HEADER_WIDTH;
 					}
 
-					menu_paintButton(150 - (em_getCurrentMenuWidth() + headerWidthAdd >> 1), 63, 153 + headerWidthAdd,
-						gfx_getFontHeight(5), 2);
+					menu_paintButton(150 - (em_getCurrentMenuWidth() + headerWidthAdd >> 1), PARAG_START_Y, TXT_HEADER_WIDTH + headerWidthAdd,
+						gfx_getFontHeight(FONT_MENU_TITLE), MENU_BUTTON_STATE_ACTIVE);
 
 					if (((p_game_menuInited && p_em_stackPos >= 0) ? p_em_menuStack[p_em_stackPos] : 0) != 4) {
-						gfx_drawString(5, p_allTexts[p_em_currentMenuTopic], 150, 27 + (headerHeightAdd >> 1), 17);
+						gfx_drawString(FONT_MENU_TITLE, p_allTexts[p_em_currentMenuTopic], 150, 27 + (headerHeightAdd >> 1), 17);
 					}
 				}
 
@@ -453,45 +453,45 @@ namespace TalteVan {
 						paintCorners();
 						headerWidthAdd = 0;
 
-						headerHeightAdd = gfx_getFontHeight(5) - 17 - 42;
+						headerHeightAdd = gfx_getFontHeight(FONT_MENU_TITLE) - 17 - 42;
 						headerHeightAdd = ((headerHeightAdd < 8) ? 8 : headerHeightAdd);
-						menu_paintButton(150 - (em_getCurrentMenuWidth() >> 1), 63, 153, gfx_getFontHeight(5), 2);
-						gfx_drawString(5, p_allTexts[p_em_currentMenuTopic], 150, 63 - (36 + gfx_getFontHeight(5) >> 1) +
-							(gfx_getFontHeight(5) >> 3) + (headerHeightAdd >> 1), 17);
-						game_drawShadowFrame(21, 63 + headerHeightAdd, 258, 377 - headerHeightAdd);
-						menu_drawFrame(21, 63 + headerHeightAdd, 258, 377 - headerHeightAdd, true);
+						menu_paintButton(150 - (em_getCurrentMenuWidth() >> 1), PARAG_START_Y, TXT_HEADER_WIDTH, gfx_getFontHeight(FONT_MENU_TITLE), MENU_BUTTON_STATE_ACTIVE);
+						gfx_drawString(FONT_MENU_TITLE, p_allTexts[p_em_currentMenuTopic], 150, PARAG_START_Y - (BUTTON_MIDDLE_PART_TITLE_HEIGHT + gfx_getFontHeight(FONT_MENU_TITLE) >> 1) +
+							(gfx_getFontHeight(FONT_MENU_TITLE) >> 3) + (headerHeightAdd >> 1), 17);
+						game_drawShadowFrame(FRAME_START_X, PARAG_START_Y + headerHeightAdd, FRAME_WIDTH, FRAME_HEIGHT - headerHeightAdd);
+						menu_drawFrame(FRAME_START_X, PARAG_START_Y + headerHeightAdd, FRAME_WIDTH, FRAME_HEIGHT - headerHeightAdd, true);
 						break;
 					}
 
 				case 1: {
 						paintCorners();
 
-						if (gfx_stringWidth(5, p_allTexts[13]) > 153) {
-							headerWidthAdd = gfx_stringWidth(5, p_allTexts[13]) - 153;
+						if (gfx_stringWidth(FONT_MENU_TITLE, p_allTexts[13]) > TXT_HEADER_WIDTH) {
+							headerWidthAdd = gfx_stringWidth(FONT_MENU_TITLE, p_allTexts[13]) - TXT_HEADER_WIDTH;
 						}
-						menu_paintButton(150 - (em_getCurrentMenuWidth() + headerWidthAdd >> 1), 63, 153 + headerWidthAdd, gfx_getFontHeight(5), 2);
-						gfx_drawString(5, p_allTexts[p_em_currentMenuTopic], 150, 27 + (headerHeightAdd >> 1), 17);
+						menu_paintButton(150 - (em_getCurrentMenuWidth() + headerWidthAdd >> 1), PARAG_START_Y, TXT_HEADER_WIDTH + headerWidthAdd, gfx_getFontHeight(FONT_MENU_TITLE), MENU_BUTTON_STATE_ACTIVE);
+						gfx_drawString(FONT_MENU_TITLE, p_allTexts[p_em_currentMenuTopic], 150, 27 + (headerHeightAdd >> 1), 17);
 						break;
 					}
 
 				case 4: {
 						paintCorners();
 
-						if (gfx_stringWidth(5, p_allTexts[106]) > 153) {
-							headerWidthAdd = gfx_stringWidth(5, p_allTexts[106]) - 153;
+						if (gfx_stringWidth(FONT_MENU_TITLE, p_allTexts[106]) > TXT_HEADER_WIDTH) {
+							headerWidthAdd = gfx_stringWidth(FONT_MENU_TITLE, p_allTexts[106]) - TXT_HEADER_WIDTH;
 						}
 
-						menu_paintButton(150 - (em_getCurrentMenuWidth() + headerWidthAdd >> 1), 63, 153 + headerWidthAdd,
-							gfx_getFontHeight(5), 2);
-						gfx_drawString(5, p_allTexts[106], 150, 27 + (headerHeightAdd >> 1), 17);
+						menu_paintButton(150 - (em_getCurrentMenuWidth() + headerWidthAdd >> 1), PARAG_START_Y, TXT_HEADER_WIDTH + headerWidthAdd,
+							gfx_getFontHeight(FONT_MENU_TITLE), MENU_BUTTON_STATE_ACTIVE);
+						gfx_drawString(FONT_MENU_TITLE, p_allTexts[106], 150, 27 + (headerHeightAdd >> 1), 17);
 						break;
 
 					}
 				case 18: {
 						menu_paintBookBackground();
 						if (menu_bookState != 1) {
-							if (31 + gfx_getFontHeight(3) < 131 && menu_bookNameLen < 300) {
-								gfx_drawString(3, p_allTexts[119 + menu_selectedBook], 150, 31, 17);
+							if (CENTRAL_POINT_YPOS_MAP_NAME + gfx_getFontHeight(FONT_MENU_BOOK_LEVEL) < 131 && menu_bookNameLen < MENU_MAP_NAME_WIDTH_LIMIT) {
+								gfx_drawString(FONT_MENU_BOOK_LEVEL, p_allTexts[LEVEL_NAME_STORY_2 + menu_selectedBook], CENTRAL_POINT_XPOS, CENTRAL_POINT_YPOS_MAP_NAME, 17);
 							}
 
 							if (menu_selectedBook > menu_lastUnlockedBook && !firstBookView &&
@@ -518,23 +518,23 @@ namespace TalteVan {
 			}
 
 			if (p_em_confirming) {
-				game_drawShadowFrame(21, 166, 258, 168);
-				menu_drawFrame(21, 166, 258, 168, true);
+				game_drawShadowFrame(FRAME_START_X, 166, FRAME_WIDTH, 168);
+				menu_drawFrame(FRAME_START_X, 166, FRAME_WIDTH, 168, true);
 			}
 		}
 
 		public void menu_paintBookBackground() {
 			isBookBackground = true;
 
-			for (int x = 0; x < 300; x += 128) {
-				for (int y = 0; y < 500; y += 128) {
-					gfx_drawImage(6, x, y, 20, 0);
+			for (int x = 0; x < CANVAS_WIDTH; x += 128) {
+				for (int y = 0; y < CANVAS_HEIGHT; y += 128) {
+					gfx_drawImage(6, x, y, ANCHOR_LHCENTER, 0);
 				}
 			}
 		}
 
 		public void menu_paintBackground() {
-			gfx_drawImage(5, 150, 250, 3, 0);
+			gfx_drawImage(5, 150, 250, ANCHOR_HVCENTER, 0);
 		}
 
 		public void emi_gameMenu_init(int menuID) {
@@ -559,14 +559,14 @@ namespace TalteVan {
 							bodyTextId = 41 + menu_selectedTrophy;
 						} else {
 							textToSet = strHeader;
-							bodyTextId = 55 + menu_selectedTrophy;
+							bodyTextId = TROPHY_START + menu_selectedTrophy;
 						}
 
 						break;
 					}
 
 				case 11: {
-						menu_setTextBox(p_allTexts[35], 21, 63, 258, 377);
+						menu_setTextBox(p_allTexts[35], FRAME_START_X, FRAME_START_Y, FRAME_WIDTH, FRAME_HEIGHT);
 						break;
 					}
 
@@ -578,7 +578,7 @@ namespace TalteVan {
 
 						levelText = txt_stringParam(p_allTexts[33], "" + currentLevel, 1);
 
-						menu_setTextBox(levelText, 21, 86, 258, 330);
+						menu_setTextBox(levelText, PARAG_START_X, 86, PARAG_WIDTH, 330);
 						break;
 					}
 
@@ -589,7 +589,7 @@ namespace TalteVan {
 
 						menu_textboxAnim = true;
 						levelText = txt_stringParam(p_allTexts[34], "" + currentLevel, 1);
-						menu_setTextBox(levelText, 21, 86, 258, 330);
+						menu_setTextBox(levelText, PARAG_START_X, 86, PARAG_WIDTH, 330);
 						break;
 					}
 
@@ -690,7 +690,7 @@ namespace TalteVan {
 								em_setSpecialStartMenu(18);
 								menu_paintBookSelectionDirection = true;
 								menu_next();
-								setTutorial(4194307);
+								setTutorial(TUTORIAL_M3_SSR);
 								menu_gameEvent = 0;
 							}
 						}
