@@ -1258,20 +1258,20 @@ public partial class TalteVan // textblock functions
                 }
             }
 
-            int exbk = width - (borderWidth << 1) - p_tbMaxLineWidth;
+            int extraWidth = width - (borderWidth << 1) - p_tbMaxLineWidth;
             if ((crop & 1) > 0 && (crop & 2) > 0)
             {
-                p_tbBorderX += (exbk >> 1);
-                p_tbBorderWidth -= exbk;
+                p_tbBorderX += (extraWidth >> 1);
+                p_tbBorderWidth -= extraWidth;
             }
             else if ((crop & 1) > 0)
             {
-                p_tbBorderX += (exbk >> 1);
-                p_tbBorderWidth -= (exbk >> 1);
+                p_tbBorderX += (extraWidth >> 1);
+                p_tbBorderWidth -= (extraWidth >> 1);
             }
             else if ((crop & 2) > 0)
             {
-                p_tbBorderWidth -= (exbk >> 1);
+                p_tbBorderWidth -= (extraWidth >> 1);
             }
         }
         debug_text("p_tbTextY right now 3: " + p_tbTextY);
