@@ -522,8 +522,7 @@ namespace TalteVan
 	 */
 
         public string cyrerio_getSplashScreenName() {
-            string spalshScreenName = "loading";
-            return spalshScreenName;
+            return "loading";
         }
 
         /**

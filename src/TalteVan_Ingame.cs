@@ -178,7 +178,6 @@ namespace TalteVan
 					this.resetToken();
 					return;
 				}
-				this.strMessage = "";
 				this.strMessage = this.txt_stringParam(this.p_allTexts[37], (20 - this.powerSpadeNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
@@ -215,7 +214,6 @@ namespace TalteVan
 					this.resetToken();
 					return;
 				}
-				this.strMessage = "";
 				this.strMessage = this.txt_stringParam(this.p_allTexts[38], (20 - this.powerBombNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
@@ -245,7 +243,6 @@ namespace TalteVan
 					this.resetToken();
 					return;
 				}
-				this.strMessage = "";
 				this.strMessage = this.txt_stringParam(this.p_allTexts[39], (20 - this.powerSwapNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
@@ -270,7 +267,6 @@ namespace TalteVan
 					}
 					return;
 				}
-				this.strMessage = "";
 				this.strMessage = this.txt_stringParam(this.p_allTexts[40], (20 - this.powerReshuffleNum).ToString(), 1);
 				this.initMessage(this.strMessage, -1);
 				return;
