@@ -232,9 +232,8 @@ namespace TalteVan
                 TalteVan.CyrerioString menuText = "";
                 int elementCount = this.p_indexTable2[1154 + (menuOffset + 2)];
                 int textIndex = this.p_indexTable2[1154 + (menuOffset + 3)];
-                int num7 = elementCount;
 
-                if (num7 != 0 && num7 == 1)
+                if (elementCount == 1)
                 {
                     menuText = this.p_allTexts[textIndex];
 
