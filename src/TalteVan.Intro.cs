@@ -189,7 +189,7 @@ namespace TalteVan {
 
 				if (imageId > 0) {
 					gfx_drawImage(imageId - 1, x + p_indexTable1[1032 + (p_indexTable2[29 + (font - 3)] + charIndex)], y +
-						p_indexTable1[2064 + (p_indexTable2[34 + (font - 3)] + charIndex)], 20, 0);
+						p_indexTable1[2064 + (p_indexTable2[34 + (font - 3)] + charIndex)], ANCHOR_LHCENTER, 0);
 				}
 
 				x += p_indexTable1[p_indexTable2[24 + (font - 3)] + charIndex];

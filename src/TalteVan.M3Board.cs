@@ -26,83 +26,83 @@ namespace TalteVan
             {
                 case 8:
                 case 137:
-                    gfx_drawImage(img_TOKEN_FIRST, x, y, 3, 0);
+                    gfx_drawImage(img_TOKEN_FIRST, x, y, ANCHOR_HVCENTER, 0);
                     break;
 
                 case 16:
                 case 145:
-                    gfx_drawImage(img_TOKEN_FIRST + 1, x, y, 3, 0);
+                    gfx_drawImage(img_TOKEN_FIRST + 1, x, y, ANCHOR_HVCENTER, 0);
                     break;
 
                 case 32:
                 case 161:
-                    gfx_drawImage(img_TOKEN_FIRST + 2, x, y, 3, 0);
+                    gfx_drawImage(img_TOKEN_FIRST + 2, x, y, ANCHOR_HVCENTER, 0);
                     break;
 
                 case 64:
                 case 193:
-                    gfx_drawImage(img_TOKEN_FIRST + 3, x, y, 3, 0);
+                    gfx_drawImage(img_TOKEN_FIRST + 3, x, y, ANCHOR_HVCENTER, 0);
                     break;
 
                 case 65544:
                 case 65673:
-                    gfx_drawImage(img_TOKEN_FIRST + 4, x, y, 3, 0);
+                    gfx_drawImage(img_TOKEN_FIRST + 4, x, y, ANCHOR_HVCENTER, 0);
                     break;
 
                 case 65552:
                 case 65681:
-                    gfx_drawImage(img_TOKEN_FIRST + 5, x, y, 3, 0);
+                    gfx_drawImage(img_TOKEN_FIRST + 5, x, y, ANCHOR_HVCENTER, 0);
                     break;
 
                 case 65568:
                 case 65697:
-                    gfx_drawImage(img_TOKEN_FIRST + 6, x, y, 3, 0);
+                    gfx_drawImage(img_TOKEN_FIRST + 6, x, y, ANCHOR_HVCENTER, 0);
                     break;
 
                 case 65600:
                 case 65729:
-                    gfx_drawImage(img_TOKEN_FIRST + 7, x, y, 3, 0);
+                    gfx_drawImage(img_TOKEN_FIRST + 7, x, y, ANCHOR_HVCENTER, 0);
                     break;
 
                 case 4:
                 case 5:
-                    gfx_drawImage(img_TILE_STONE, x, y, 3, 0);
+                    gfx_drawImage(img_TILE_STONE, x, y, ANCHOR_HVCENTER, 0);
                     break;
 
                 case 1025:
-                    gfx_drawImage(1372, x, y, 3, 0);
+                    gfx_drawImage(1372, x, y, ANCHOR_HVCENTER, 0);
                     gfx_drawImage(1373, x, y, 10, 3);
                     break;
 
                 case 2049:
-                    gfx_drawImage(1372, x, y, 3, 0);
+                    gfx_drawImage(1372, x, y, ANCHOR_HVCENTER, 0);
                     gfx_drawImage(1373, x, y, 6, 1);
                     break;
 
                 case 3073:
-                    gfx_drawImage(1372, x, y, 3, 0);
+                    gfx_drawImage(1372, x, y, ANCHOR_HVCENTER, 0);
                     gfx_drawImage(1373, x, y, 10, 3);
                     gfx_drawImage(1373, x, y, 6, 1);
                     break;
 
                 case 257:
-                    gfx_drawImage(1372, x, y, 3, 0);
+                    gfx_drawImage(1372, x, y, ANCHOR_HVCENTER, 0);
                     gfx_drawImage(1373, x, y, 33, 0);
                     break;
 
                 case 513:
-                    gfx_drawImage(1372, x, y, 3, 0);
+                    gfx_drawImage(1372, x, y, ANCHOR_HVCENTER, 0);
                     gfx_drawImage(1373, x, y, 17, 2);
                     break;
 
                 case 769:
-                    gfx_drawImage(1372, x, y, 3, 0);
+                    gfx_drawImage(1372, x, y, ANCHOR_HVCENTER, 0);
                     gfx_drawImage(1373, x, y, 33, 0);
                     gfx_drawImage(1373, x, y, 17, 2);
                     break;
 
                 case 3841:
-                    gfx_drawImage(1372, x, y, 3, 0);
+                    gfx_drawImage(1372, x, y, ANCHOR_HVCENTER, 0);
                     gfx_drawImage(1373, x, y, 33, 0);
                     gfx_drawImage(1373, x, y, 17, 2);
                     gfx_drawImage(1373, x, y, 10, 3);
@@ -113,7 +113,7 @@ namespace TalteVan
             // если жетон заморожен
             if ((type & 128) != 0)
             {
-                gfx_drawImage(1185, x, y, 3, 0);
+                gfx_drawImage(1185, x, y, ANCHOR_HVCENTER, 0);
             }
         }
 
@@ -303,14 +303,14 @@ namespace TalteVan
             // закончена горизонталь/вертикаль
             if (isExplodeShine)
             {
-                gfx_drawImage(explodeShineImg, explodeShineX + NextRandom() % 4, explodeShineY + NextRandom() % 4, 3, 0);
+                gfx_drawImage(explodeShineImg, explodeShineX + NextRandom() % 4, explodeShineY + NextRandom() % 4, ANCHOR_HVCENTER, 0);
             }
 
             // выход с уровня
             gfx_setClip(0, 0, 300, 500);
             if (isRenderedEndToken = isRendered(el_minX, el_maxX, el_minY, el_maxY))
             {
-                gfx_drawImage(img_END_AREA, endTokenX, endTokenY, 3, 0);
+                gfx_drawImage(img_END_AREA, endTokenX, endTokenY, ANCHOR_HVCENTER, 0);
 
                 if (isAnimEnd)
                 {
@@ -327,7 +327,7 @@ namespace TalteVan
             {
                 if (!isAnimEnd && !cameraMove)
                 {
-                    gfx_drawImage(cursorImage, cursorX + tileWidth / 2, cursorY + tileHeight / 2, 3, 0);
+                    gfx_drawImage(cursorImage, cursorX + tileWidth / 2, cursorY + tileHeight / 2, ANCHOR_HVCENTER, 0);
                 }
 
                 x = getScrPosFromTX(tokenEndX) + (tileWidth / 2) + (NextRandom() % 2);
@@ -336,26 +336,26 @@ namespace TalteVan
                 // комбинатор
                 if (getChainPower(chainLen) > 0 && getChainPower(chainLen) < 4)
                 {
-                    gfx_drawImage(1352 + (getChainPower(chainLen) - 1), x, ty, 3, 0);
+                    gfx_drawImage(1352 + (getChainPower(chainLen) - 1), x, ty, ANCHOR_HVCENTER, 0);
                 }
                 if (isPowerSpade)
                 {
-                    gfx_drawImage(1392, cursorX + tileWidth / 2, cursorY, 3, 0);
+                    gfx_drawImage(1392, cursorX + tileWidth / 2, cursorY, ANCHOR_HVCENTER, 0);
                 }
                 else if (isPowerBomb)
                 {
-                    gfx_drawImage(1393, cursorX + tileWidth / 2, cursorY + tileHeight / 2, 3, 0);
+                    gfx_drawImage(1393, cursorX + tileWidth / 2, cursorY + tileHeight / 2, ANCHOR_HVCENTER, 0);
                 }
                 else if (isPowerSwap)
                 {
-                    gfx_drawImage(1394, cursorX + tileWidth / 2, cursorY + tileHeight / 2, 3, 0);
+                    gfx_drawImage(1394, cursorX + tileWidth / 2, cursorY + tileHeight / 2, ANCHOR_HVCENTER, 0);
                 }
 
 
                 // стрелка у выхода с уровня
                 if (!isRenderedEndToken && !cameraMove)
                 {
-                    gfx_drawImage(browseArrowImage, browseArrowX + (sinTbl[browseArrowAddX & 0x1FF] >> 13), browseArrowY + (sinTbl[browseArrowAddY & 0x1FF] >> 13), 3, browseArrowRotate);
+                    gfx_drawImage(browseArrowImage, browseArrowX + (sinTbl[browseArrowAddX & 0x1FF] >> 13), browseArrowY + (sinTbl[browseArrowAddY & 0x1FF] >> 13), ANCHOR_HVCENTER, browseArrowRotate);
                 }
             }
 
@@ -369,38 +369,38 @@ namespace TalteVan
             // HUD
             if (isPowerupAvailable(8192))
             {
-                gfx_drawImage(1361, powerupHudPosX1, powerupHudPosY, 3, 0);
+                gfx_drawImage(1361, powerupHudPosX1, powerupHudPosY, ANCHOR_HVCENTER, 0);
             }
             else
             {
-                gfx_drawImage(1363, powerupHudPosX1, powerupHudPosY, 3, 0);
+                gfx_drawImage(1363, powerupHudPosX1, powerupHudPosY, ANCHOR_HVCENTER, 0);
             }
 
             if (isPowerupAvailable(16384))
             {
-                gfx_drawImage(1364, powerupHudPosX2, powerupHudPosY, 3, 0);
+                gfx_drawImage(1364, powerupHudPosX2, powerupHudPosY, ANCHOR_HVCENTER, 0);
             }
             else
             {
-                gfx_drawImage(1366, powerupHudPosX2, powerupHudPosY, 3, 0);
+                gfx_drawImage(1366, powerupHudPosX2, powerupHudPosY, ANCHOR_HVCENTER, 0);
             }
 
             if (isPowerupAvailable(32768))
             {
-                gfx_drawImage(1367, powerupHudPosX3, powerupHudPosY, 3, 0);
+                gfx_drawImage(1367, powerupHudPosX3, powerupHudPosY, ANCHOR_HVCENTER, 0);
             }
             else
             {
-                gfx_drawImage(1369, powerupHudPosX3, powerupHudPosY, 3, 0);
+                gfx_drawImage(1369, powerupHudPosX3, powerupHudPosY, ANCHOR_HVCENTER, 0);
             }
 
             if (isPowerupAvailable(65536))
             {
-                gfx_drawImage(1358, powerupHudPosX4, powerupHudPosY, 3, 0);
+                gfx_drawImage(1358, powerupHudPosX4, powerupHudPosY, ANCHOR_HVCENTER, 0);
             }
             else
             {
-                gfx_drawImage(1360, powerupHudPosX4, powerupHudPosY, 3, 0);
+                gfx_drawImage(1360, powerupHudPosX4, powerupHudPosY, ANCHOR_HVCENTER, 0);
             }
 
             if (gametime - powerupHudAnimTime > 300)
@@ -437,44 +437,44 @@ namespace TalteVan
             {
                 if (isPowerSpade)
                 {
-                    gfx_drawImage(1362, powerupHudPosX1, powerupHudPosY, 3, 0);
+                    gfx_drawImage(1362, powerupHudPosX1, powerupHudPosY, ANCHOR_HVCENTER, 0);
                 }
                 else if (isPowerBomb)
                 {
-                    gfx_drawImage(1365, powerupHudPosX2, powerupHudPosY, 3, 0);
+                    gfx_drawImage(1365, powerupHudPosX2, powerupHudPosY, ANCHOR_HVCENTER, 0);
                 }
                 else if (isPowerSwap)
                 {
-                    gfx_drawImage(1368, powerupHudPosX3, powerupHudPosY, 3, 0);
+                    gfx_drawImage(1368, powerupHudPosX3, powerupHudPosY, ANCHOR_HVCENTER, 0);
                 }
 
                 if (powerupHudAnimReady)
                 {
                     if (powerSpadeNum >= 20)
                     {
-                        gfx_drawImage(1370, powerupHudPosX1, powerupHudPosY, 3, 0);
+                        gfx_drawImage(1370, powerupHudPosX1, powerupHudPosY, ANCHOR_HVCENTER, 0);
                     }
 
                     if (powerBombNum >= 20)
                     {
-                        gfx_drawImage(1370, powerupHudPosX2, powerupHudPosY, 3, 0);
+                        gfx_drawImage(1370, powerupHudPosX2, powerupHudPosY, ANCHOR_HVCENTER, 0);
                     }
 
                     if (powerSwapNum >= 20)
                     {
-                        gfx_drawImage(1370, powerupHudPosX3, powerupHudPosY, 3, 0);
+                        gfx_drawImage(1370, powerupHudPosX3, powerupHudPosY, ANCHOR_HVCENTER, 0);
                     }
 
                     if (powerReshuffleNum >= 20)
                     {
-                        gfx_drawImage(1370, powerupHudPosX4, powerupHudPosY, 3, 0);
+                        gfx_drawImage(1370, powerupHudPosX4, powerupHudPosY, ANCHOR_HVCENTER, 0);
                     }
                 }
             }
 
             if (powerupSelector > 0)
             {
-                gfx_drawImage(1371, powerupSelectorX, powerupHudPosY, 3, 0);
+                gfx_drawImage(1371, powerupSelectorX, powerupHudPosY, ANCHOR_HVCENTER, 0);
             }
             // end HUD
 

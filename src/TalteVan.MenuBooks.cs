@@ -46,7 +46,7 @@ namespace TalteVan {
 		    menu_animBook();
 		    if (!firstBookView) {
 			    gfx_drawImage(1151, 0, 233, 36, 0);
-			    gfx_drawImage(1151, 0, 267, 20, 5);
+			    gfx_drawImage(1151, 0, 267, ANCHOR_LHCENTER, 5);
 			    gfx_drawImage(1151, 300, 233, 40, 4);
 			    gfx_drawImage(1151, 300, 267, 24, 2);
 			    menu_paintArrows(0, menu_currentBook>0, menu_currentBook<(4-1), 26, 250, 3, 300-26, 250, 3);
@@ -58,7 +58,7 @@ namespace TalteVan {
 		    menu_animBook();
 		    gfx_drawImage(1149, 150+(menu_bookAnimAddY>>21)+97-171, 250-(menu_bookAnimAddY>>21)-119, 24, 0); /* right side of a book */
 		    gfx_drawImage(1150, 150+(menu_bookAnimAddY>>21)+97, 250-(menu_bookAnimAddY>>21)-119+247, 40, 0); /* right side of a book bottom */
-		    gfx_drawImage(1138+menu_currentBook, 150+(menu_bookAnimAddX>>20), 250+(menu_bookAnimAddY>>20), 3, 0); /* current "magazine" */
+		    gfx_drawImage(1138+menu_currentBook, 150+(menu_bookAnimAddX>>20), 250+(menu_bookAnimAddY>>20), ANCHOR_HVCENTER, 0); /* current "magazine" */
 		    if(firstBookView || (menu_lastUnlockedBook<menu_currentBook || (menu_lastUnlockedBook==0&&menu_lastUnlockedLevel==0))){
 			    gfx_drawImage(IMAGE_LOCK, 247+(menu_bookAnimAddX>>20), 191+(menu_bookAnimAddY>>20), 8, 0); /* "lock" image */
 			    gfx_drawImage(1143, 247+(menu_bookAnimAddX>>20), 191+(menu_bookAnimAddY>>20), 4, 0);
@@ -100,8 +100,8 @@ namespace TalteVan {
 		    gfx_drawImage(1149, 150-menu_bookAnim%300+((right?1:-1)*300)+(menu_bookAnimAddX>>20)+97-171, 250+bb-119, 24, 0);
 		    gfx_drawImage(1150, 150-menu_bookAnim%300+((right?1:-1)*300)+(menu_bookAnimAddX>>20)+97, 250+bb-119+247, 40, 0);
 
-		    gfx_drawImage(1138+cc, 150-menu_bookAnim%300+(menu_bookAnimAddX>>20), 250+aa, 3, 0);
-		    gfx_drawImage(1138+h, 150-menu_bookAnim%300+((right?1:-1)*300)+(menu_bookAnimAddX>>20), 250+bb, 3, 0);
+		    gfx_drawImage(1138+cc, 150-menu_bookAnim%300+(menu_bookAnimAddX>>20), 250+aa, ANCHOR_HVCENTER, 0);
+		    gfx_drawImage(1138+h, 150-menu_bookAnim%300+((right?1:-1)*300)+(menu_bookAnimAddX>>20), 250+bb, ANCHOR_HVCENTER, 0);
 		    if(firstBookView || (menu_lastUnlockedBook<cc || (menu_lastUnlockedBook==0&&menu_lastUnlockedLevel==0))){
 			    gfx_drawImage(IMAGE_LOCK, 247-menu_bookAnim%300+(menu_bookAnimAddX>>20), 250+aa-59, 8, 0);
 			    gfx_drawImage(1143, 247-menu_bookAnim%300+(menu_bookAnimAddX>>20), 250+aa-59+87-87, 4, 0);
@@ -118,7 +118,7 @@ namespace TalteVan {
 	    }
 	    public void menu_paintBook(int lpage, int rpage, int menu_currentPage) {
 
-		    gfx_drawImage(1144, menu_paint_book_position, 250, 3, 0); /*point*/
+		    gfx_drawImage(1144, menu_paint_book_position, 250, ANCHOR_HVCENTER, 0); /*point*/
 
 		    gfx_drawImage(1145, menu_paint_book_position-85, 250, 10, 0); /* left side of a book */
 

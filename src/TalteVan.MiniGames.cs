@@ -528,7 +528,7 @@ namespace TalteVan
 
                     if (img != -1)
                     {
-                        gfx_drawImage(img, x, y, 3, 0);
+                        gfx_drawImage(img, x, y, ANCHOR_HVCENTER, 0);
                     }
                 }
             }

@@ -194,7 +194,7 @@ namespace TalteVan
 
                     if(force || isPointInWnd(sx1, sy1) || isPointInWnd(sx1 + objElement[i].width, sy1) || isPointInWnd(sx1, sy1 + objElement[i].height) || isPointInWnd(sx1 + objElement[i].width, sy1 + objElement[i].height))
                     {
-                        gfx_drawImage(objElement[i].id, objElement[i].x + px, objElement[i].y + py, 20, 0);
+                        gfx_drawImage(objElement[i].id, objElement[i].x + px, objElement[i].y + py, ANCHOR_LHCENTER, 0);
                     }
                 }
             }
@@ -207,14 +207,14 @@ namespace TalteVan
             gfx_setClip(wndX, wndY, wndWidth, wndHeight);
 
             // Draw background image
-            gfx_drawImage(imgIndexBg, screenX, screenY, 20, 0);
+            gfx_drawImage(imgIndexBg, screenX, screenY, ANCHOR_LHCENTER, 0);
             if(elementLeft >= 0)
             {
-                gfx_drawImage(objElement[objectCount].id, objElement[objectCount].x + screenX, objElement[objectCount].y + screenY, 20, 0);
+                gfx_drawImage(objElement[objectCount].id, objElement[objectCount].x + screenX, objElement[objectCount].y + screenY, ANCHOR_LHCENTER, 0);
             }
             if(elementLeft == 0 && blinking == true)
             {
-                gfx_drawImage(objElement[objectCount + 1].id, objElement[objectCount + 1].x + screenX, objElement[objectCount + 1].y + screenY, 20, 0);
+                gfx_drawImage(objElement[objectCount + 1].id, objElement[objectCount + 1].x + screenX, objElement[objectCount + 1].y + screenY, ANCHOR_LHCENTER, 0);
             }
 
             // Draw objects in it
@@ -230,53 +230,53 @@ namespace TalteVan
 
             game_drawHUD();
 
-            gfx_drawImage(1187, 150, 440, 3, 0);
+            gfx_drawImage(1187, 150, 440, ANCHOR_HVCENTER, 0);
             gfx_drawImage(1186, 150, 500, 33, 0);
 
             int pos_x = 88;
             int pos_y = 440;
-            gfx_drawImage(1190, pos_x, pos_y, 3, 0 | 4);
-            gfx_drawImage(1190, 300 - pos_x, pos_y, 3, 0);
+            gfx_drawImage(1190, pos_x, pos_y, ANCHOR_HVCENTER, 0 | 4);
+            gfx_drawImage(1190, 300 - pos_x, pos_y, ANCHOR_HVCENTER, 0);
 
             pos_x = 118;
             pos_y = 408;
-            gfx_drawImage(hudPosition[0], pos_x + hudPosition[1], pos_y + hudPosition[2], 20, 0);
+            gfx_drawImage(hudPosition[0], pos_x + hudPosition[1], pos_y + hudPosition[2], ANCHOR_LHCENTER, 0);
             int i = 1;
             int p = 3;
             for(; i < 6; i++)
             {
                 if(objElement[i - 1].isFound && elementIdLast != i - 1)
                 {
-                    gfx_drawImage(hudPosition[p], pos_x + hudPosition[p + 1], pos_y + hudPosition[p + 2], 20, 0); 
+                    gfx_drawImage(hudPosition[p], pos_x + hudPosition[p + 1], pos_y + hudPosition[p + 2], ANCHOR_LHCENTER, 0); 
                 }
                 p += 3;
             }
 
             if(elementLeft <= 0)
             {
-                gfx_drawImage(1189, 150, 482, 3, 0);
+                gfx_drawImage(1189, 150, 482, ANCHOR_HVCENTER, 0);
             } else {
-                gfx_drawImage(1188, 150, 482, 3, 0);
-                gfx_drawImage(1213 - 48 + elementLeft - 1, 150, 482, 3, 0);
+                gfx_drawImage(1188, 150, 482, ANCHOR_HVCENTER, 0);
+                gfx_drawImage(1213 - 48 + elementLeft - 1, 150, 482, ANCHOR_HVCENTER, 0);
             }
 
             // Cursor
             if(imgCurId == imgCursorEnv)
             {
-                gfx_drawImage(imgCurId, cursorX, cursorY, 3, 0);
+                gfx_drawImage(imgCurId, cursorX, cursorY, ANCHOR_HVCENTER, 0);
                 if(isCursorOnRegion)
                 {
-                    gfx_drawImage(imgCursorEnvSel, cursorX, cursorY, 3, 0);
+                    gfx_drawImage(imgCursorEnvSel, cursorX, cursorY, ANCHOR_HVCENTER, 0);
                 }
             } else {
-                gfx_drawImage(imgCurId, cursorX, cursorY, 20, 0);
+                gfx_drawImage(imgCurId, cursorX, cursorY, ANCHOR_LHCENTER, 0);
             }
             
 
             // Draw Next search target
             if(isBezier)
             {
-                gfx_drawImage(imgIndexBezier, moveBezierX, moveBezierY, 20, 0);
+                gfx_drawImage(imgIndexBezier, moveBezierX, moveBezierY, ANCHOR_LHCENTER, 0);
             }
 
             particles_paint();
@@ -293,7 +293,7 @@ namespace TalteVan
 
             screenX = 300 - gfx_getImageWidth(imgIndexBg) >> 1;
             screenY = 500 - gfx_getImageHeight(imgIndexBg) >> 1;
-            gfx_drawImage(imgIndexBg, screenX, screenY, 20, 0);
+            gfx_drawImage(imgIndexBg, screenX, screenY, ANCHOR_LHCENTER, 0);
             mg_drawElement(screenX, screenY, objectCount, true);
 
             // Draw frame around
@@ -316,12 +316,12 @@ namespace TalteVan
 
             // Draw without transition
             gfx_setClip(wndX + frameBrSizeHalf + transX, wndY + frameBrSizeHalf + transY, wndWidth - frameBrSize, wndHeight - frameBrSize);
-            gfx_drawImage(imgIndexBg, screenX + transX, screenY + transY, 20, 0);
+            gfx_drawImage(imgIndexBg, screenX + transX, screenY + transY, ANCHOR_LHCENTER, 0);
             mg_drawElement(screenX + transX, screenY + transY, objectCount, true);
 
             // Draw with transition
             gfx_setClip(wndX + frameBrSizeHalf, wndY + frameBrSizeHalf, wndWidth - frameBrSize, wndHeight - frameBrSize);
-            gfx_drawImage(imgIndexBg, screenX, screenY, 20, 0);
+            gfx_drawImage(imgIndexBg, screenX, screenY, ANCHOR_LHCENTER, 0);
             mg_drawElement(screenX, screenY, objectCount, false);
 
             if(isHintVisible)
@@ -337,7 +337,7 @@ namespace TalteVan
 
             if(isBezier)
             {
-                gfx_drawImage(imgIndexBezier, moveBezierX, moveBezierY, 20, 0);
+                gfx_drawImage(imgIndexBezier, moveBezierX, moveBezierY, ANCHOR_LHCENTER, 0);
             }
 
             // Draw HUD
@@ -350,7 +350,7 @@ namespace TalteVan
                 int l = 300 - hudSize;
                 for(int j = 0; j < 500; j += 34 + 136)
                 {
-                    gfx_drawImage(1273, l, j, 20, 0);
+                    gfx_drawImage(1273, l, j, ANCHOR_LHCENTER, 0);
                 }
                 inc_x = 300 - (hudSize >> 1);
                 inc_y = 500 / (objectCount + 1);
@@ -360,7 +360,7 @@ namespace TalteVan
                 int i1 = 500 - hudSize;
                 for(; k < 300; k += 34 + 136)
                 {
-                    gfx_drawImage(1274, k, i1, 20, 0);
+                    gfx_drawImage(1274, k, i1, ANCHOR_LHCENTER, 0);
                 }
                 inc_x = 300 / (objectCount + 1);
                 inc_y = 500 - (hudSize >> 1);
@@ -371,15 +371,15 @@ namespace TalteVan
             int l1 = inc_y + pos_y;
             while(j1 < objectCount)
             {
-                gfx_drawImage(j1 < elementLeft ? 1272 : 1271, k1, l1, 3, 0);
+                gfx_drawImage(j1 < elementLeft ? 1272 : 1271, k1, l1, ANCHOR_HVCENTER, 0);
                 j1++;
                 k1 -= pos_x;
                 l1 += pos_y;
             }
 
             // Cursor
-            gfx_drawImage(imgCurId, cursorX, cursorY, 20, 0);
-            gfx_drawImage(imgCurId, cursorX + transX, cursorY + transY, 20, 0);
+            gfx_drawImage(imgCurId, cursorX, cursorY, ANCHOR_LHCENTER, 0);
+            gfx_drawImage(imgCurId, cursorX + transX, cursorY + transY, ANCHOR_LHCENTER, 0);
 
             if(!isHintVisible)
             {

@@ -228,7 +228,7 @@ namespace TalteVan
             switch (levelMap[offset])
             {
                 case 5:
-                    gfx_drawImage(img_TILE_WALL, x, y, 20, 0);
+                    gfx_drawImage(img_TILE_WALL, x, y, ANCHOR_LHCENTER, 0);
                     break;
 
                 case 2:
@@ -245,7 +245,7 @@ namespace TalteVan
                     break;
 
                 case 4:
-                    gfx_drawImage(img_TILE_FIRST + 6, x, y, 20, 0);
+                    gfx_drawImage(img_TILE_FIRST + 6, x, y, ANCHOR_LHCENTER, 0);
                     tileLayer_drawEdge(offset, x, y);
                     break;
 
@@ -262,7 +262,7 @@ namespace TalteVan
                 case 46:
                 case 47:
                 case 48:
-                    gfx_drawImage(img_TILE_SPACE_1 + levelMap[offset] - 36, x, y, 20, 0);
+                    gfx_drawImage(img_TILE_SPACE_1 + levelMap[offset] - 36, x, y, ANCHOR_LHCENTER, 0);
                     break;
 
                 case 1:
@@ -275,18 +275,18 @@ namespace TalteVan
                 case 23:
                 case 24:
                 case 25:
-                    gfx_drawImage(img_TILE_FIRST + 4, x, y, 20, 0);
+                    gfx_drawImage(img_TILE_FIRST + 4, x, y, ANCHOR_LHCENTER, 0);
                     break;
 
                 default:
-                    gfx_drawImage(img_TILE_FIRST + 5, x, y, 20, 0);
+                    gfx_drawImage(img_TILE_FIRST + 5, x, y, ANCHOR_LHCENTER, 0);
                     break;
             }
         }
 
         public void tileLayer_drawWaterTile(int offset, int x, int y)
         {
-            gfx_drawImage(img_TILE_WATTER + animframe, x, y, 20, 0);
+            gfx_drawImage(img_TILE_WATTER + animframe, x, y, ANCHOR_LHCENTER, 0);
         }
 
         public void tileLayer_setTileType(int x, int y, sbyte type)
@@ -312,7 +312,7 @@ namespace TalteVan
             {
                 ro = 3;
             }
-            gfx_drawImage(img + ro, x, y, 20, 0);
+            gfx_drawImage(img + ro, x, y, ANCHOR_LHCENTER, 0);
         }
 
         public void tileLayer_drawEdge(int off, int x, int y)
@@ -321,19 +321,19 @@ namespace TalteVan
             y += tileHeightHalf;
             if ((levelMapEdge[off] & 1) != 0)
             {
-                gfx_drawImage(img_TILE_FIRST, x, y - tileHeightHalf, 3, 0);
+                gfx_drawImage(img_TILE_FIRST, x, y - tileHeightHalf, ANCHOR_HVCENTER, 0);
             }
             if ((levelMapEdge[off] & 4) != 0)
             {
-                gfx_drawImage(img_TILE_FIRST + 1, x, y + tileHeightHalf, 3, 0);
+                gfx_drawImage(img_TILE_FIRST + 1, x, y + tileHeightHalf, ANCHOR_HVCENTER, 0);
             }
             if ((levelMapEdge[off] & 8) != 0)
             {
-                gfx_drawImage(img_TILE_FIRST + 3, x - tileWidthHalf, y, 3, 0);
+                gfx_drawImage(img_TILE_FIRST + 3, x - tileWidthHalf, y, ANCHOR_HVCENTER, 0);
             }
             if ((levelMapEdge[off] & 2) != 0)
             {
-                gfx_drawImage(img_TILE_FIRST + 2, x + tileWidthHalf, y, 3, 0);
+                gfx_drawImage(img_TILE_FIRST + 2, x + tileWidthHalf, y, ANCHOR_HVCENTER, 0);
             }
         }
 

@@ -619,23 +619,23 @@ namespace TalteVan
 					switch (this.arrowPowerObj[i].type)
 					{
 					case 256:
-						this.gfx_drawImage(1372, drawX, drawY, 3, 0);
+						this.gfx_drawImage(1372, drawX, drawY, ANCHOR_HVCENTER, 0);
 						this.gfx_drawImage(1373, drawX, drawY - arrowGap, 33, 0);
 						break;
 					case 512:
-						this.gfx_drawImage(1372, drawX, drawY, 3, 0);
+						this.gfx_drawImage(1372, drawX, drawY, ANCHOR_HVCENTER, 0);
 						this.gfx_drawImage(1373, drawX, drawY + arrowGap, 17, 2);
 						break;
 					case 1024:
-						this.gfx_drawImage(1372, drawX, drawY, 3, 0);
+						this.gfx_drawImage(1372, drawX, drawY, ANCHOR_HVCENTER, 0);
 						this.gfx_drawImage(1373, drawX - arrowGap, drawY, 10, 3);
 						break;
 					case 2048:
-						this.gfx_drawImage(1372, drawX, drawY, 3, 0);
+						this.gfx_drawImage(1372, drawX, drawY, ANCHOR_HVCENTER, 0);
 						this.gfx_drawImage(1373, drawX + arrowGap, drawY, 6, 1);
 						break;
 					case 2:
-						this.gfx_drawImage(this.arrowPowerObj[i].power, drawX, drawY, 3, 0);
+						this.gfx_drawImage(this.arrowPowerObj[i].power, drawX, drawY, ANCHOR_HVCENTER, 0);
 						break;
 					}
 				}
